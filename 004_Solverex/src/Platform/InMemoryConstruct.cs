@@ -1,0 +1,11 @@
+namespace Solverex.Platform;
+
+/// <summary>
+/// Has no members beyond an empty constructor.
+/// </summary>
+public class InMemoryConstruct
+{
+    public InMemoryConstruct()
+    {
+    }
+}
