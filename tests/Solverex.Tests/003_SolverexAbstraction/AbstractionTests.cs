@@ -1,6 +1,6 @@
 using Solverex.Abstraction;
 
-namespace Solverex.Tests;
+namespace Solverex.Tests.Abstraction;
 
 public class AbstractionTests
 {
