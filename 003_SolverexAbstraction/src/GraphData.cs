@@ -4,7 +4,8 @@ public enum GraphTypeKind
 {
     Class,
     Struct,
-    Record
+    Record,
+    Procedure
 }
 
 /// <summary>
@@ -22,5 +23,7 @@ public enum GraphKind
     StateMachine,
     StateMachineState,
     System,
-    Type
+    Type,
+    Struct,
+    Procedure
 }

@@ -4,7 +4,8 @@ public enum DocumentTypeKind
 {
     Class,
     Static,
-    Record
+    Record,
+    Procedure
 }
 
 /// <summary>

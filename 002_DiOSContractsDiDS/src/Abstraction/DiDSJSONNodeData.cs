@@ -16,6 +16,7 @@ namespace DiOS.Contracts.DiDS.Abstraction
     /// </summary>
     [JsonPolymorphic(TypeDiscriminatorPropertyName = TypeInformation3Name)]
     [JsonDerivedType(typeof(DiDSJSONBaseNode), nameof(DiDSJSONBaseNode))]
+    [JsonDerivedType(typeof(DiDSJSONUnreadableNode), UnreadableNodeDiscriminator)]
     public abstract class DiDSJSONNodeData
     {
         /// <summary>
