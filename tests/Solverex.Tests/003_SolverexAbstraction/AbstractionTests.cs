@@ -14,4 +14,14 @@ public class AbstractionTests
         Assert.True(GraphKindFacts.SupportsBreakpoints(GraphKind.StateMachineState));
         Assert.False(GraphKindFacts.SupportsBreakpoints(GraphKind.Flows));
     }
+
+    [Fact]
+    public void NoGraphKindIsBothDataflowAndProceduralAndTypeDefinitionsAreNeverEntries()
+    {
+        foreach (var kind in Enum.GetValues<GraphKind>())
+        {
+            Assert.False(GraphKindFacts.IsDataflowContext(kind) && GraphKindFacts.IsProceduralContext(kind), kind.ToString());
+            Assert.False(GraphKindFacts.IsTypeDefinition(kind) && GraphKindFacts.CanBeEntry(kind), kind.ToString());
+        }
+    }
 }
