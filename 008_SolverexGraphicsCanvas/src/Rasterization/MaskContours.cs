@@ -140,7 +140,7 @@ public static class MaskContours
                 floatPoints.Clear();
                 for (var i = 0; i < pointsX.Count; i++)
                     floatPoints.Add(new Vector2(pointsX[i] + offsetX, pointsY[i] + offsetY));
-                result.AddPoly(CollectionsMarshal.AsSpan(floatPoints), closed: true);
+                result.AddPoly(CollectionsMarshal.AsSpan(floatPoints), close: true);
                 // Flipping the traced region clears this outline's pixels and turns any holes
                 // inside it into set pixels. Those holes are then picked up and traced by the same
                 // scan, so no contour is emitted twice.
@@ -301,5 +301,5 @@ public static class MaskContours
     }
 
     private static VectorPath NewPath(bool allowHoles)
-        => new() { FillType = allowHoles ? PathFillType.NonZero : PathFillType.SingleContour };
+        => new() { FillType = allowHoles ? PathFillType.EvenOdd : PathFillType.Winding };
 }

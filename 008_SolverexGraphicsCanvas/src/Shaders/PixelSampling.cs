@@ -1,3 +1,4 @@
+using System.Runtime.Intrinsics;
 using Solverex.Multimedia.Image;
 
 namespace Solverex.Graphics.Canvas.Shaders;

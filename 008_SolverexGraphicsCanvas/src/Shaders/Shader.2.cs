@@ -384,9 +384,9 @@ public sealed class TriangleShader : Shader
                     // from outside the mapped region.
                     var sample = _shader._sampling switch
                     {
-                        SamplingMode.Nearest => PixelSampling.SampleNearest(_shader._image, texture.X, texture.Y, Shaders.ShaderTileMode.Clamp, Shaders.ShaderTileMode.Clamp),
-                        SamplingMode.Bicubic => PixelSampling.SampleBicubic(_shader._image, texture.X, texture.Y, Shaders.ShaderTileMode.Clamp, Shaders.ShaderTileMode.Clamp),
-                        _ => PixelSampling.SampleLinear(_shader._image, texture.X, texture.Y, Shaders.ShaderTileMode.Clamp, Shaders.ShaderTileMode.Clamp),
+                        SamplingMode.Nearest => PixelSampling.SampleNearest(_shader._image, texture.X, texture.Y, ShaderTileMode.Clamp, ShaderTileMode.Clamp),
+                        SamplingMode.Bicubic => PixelSampling.SampleBicubic(_shader._image, texture.X, texture.Y, ShaderTileMode.Clamp, ShaderTileMode.Clamp),
+                        _ => PixelSampling.SampleLinear(_shader._image, texture.X, texture.Y, ShaderTileMode.Clamp, ShaderTileMode.Clamp),
                     };
                     // Both operands are premultiplied, and multiplying channel by channel keeps
                     // each colour channel at or below alpha.
