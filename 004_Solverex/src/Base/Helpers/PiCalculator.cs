@@ -31,7 +31,7 @@ public static class PiCalculator
         BigInteger sqrtC2 = Sqrt(C2 * scale * scale); // ≈ sqrt(10005) * scale
 
         // number of series terms to reach required precision (empirically)
-        int terms = (digits / 14) + 1; // each term gives ~14 decimal digits
+        int terms = (totalDigits / 14) + 1; // each term gives ~14 decimal digits
 
         var A = new BigInteger(13591409);
         var B = new BigInteger(545140134);
