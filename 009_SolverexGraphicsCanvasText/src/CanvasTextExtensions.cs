@@ -318,7 +318,7 @@ public static class CanvasTextExtensions
                     for (int s = 0; s < selectionRects.Count; s++) { clipPath.AddRect(selectionRects[s]); }
                     // A clip without anti-aliasing keeps the edge of the recolored text
                     // hard-aligned with the selection rectangles drawn earlier.
-                    canvas.ClipPath(clipPath, ClipOperation.Intersect, antiAlias: false);
+                    canvas.ClipPath(clipPath, ClipOperation.Intersect, antialias: false);
 
                     // The clone is changed so the second pass does not recurse into selection
                     // handling. It draws every glyph in the forced color and does not paint the
@@ -863,7 +863,7 @@ public static class CanvasTextExtensions
                     ink, gapHalfWidth, StrokeCap.Round, StrokeJoin.Round, 4f, 0.25f);
                 // A Difference clip cuts the stroked ink region out of the line. The save and
                 // restore around it limit the clip to this one line.
-                canvas.ClipPath(mask, ClipOperation.Difference, antiAlias: true);
+                canvas.ClipPath(mask, ClipOperation.Difference, antialias: true);
                 canvas.DrawRect(new RectF(run.Left, y, run.Right, y + thickness), Paint.CreateFill(color));
                 canvas.RestoreToCount(save);
                 break;

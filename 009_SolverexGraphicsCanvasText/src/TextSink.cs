@@ -173,7 +173,7 @@ public class TextSink : ITextSink, IGeometrySink
                 // The sink stream is solid-rule only: a sink cannot subtract a clip, and a
                 // dash pattern is a per-pixel result, so a wavy/dotted request is reported
                 // and drawn as its solid approximation.
-                if (style.DecorationStyle is not DecorationStyle.Solid)
+                if (style.DecorationStyle is not TextDecorationStyle.Solid)
                 {
                     sink.Report(
                         $"A {style.DecorationStyle} underline was drawn solid: only the " +

@@ -81,7 +81,7 @@ public sealed class RichString
     public RichString FontFamily(params string[] families) => Style(style => style.FontFamilies = families);
     public RichString Typeface(Typeface typeface) => Style(style => style.Typeface = typeface);
     public RichString FontSize(float size) => Style(style => style.FontSize = size);
-    public RichString Bold(bool on = true) => Style(style => style.Weight = on ? FontWeight.Bold : FontWeight.Regular);
+    public RichString Bold(bool on = true) => Style(style => style.Weight = on ? FontWeight.Bold : FontWeight.Normal);
     public RichString Weight(FontWeight weight) => Style(style => style.Weight = weight);
     public RichString Italic(bool on = true) => Style(style => style.Slant = on ? FontSlant.Italic : FontSlant.Upright);
     public RichString Color(ColorElementDrawing color) => Style(style => style.Color = color);

@@ -346,7 +346,7 @@ public sealed class TextBlock
 
                 try
                 {
-                    _shaper.Shape(text, font, scratch, clusterOffset: index,
+                    _shaper.Shape(text, font, scratch, sourceOffset: index,
                         letterSpacing: segment.Style.LetterSpacing,
                         wordSpacing: segment.Style.WordSpacing);
                 }

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using Solverex.Graphics.Canvas.Paths;
 using Solverex.Graphics.Canvas.Primitives;
 using Solverex.Graphics.Canvas.Text.Unicode;
-using Solverex.Graphics.Canvas.Transforms;
 
 namespace Solverex.Graphics.Canvas.Text.Layout;
 

@@ -1,11 +1,9 @@
 using System.Collections.Concurrent;
 using System.Numerics;
 using System.Runtime.InteropServices;
-using Solverex.Graphics.Canvas.Text.Fonts;
 using Solverex.Graphics.Canvas.Text.OpenType;
 using Solverex.Graphics.Canvas.Text.Rendering;
 using Solverex.Graphics.Canvas.Primitives;
-using Solverex.Graphics.Canvas.Backends.Truth;
 using Solverex.Multimedia.Image;
 using Solverex.Graphics.Canvas.Text.Layout;
 

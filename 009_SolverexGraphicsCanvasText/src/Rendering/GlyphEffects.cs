@@ -1,11 +1,8 @@
 using System.Numerics;
 using Solverex.Graphics.Canvas.Primitives;
-using Solverex.Graphics.Canvas.Backends.Truth;
-using Solverex.Graphics.Canvas.Text.Fonts;
 using Solverex.Graphics.Canvas.Text.Layout;
 using Solverex.Graphics.Canvas.Text.OpenType;
 using Solverex.Multimedia.Image;
-using Solverex.Graphics.Canvas.Text.TextMotion;
 namespace Solverex.Graphics.Canvas.Text.Rendering;
 
 /// <summary>
