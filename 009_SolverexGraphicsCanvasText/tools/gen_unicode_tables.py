@@ -113,10 +113,13 @@ def main():
     ignorable = flag("DerivedCoreProperties.txt", "Default_Ignorable_Code_Point")
 
     mirrored = [0] * LIMIT
+    canonical = {}
     for line in lines("UnicodeData.txt"):
         fields = line.split(";")
         if len(fields) > 9 and fields[9] == "Y":
             mirrored[int(fields[0], 16)] = 1
+        if fields[5] and not fields[5].startswith("<") and " " not in fields[5]:
+            canonical[int(fields[0], 16)] = int(fields[5], 16)
 
     mirrors = []
     for line in lines("BidiMirroring.txt"):
@@ -127,7 +130,11 @@ def main():
     for line in lines("BidiBrackets.txt"):
         fields = [f.strip() for f in line.split("#")[0].split(";")]
         if len(fields) == 3:
-            brackets.append((int(fields[0], 16), int(fields[1], 16), fields[2] == "o"))
+            # A pair is named by its opening bracket, canonical equivalents joined (BD16), so
+            # both brackets of a pair share one value.
+            code, pair, opens = int(fields[0], 16), int(fields[1], 16), fields[2] == "o"
+            opening = code if opens else pair
+            brackets.append((code, canonical.get(opening, opening), opens))
     mirrors.sort()
     brackets.sort()
 

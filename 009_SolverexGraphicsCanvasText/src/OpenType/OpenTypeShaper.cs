@@ -290,10 +290,10 @@ public sealed class OpenTypeShaper
     }
 
     private static bool CanJoinPreceding(JoiningType type) =>
-        type is JoiningType.DualJoining or JoiningType.LeftJoining or JoiningType.JoinCausing;
+        type is JoiningType.DualJoining or JoiningType.RightJoining or JoiningType.JoinCausing;
 
     private static bool CanJoinFollowing(JoiningType type) =>
-        type is JoiningType.DualJoining or JoiningType.RightJoining or JoiningType.JoinCausing;
+        type is JoiningType.DualJoining or JoiningType.LeftJoining or JoiningType.JoinCausing;
 
     private static int PreviousNonTransparent(System.ReadOnlySpan<int> codePoints, int index)
     {

@@ -25,7 +25,10 @@ public static partial class UnicodeData
         return index >= 0 ? MirrorTo[index] : codePoint;
     }
 
-    /// <summary>The paired bracket of a code point (BidiBrackets.txt) and whether it opens, or null.</summary>
+    /// <summary>
+    /// The bracket pair a code point belongs to (BidiBrackets.txt), named by the pair's opening
+    /// bracket so both brackets give the same value, and whether it opens; null for other code points.
+    /// </summary>
     public static (int pair, bool open)? GetBracketPair(int codePoint)
     {
         int index = Array.BinarySearch(BracketFrom, codePoint);

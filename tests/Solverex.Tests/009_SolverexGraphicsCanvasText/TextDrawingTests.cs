@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using Solverex.Graphics.Canvas;
 using Solverex.Graphics.Canvas.Surfaces;
 using Solverex.Graphics.Canvas.Text;
@@ -22,5 +23,89 @@ public class TextDrawingTests
         Assert.Equal(0, surface.GetPixel((int)left + 1, 26).Alpha);
         Assert.Equal(0, surface.GetPixel((int)left + 8, 14).Alpha);
         Assert.Equal(0, surface.GetPixel(4, 14).Alpha);
+    }
+
+    [Fact]
+    public void MeasureTextAddsAdvancesAndKerning()
+    {
+        var font = new Font(TestFonts.DejaVu, 20);
+        float a = font.GetAdvance(font.GetGlyphIndex('A'));
+        float v = font.GetAdvance(font.GetGlyphIndex('V'));
+
+        // DejaVu Sans is 2048 units per em; "A" advances 1401 units.
+        Assert.Equal(1401 * 20f / 2048, a, 3);
+        Assert.True(font.MeasureText("AV") < a + v - 1);
+        Assert.Equal(font.MeasureText("AV"), font.MeasureText("AV", tracking: 0f), 3);
+        Assert.Equal(a + v, font.MeasureText("AV", kerning: false), 3);
+    }
+
+    [Fact]
+    public void WrapBreaksAtSpacesAndEllipsizeFitsTheWidth()
+    {
+        var font = new Font(TestFonts.DejaVu, 16);
+        float width = font.MeasureText("quick brown");
+
+        Assert.Equal(new[] { "quick brown", "fox jumps", "over" }, font.Wrap("quick brown fox jumps over", width));
+        Assert.Equal(new[] { "aaaa", "aa" }, font.Wrap("aaaaaa", font.MeasureText("aaaa") + 0.1f));
+
+        string cut = font.Ellipsize("quick brown fox", width);
+        Assert.Equal("quick brown…", font.Ellipsize("quick brown fox", font.MeasureText("quick brown…") + 2));
+        Assert.EndsWith("…", cut);
+        Assert.True(font.MeasureText(cut) <= width);
+        Assert.Equal("short", font.Ellipsize("short", width));
+    }
+
+    [Fact]
+    public void ColourGlyphLayersAreDrawnInTheirPaletteColour()
+    {
+        byte[] data = File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf");
+        int glyph = TestFonts.DejaVu.GetGlyphIndex('I');
+        var typeface = Typeface.FromData(WithColourLayer(data, glyph, new ColorElement(255, 0, 0)))!;
+        var font = new Font(typeface, 20);
+        using var surface = PixelSurface.Create(40, 30);
+        surface.Canvas.DrawText("I", 10, 22, font, Paint.CreateFill(Black));
+
+        Assert.True(typeface.HasColorGlyphs);
+        float left = 10 + font.GetGlyphBounds(glyph).Left;
+        Assert.Equal(new ColorElement(255, 0, 0), surface.GetPixel((int)left + 1, 14));
+        Assert.False(TestFonts.DejaVu.HasColorGlyphs);
+    }
+
+    /// <summary>The font with COLR v0 and CPAL tables that draw a glyph as itself in one colour.</summary>
+    private static byte[] WithColourLayer(byte[] font, int glyph, ColorElement color)
+    {
+        int count = BinaryPrimitives.ReadUInt16BigEndian(font.AsSpan(4));
+        int directoryEnd = 12 + count * 16;
+        int body = (font.Length - directoryEnd + 3) & ~3;
+        byte[] colr = new byte[24], cpal = { 0, 0, 0, 1, 0, 1, 0, 1, 0, 0, 0, 14, 0, 0, color.Blue, color.Green, color.Red, 255 };
+        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(2), 1);
+        BinaryPrimitives.WriteUInt32BigEndian(colr.AsSpan(4), 14);
+        BinaryPrimitives.WriteUInt32BigEndian(colr.AsSpan(8), 20);
+        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(12), 1);
+        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(14), (ushort)glyph);
+        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(18), 1);
+        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(20), (ushort)glyph);
+
+        // Two more directory records move every table 32 bytes on; the new tables go at the end.
+        var result = new byte[directoryEnd + 32 + body + colr.Length + cpal.Length];
+        font.AsSpan(0, directoryEnd).CopyTo(result);
+        font.AsSpan(directoryEnd).CopyTo(result.AsSpan(directoryEnd + 32));
+        BinaryPrimitives.WriteUInt16BigEndian(result.AsSpan(4), (ushort)(count + 2));
+        for (int i = 0; i < count; i++)
+        {
+            var offset = result.AsSpan(12 + i * 16 + 8);
+            BinaryPrimitives.WriteUInt32BigEndian(offset, BinaryPrimitives.ReadUInt32BigEndian(offset) + 32);
+        }
+        int at = directoryEnd + 32 + body;
+        foreach (var (tag, table) in new[] { ("COLR", colr), ("CPAL", cpal) })
+        {
+            var record = result.AsSpan(12 + count++ * 16);
+            System.Text.Encoding.ASCII.GetBytes(tag).CopyTo(record);
+            BinaryPrimitives.WriteUInt32BigEndian(record.Slice(8), (uint)at);
+            BinaryPrimitives.WriteUInt32BigEndian(record.Slice(12), (uint)table.Length);
+            table.CopyTo(result.AsSpan(at));
+            at += table.Length;
+        }
+        return result;
     }
 }
