@@ -55,8 +55,8 @@ public sealed class Accelerator
         if ((stroke.Modifiers & (KeyModifiers.Control | KeyModifiers.Alt | KeyModifiers.Super)) != 0)
             return true;
 
-        // Otherwise only one run of keys reaches it.
-        return stroke.Key >= ShadowKey.Up && stroke.Key <= ShadowKey.Tab;
+        // Otherwise only one run of keys reaches it: Escape, Enter and Tab.
+        return stroke.Key >= ShadowKey.Escape && stroke.Key <= ShadowKey.Tab;
     }
 
     /// <summary>

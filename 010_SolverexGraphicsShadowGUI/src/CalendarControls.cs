@@ -267,7 +267,7 @@ public class Calendar : Widget
         }
 
         // Day cells.
-        Font dayFont = painter.Fonts.Get(TextScale.Body, FontWeight.Regular);
+        Font dayFont = painter.Fonts.Get(TextScale.Body, FontWeight.Normal);
         // 42 = 6 rows × 7 columns; blank cells are skipped and get no background or hover.
         for (int index = 0; index < 42; index++)
         {

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 
 namespace Solverex.Graphics.ShadowGUI
 {
+    // ISyntaxColouring is built from SyntaxColouring.cs; this second copy stays out of the build.
+#if SHADOWGUI_DUPLICATES
     /// <summary>
     /// Colours one logical line into <see cref="SyntaxSpan"/>s, walking a state the lexer threads from
     /// line to line.
@@ -14,6 +16,7 @@ namespace Solverex.Graphics.ShadowGUI
         /// <summary>Colours <paramref name="line"/>, resuming from the state <paramref name="previousState"/> the previous line produced — <c>null</c> for the first line — and returns the state the next one resumes from.</summary>
         object ColourLine(string line, object previousState, List<SyntaxSpan> into);
     }
+#endif
 
     /// <summary>What a coloured piece of code is.</summary>
     public enum SyntaxTokenKind

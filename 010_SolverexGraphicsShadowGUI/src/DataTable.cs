@@ -578,7 +578,7 @@ public class DataTable<T> : Widget
         }
         var color = column.Color?.Invoke(row) ?? (IsEffectivelyEnabled ? painter.Colors.Text : painter.Colors.DisabledText);
         var font = column.Monospace
-            ? painter.Fonts.Get(painter.Fonts.SizeFor(TextScale.Code), FontWeight.Regular, FontRole.Monospace)
+            ? painter.Fonts.Get(painter.Fonts.SizeFor(TextScale.Code), FontWeight.Normal, FontRole.Monospace)
             : painter.Fonts.Get(TextScale.Body);
         painter.DrawText(column.Text(row), textRect, font, color, column.Alignment, VerticalAlignment.Middle);
     }

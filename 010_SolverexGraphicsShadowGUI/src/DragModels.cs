@@ -84,6 +84,8 @@ public sealed class DragData
     public override string ToString() => $"DragData({string.Join(", ", _order)})";
 }
 
+// DragEffects is built from DragDrop.cs; this second copy stays out of the build.
+#if SHADOWGUI_DUPLICATES
 /// <summary>
 /// What a drag-and-drop operation <i>is allowed to do</i>, and what a target chose to make it do.
 /// </summary>
@@ -108,6 +110,7 @@ public enum DragEffects
     /// <summary>The target receives a reference to the source's value, not a copy of it.</summary>
     Link = 1 << 2,
 }
+#endif
 
 /// <summary>
 /// One gesture in flight: it exists from the moment the pointer has travelled far enough to call a

@@ -157,7 +157,7 @@ public class Expander : Widget
             painter.DrawIcon(Icon, RectF.FromXYWH(textRect.Left, header.MidY - iconSize * 0.5f, iconSize, iconSize), palette.TextMuted);
             textRect = RectF.FromLTRB(textRect.Left + iconSize + Round(6 * scale), textRect.Top, textRect.Right, textRect.Bottom);
         }
-        painter.DrawText(_title, textRect, painter.Fonts.Get(TextScale.Body, FontWeight.Semibold),
+        painter.DrawText(_title, textRect, painter.Fonts.Get(TextScale.Body, FontWeight.SemiBold),
             palette.Text, HorizontalAlignment.Left, VerticalAlignment.Middle, 0, wrap: true);
         if (IsFocused)
             painter.DrawFocusRing(header, new CornerRadius(painter.Metrics.RadiusSmall));

@@ -154,7 +154,7 @@ public sealed class FileDialog : WidgetOverlay {
         _statusError = context.Colors.Danger;
 
         StackPanel header = new(Orientation.Vertical) { SpacingInUnits = 10f, Dock = Dock.Top };
-        Label title = new(string.Empty, TextScale.Subtitle, FontWeight.Semibold);
+        Label title = new(string.Empty, TextScale.Subtitle, FontWeight.SemiBold);
         context.Strings.Bind(title, l => l.Text = TitleText());
         header.Items.Add(title);
 

@@ -163,7 +163,7 @@ public class FontFamilyList : Widget
         {
             // A failed match is cached as null too, so a missing family is looked up once per
             // generation, not on every repaint.
-            face = Fonts.Manager.MatchFamily(family, new FontStyle(FontWeight.Regular));
+            face = Fonts.Manager.MatchFamily(family, new FontStyle(FontWeight.Normal));
         }
         catch (Exception)
         {

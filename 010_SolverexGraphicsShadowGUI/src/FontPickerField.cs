@@ -101,7 +101,7 @@ public sealed class FontPickerField : Widget
             enabled ? palette.TextMuted : palette.DisabledText);
 
         // Drawn in the chosen family, or in the fallback stack when there is none.
-        var regularStyle = new FontStyle(FontWeight.Regular);
+        var regularStyle = new FontStyle(FontWeight.Normal);
         var font = painter.Fonts.Get(TextScale.Body);
         if (_family.Length > 0)
         {

@@ -48,7 +48,7 @@ public class GroupBox : Decorator
         painter.StrokeRoundRect(Bounds, CornerRadius, palette.Border, painter.Metrics.BorderWidth);
         if (Title.Length == 0) return;
         // Header band notched out of the top border.
-        var font = painter.Fonts.Get(TextScale.Caption, FontWeight.Semibold);
+        var font = painter.Fonts.Get(TextScale.Caption, FontWeight.SemiBold);
         float scale = painter.Metrics.Scale;
         float titleWidth = painter.Fonts.MeasureWidth(Title, font) + Round(8 * scale);
         float height = Round(14 * scale);

@@ -340,7 +340,7 @@ public class ListView<T> : Widget
             }
         }
 
-        var font = painter.Fonts.Get(TextScale.Body, selected ? FontWeight.Medium : FontWeight.Regular);
+        var font = painter.Fonts.Get(TextScale.Body, selected ? FontWeight.Medium : FontWeight.Normal);
         if (DetailSelector is not null)
         {
             var detail = DetailSelector(item);

@@ -113,7 +113,7 @@ public sealed class SegmentedControl : Widget
     {
         if (_segments.Count == 0) return new SizeF(0f, SegmentHeight);
         var font = Fonts.Get(Size == ControlSize.Small ? TextScale.Label : TextScale.Body,
-            FontWeight.Semibold);
+            FontWeight.SemiBold);
 
         float widest = 0f;
         foreach (var segment in _segments)
@@ -182,7 +182,7 @@ public sealed class SegmentedControl : Widget
 
         var scale = Size == ControlSize.Small ? TextScale.Label : TextScale.Body;
         var regular = painter.Fonts.Get(scale, FontWeight.Medium);
-        var semibold = painter.Fonts.Get(scale, FontWeight.Semibold);
+        var semibold = painter.Fonts.Get(scale, FontWeight.SemiBold);
 
         for (int i = 0; i < _segments.Count; i++)
         {

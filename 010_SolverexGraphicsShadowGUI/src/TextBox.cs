@@ -411,10 +411,10 @@ public class TextBox : Widget {
     #endregion
 
     private Font ResolveFont() {
-        if (_fontSizeOverride is { } pixels) { return Fonts.Get(pixels, FontWeight.Regular, Monospace ? FontRole.Monospace : FontRole.Interface); }
-        if (Monospace) { return Fonts.Get(Fonts.SizeFor(TextScale.Code), FontWeight.Regular, FontRole.Monospace); }
+        if (_fontSizeOverride is { } pixels) { return Fonts.Get(pixels, FontWeight.Normal, Monospace ? FontRole.Monospace : FontRole.Interface); }
+        if (Monospace) { return Fonts.Get(Fonts.SizeFor(TextScale.Code), FontWeight.Normal, FontRole.Monospace); }
         var scale = _size == ControlSize.Small ? TextScale.Small : TextScale.Body;
-        return Fonts.Get(scale, FontWeight.Regular);
+        return Fonts.Get(scale, FontWeight.Normal);
     }
 
     private float FieldHeight => _size switch {

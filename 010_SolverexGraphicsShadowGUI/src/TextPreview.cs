@@ -86,7 +86,7 @@ public sealed class TextPreview : Widget
         {
             try
             {
-                var weight = Bold ? FontWeight.Bold : FontWeight.Regular;
+                var weight = Bold ? FontWeight.Bold : FontWeight.Normal;
                 var slant = Italic ? FontSlant.Italic : FontSlant.Upright;
                 face = painter.Fonts.Manager.MatchFamily(FontFamily, new FontStyle(weight, FontWidth.Normal, slant));
             }
@@ -97,7 +97,7 @@ public sealed class TextPreview : Widget
         }
         var font = face is not null
             ? new Font(face, pixels)
-            : painter.Fonts.Get(TextScale.Body, Bold ? FontWeight.Bold : FontWeight.Regular, Italic ? FontSlant.Italic : FontSlant.Upright);
+            : painter.Fonts.Get(TextScale.Body, Bold ? FontWeight.Bold : FontWeight.Normal, Italic ? FontSlant.Italic : FontSlant.Upright);
 
         // Measured from the real width so the highlight and the decoration lines can be sized to
         // the text.

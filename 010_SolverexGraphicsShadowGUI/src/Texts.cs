@@ -15,7 +15,7 @@ public class Label : Widget
 
     string _text = string.Empty;
     TextScale _scale;
-    FontWeight _weight = FontWeight.Regular;
+    FontWeight _weight = FontWeight.Normal;
     FontSlant _slant;
     /// <summary>
     /// NaN means no explicit size, so the font comes from the text scale.
@@ -45,7 +45,7 @@ public class Label : Widget
         _text = text ?? string.Empty;
     }
 
-    public Label(string text, TextScale scale, FontWeight weight = FontWeight.Regular)
+    public Label(string text, TextScale scale, FontWeight weight = FontWeight.Normal)
     {
         _text = text ?? string.Empty;
         _scale = scale;
@@ -244,7 +244,7 @@ public class Label : Widget
 /// <summary>Small muted caption text.</summary>
 public sealed class Caption : Label
 {
-    public Caption(string text = "") : base(text, TextScale.Caption, FontWeight.Regular)
+    public Caption(string text = "") : base(text, TextScale.Caption, FontWeight.Normal)
     {
         // Set through the property so the muted tone applies without clearing any colour.
         IsMuted = true;

@@ -83,8 +83,11 @@ namespace Solverex.Graphics.ShadowGUI.Printing
         PrintOutcome Print(PrintJob job);
     }
 
+    // PageSubset is built from PrintSettings.cs; this second copy stays out of the build.
+#if SHADOWGUI_DUPLICATES
     /// <summary>Which pages of the job take part.</summary>
     public enum PageSubset { All, Odd, Even }
+#endif
 
     /// <summary>How each source page is scaled onto the sheet.</summary>
     public enum PrintScaling
