@@ -69,8 +69,7 @@ public sealed class Accelerator
     {
         // KeyStroke is copied by value here, so the caller's stroke is left unchanged.
         var normalized = stroke;
-        normalized.Modifiers = LockKeys.Without(stroke.Modifiers);
-        normalized.IsRepeat = false;
+        normalized = normalized with { Modifiers = LockKeys.Without(stroke.Modifiers), IsRepeat = false };
         return normalized;
     }
 

@@ -41,7 +41,15 @@ public sealed record AccessibleNode
     /// Used by the record's `with` expressions. Every property must be copied here, or a `with`
     /// would silently reset the one left out.
     /// </summary>
-    private AccessibleNode(AccessibleNode original) { Role = original.Role; Name = original.Name; Value = original.Value; State = original.State; Bounds = original.Bounds; TypeName = original.TypeName; WidgetName = original.WidgetName; Children = original.Children; }
+    /// <summary>A node from only the parts a caller has; <paramref name="widgetType"/> is the <see cref="TypeName"/>.</summary>
+    public AccessibleNode(
+        AccessibleRole role, string? name = null, string? value = null, AccessibleState state = AccessibleState.None,
+        RectF bounds = default, string widgetType = "", string? widgetName = null,
+        IReadOnlyList<AccessibleNode>? children = null, string? hint = null)
+        : this(role, name, value, state, bounds, widgetType, widgetName, children ?? Array.Empty<AccessibleNode>())
+    { Hint = hint; }
+
+    private AccessibleNode(AccessibleNode original) { Role = original.Role; Name = original.Name; Value = original.Value; State = original.State; Bounds = original.Bounds; TypeName = original.TypeName; WidgetName = original.WidgetName; Children = original.Children; Hint = original.Hint; }
 
 
     public AccessibleRole Role { get; init; }
@@ -61,6 +69,9 @@ public sealed record AccessibleNode
     /// separate child lists are not equal.
     /// </summary>
     public IReadOnlyList<AccessibleNode> Children { get; init; }
+
+    /// <summary>Extra words for the node, such as a menu item's shortcut and tooltip.</summary>
+    public string? Hint { get; init; }
 
     public void Deconstruct(
         out AccessibleRole Role, out string? Name, out string? Value, out AccessibleState State,

@@ -158,13 +158,13 @@ public sealed class ColorPickerOverlay : WidgetOverlay
         };
         // The drag owner is 0 for the square, 1 for the hue strip, 2 for the alpha strip and -1
         // for none; a move only updates the control the press started on.
-        _square.PointerDown = (point, button, _) => { if (button == PointerButton.Primary) { _dragging = 0; SetFromSquare(point); } };
+        _square.PointerDown = (point, button, _) => { if (button == PointerButton.Left) { _dragging = 0; SetFromSquare(point); } };
         _square.PointerMove = (point, _) => { if (_dragging == 0) SetFromSquare(point); };
         _square.PointerUp = (_, _, _, _) => _dragging = -1;
         column.Items.Add(_square);
 
         _hueStrip = new CanvasWidget(DrawHue) { HeightInUnits = StripHeightUnits, Interactive = true, Name = "color.hue" };
-        _hueStrip.PointerDown = (point, button, _) => { if (button == PointerButton.Primary) { _dragging = 1; SetFromHue(point); } };
+        _hueStrip.PointerDown = (point, button, _) => { if (button == PointerButton.Left) { _dragging = 1; SetFromHue(point); } };
         _hueStrip.PointerMove = (point, _) => { if (_dragging == 1) SetFromHue(point); };
         _hueStrip.PointerUp = (_, _, _, _) => _dragging = -1;
         column.Items.Add(_hueStrip);
@@ -172,7 +172,7 @@ public sealed class ColorPickerOverlay : WidgetOverlay
         // Without alpha support the strip is hidden, yet alpha from the initial color still flows
         // into Color.
         _alphaStrip = new CanvasWidget(DrawAlpha) { HeightInUnits = StripHeightUnits, Interactive = true, Visible = _supportsAlpha, Name = "color.alpha" };
-        _alphaStrip.PointerDown = (point, button, _) => { if (button == PointerButton.Primary) { _dragging = 2; SetFromAlpha(point); } };
+        _alphaStrip.PointerDown = (point, button, _) => { if (button == PointerButton.Left) { _dragging = 2; SetFromAlpha(point); } };
         _alphaStrip.PointerMove = (point, _) => { if (_dragging == 2) SetFromAlpha(point); };
         _alphaStrip.PointerUp = (_, _, _, _) => _dragging = -1;
         column.Items.Add(_alphaStrip);
@@ -234,7 +234,7 @@ public sealed class ColorPickerOverlay : WidgetOverlay
                 { WidthInUnits = RecentSwatchUnits, HeightInUnits = RecentSwatchUnits, Interactive = true };
                 recent.PointerDown = (_, button, _) =>
                 {
-                    if (button != PointerButton.Primary) return;
+                    if (button != PointerButton.Left) return;
                     (_hue, _saturation, _value) = Colors.ToHsv(captured);
                     _alpha = captured.Alpha / 255f;
                     Publish();

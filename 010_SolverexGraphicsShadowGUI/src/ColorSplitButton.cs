@@ -126,7 +126,7 @@ namespace Solverex.Graphics.ShadowGUI
         {
             // Does nothing while the button is not attached to an app context.
             if (App?.Context is not { } host) return;
-            var picker = new ColorPickerOverlay(_color, includeAlpha: false)
+            var picker = new ColorPickerOverlay(_color, supportsAlpha: false)
             {
                 Anchor = SurfaceBounds, Placement = PopupPlacement.Below, Swatches = SwatchPalette,
                 NoneText = AllowsNone ? NoneText : null,

@@ -496,7 +496,7 @@ public class DataTable<T> : Widget
             }
 
             painter.DrawText(_columns[i].Header, textRect, headerFont,
-                i == _sortColumn ? colors.Primary : colors.TextMuted, _columns[i].Alignment, VerticalAlignment.Middle, letterSpacingEm: 0.2f);
+                i == _sortColumn ? colors.Primary : colors.TextMuted, _columns[i].Alignment, VerticalAlignment.Middle, tracking: headerFont.Size * 0.2f);
             if (cell.Right < header.Right - 0.5f)
                 painter.VerticalRule(cell.Right, header.Top + painter.Metrics.GapSmall * 1.5f, header.Bottom - painter.Metrics.GapSmall * 1.5f, colors.Border);
         }
@@ -521,7 +521,7 @@ public class DataTable<T> : Widget
         int first = Math.Max(0, (int)((_scroll.Value - step) / step));
         int last = Math.Min(_rows.Count - 1, (int)((_scroll.Value + body.Height + step) / step));
 
-        painter.PushClip(body, antiAlias: false);
+        painter.PushClip(body, antialias: false);
         for (int i = first; i <= last; i++)
         {
             float y = body.Top + i * step - _scroll.Value;
@@ -734,8 +734,8 @@ public class DataTable<T> : Widget
     public override CursorSpec CursorAt(Vector2 point)
     {
         if (_resizingColumn >= 0 || ColumnEdgeAt(point) >= 0)
-            return CursorKind.HorizontalResize;
-        return CursorKind.Pointer;
+            return CursorKind.SizeHorizontal;
+        return CursorKind.Hand;
     }
 
     private int _focusedRow = -1;

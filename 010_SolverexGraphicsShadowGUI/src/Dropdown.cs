@@ -162,7 +162,7 @@ public class Dropdown<T> : Widget, IChoiceField
     protected override SizeF MeasureCore(SizeF available)
     {
         FontStack fonts = Fonts;
-        Font font = fonts.Get(Size == ControlSize.Normal ? TextScale.Body : TextScale.UI, FontWeight.Normal);
+        Font font = fonts.Get(Size == ControlSize.Normal ? TextScale.Body : TextScale.Caption, FontWeight.Normal);
         float width = fonts.MeasureWidth(PlaceholderText, font);
         foreach (T item in _items)
         {
@@ -213,7 +213,7 @@ public class Dropdown<T> : Widget, IChoiceField
         {
             string text = _selectedIndex >= 0 && _selectedIndex < _items.Count ? TextSelector(_items[_selectedIndex]) : PlaceholderText;
             ColorElement textColor = !enabled ? palette.DisabledText : _selectedIndex < 0 ? palette.TextFaint : palette.Text;
-            painter.DrawText(text, content, painter.Fonts.Get(Size == ControlSize.Normal ? TextScale.Body : TextScale.UI, FontWeight.Normal), textColor);
+            painter.DrawText(text, content, painter.Fonts.Get(Size == ControlSize.Normal ? TextScale.Body : TextScale.Caption, FontWeight.Normal), textColor);
         }
 
         RectF chevronBounds = RectF.FromXYWH(Bounds.Right - metrics.PaddingX - chevron, Bounds.MidY - chevron * 0.5f, chevron, chevron);

@@ -158,7 +158,7 @@ public class Expander : Widget
             textRect = RectF.FromLTRB(textRect.Left + iconSize + Round(6 * scale), textRect.Top, textRect.Right, textRect.Bottom);
         }
         painter.DrawText(_title, textRect, painter.Fonts.Get(TextScale.Body, FontWeight.SemiBold),
-            palette.Text, HorizontalAlignment.Left, VerticalAlignment.Middle, 0, wrap: true);
+            palette.Text, HorizontalAlignment.Left, VerticalAlignment.Middle, 0, ellipsize: true);
         if (IsFocused)
             painter.DrawFocusRing(header, new CornerRadius(painter.Metrics.RadiusSmall));
     }
@@ -175,7 +175,7 @@ public class Expander : Widget
 
     public override void OnPointerDown(Vector2 point, PointerButton button, ShadowContext context)
     {
-        if (button != PointerButton.Primary) return;
+        if (button != PointerButton.Left) return;
         // The test uses the top padding plus the header height, so clicks in the content area do
         // not toggle.
         if (point.Y <= Bounds.Top + Padding.Top + EffectiveHeaderHeight)

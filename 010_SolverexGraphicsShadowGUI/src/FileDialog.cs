@@ -91,7 +91,7 @@ public sealed class FileDialog : WidgetOverlay {
 
     public FileColumn SortColumn { get; private set; }
     public bool SortDescending => _table.SortDescending;
-    public IReadOnlyList<FileEntry> VisibleEntries => _table.Rows;
+    public IReadOnlyList<FileEntry> VisibleEntries => _table.Rows.AsReadOnly();
 
     public bool ShowHiddenFiles {
         get => _showHidden;
@@ -281,7 +281,7 @@ public sealed class FileDialog : WidgetOverlay {
         float scale = Math.Max(0.1f, context.Metrics.Scale);
         DataTable<FileEntry> table = new() {
             SelectionMode = _request.AllowMultiple && _mode == FileDialogMode.Open
-                ? SelectionMode.Multiple : SelectionMode.Single,
+                ? SelectionMode.Extended : SelectionMode.Single,
             AlternatingRows = false,
             Name = "listing",
 
@@ -851,10 +851,9 @@ public sealed class FileDialog : WidgetOverlay {
                     // A lone selected folder is entered rather than returned. With a mixed
                     // multiple selection, its folders are dropped and only files are returned.
                     if (selected is
-                    {
-                        Count: 1,
-                        [{ IsDirectory: true }]
-                    }) {
+                    [
+                        { IsDirectory: true }
+                    ]) {
                         // A single chosn directory is navigated not returned as the chosen file
                         Navigate(selected[0].Path);
                         return;
@@ -1105,7 +1104,7 @@ public sealed class FileDialog : WidgetOverlay {
         }
 
         public override void OnPointerDown(Vector2 point, PointerButton button, ShadowContext context) {
-            if (button != PointerButton.Primary)
+            if (button != PointerButton.Left)
                 return;
             // A click on a segment navigates to it. A click on empty space or the hint switches to
             // typing the path.

@@ -124,7 +124,7 @@ public sealed class FindBar : ToolBar
     public string StatusText => _status.Text;
     /// <summary>The current search text and options.</summary>
     public FindRequest Request => new(_find.Text, _matchCase.IsChecked, _wholeWords.IsChecked,
-        Wrap: false, Regex: _regex.IsChecked, InSelection: _selectionOnly.IsChecked);
+        Regex: _regex.IsChecked, SelectionOnly: _selectionOnly.IsChecked);
     public bool UseRegex { get => _regex.IsChecked; set => _regex.IsChecked = value; }
     /// <summary>Search the selection only. Its toggle is shown with the
     /// replace controls.</summary>
@@ -300,9 +300,9 @@ public sealed class FindBar : ToolBar
     {
         AcceleratorTable keys = new("find-bar");
         // Both fields share this table, so Escape closes the bar from either one.
-        keys.RegisterCommand(ShadowKey.Escape, "find.close", _ => Close(), repeat: false, consumeRepeat: false);
+        keys.Register(new KeyStroke(ShadowKey.Escape, KeyModifiers.None), "find.close", _ => Close());
         // Shares the "previous" path with the chevron-up button, searching backwards.
-        keys.RegisterCommand(ShadowKey.Enter, "find.previous", _ => Find(backwards: true), repeat: true, consumeRepeat: false);
+        keys.Register(new KeyStroke(ShadowKey.Enter, KeyModifiers.None), "find.previous", _ => Find(backwards: true));
         _find.Accelerators = keys;
         _replace.Accelerators = keys;
     }

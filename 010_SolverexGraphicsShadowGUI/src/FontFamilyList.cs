@@ -163,7 +163,7 @@ public class FontFamilyList : Widget
         {
             // A failed match is cached as null too, so a missing family is looked up once per
             // generation, not on every repaint.
-            face = Fonts.Manager.MatchFamily(family, new FontStyle(FontWeight.Normal));
+            face = Fonts.Manager.MatchFamily(family, new FontStyle(FontWeight.Normal, FontWidth.Normal, FontSlant.Upright));
         }
         catch (Exception)
         {
@@ -202,10 +202,10 @@ public class FontFamilyList : Widget
             painter.DrawText(SampleText,
                 RectF.FromLTRB(area.Right - sampleWidth, area.Top, area.Right, area.Bottom),
                 font, palette.TextMuted, ShadowGUI.HorizontalAlignment.Right, ShadowGUI.VerticalAlignment.Middle,
-                wrap: true);
+                ellipsize: true);
             area = RectF.FromLTRB(area.Left, area.Top, area.Right - sampleWidth - painter.Metrics.Gap, area.Bottom);
         }
         painter.DrawText(family, area, font, color, ShadowGUI.HorizontalAlignment.Left, ShadowGUI.VerticalAlignment.Middle,
-            wrap: true);
+            ellipsize: true);
     }
 }

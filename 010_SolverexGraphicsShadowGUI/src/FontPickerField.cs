@@ -101,7 +101,7 @@ public sealed class FontPickerField : Widget
             enabled ? palette.TextMuted : palette.DisabledText);
 
         // Drawn in the chosen family, or in the fallback stack when there is none.
-        var regularStyle = new FontStyle(FontWeight.Normal);
+        var regularStyle = new FontStyle(FontWeight.Normal, FontWidth.Normal, FontSlant.Upright);
         var font = painter.Fonts.Get(TextScale.Body);
         if (_family.Length > 0)
         {
@@ -120,7 +120,7 @@ public sealed class FontPickerField : Widget
             RectF.FromLTRB(text.Left, text.Top, text.Right - icon - metrics.GapSmall, text.Bottom),
             font, enabled ? palette.Text : palette.DisabledText,
             ShadowGUI.HorizontalAlignment.Left, ShadowGUI.VerticalAlignment.Middle,
-            wrap: true);
+            ellipsize: true);
 
         if (IsFocused)
         {
@@ -130,7 +130,7 @@ public sealed class FontPickerField : Widget
 
     public override void OnPointerDown(Vector2 point, PointerButton button, ShadowContext context)
     {
-        if (button != PointerButton.Primary)
+        if (button != PointerButton.Left)
         {
             return;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Solverex.Multimedia.Image;
+using Solverex.Graphics.Canvas.Primitives;
 
 namespace Solverex.Graphics.ShadowGUI;
 

@@ -538,7 +538,7 @@ public class Gallery : Widget
 
     public override void OnPointerDown(Vector2 point, PointerButton button, ShadowContext context)
     {
-        if (button != PointerButton.Primary)
+        if (button != PointerButton.Left)
         {
             return;
         }

@@ -57,6 +57,6 @@ public class GroupBox : Decorator
         var header = RectF.FromXYWH(Bounds.Left + Round(10 * scale), Bounds.Top - Round(height * 0.5f), titleWidth, height);
         // Filling with the app background hides the border under the caption, forming the notch.
         painter.FillRect(header, palette.AppBackground);
-        painter.DrawText(Title, header, font, palette.TextMuted, HorizontalAlignment.Center, VerticalAlignment.Middle, 0, wrap: true);
+        painter.DrawText(Title, header, font, palette.TextMuted, HorizontalAlignment.Center, VerticalAlignment.Middle, 0, ellipsize: true);
     }
 }

@@ -35,7 +35,7 @@ public sealed class LanguageCatalog
     /// asking the file was never going to work. The app knows what its own
     /// catalogs are for, so it says so here instead.</para>
     /// </summary>
-    public IReadOnlyList<string> PreferredFontFamilies { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string> PreferredFontFamilies { get; set; } = Array.Empty<string>();
 
     /// <summary>The tag this catalog was built for, e.g. "en-US". Invariant -- this is an identifier.</summary>
     public string Language { get; }

@@ -80,7 +80,7 @@ public sealed class LinkLabel : Widget
 		{
 			// Two points under the baseline so the rule clears descender-free text; the text
 			// advance sets its length, not the box width.
-			float baseline = box.Top + font.BaselineInBox(box.Height) + 2;
+			float baseline = box.Top + FontStack.BaselineInBox(font, box.Height) + 2;
 			painter.HorizontalRule(box.Left, box.Left + advance, baseline, Colors.Fade(color, MathF.Max(HoverAmount, IsFocused ? 1 : 0)), 1);
 		}
 

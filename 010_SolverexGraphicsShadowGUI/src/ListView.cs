@@ -2,7 +2,7 @@ using System.Numerics;
 using Solverex.Multimedia.Image;
 using Solverex.Graphics.Canvas;
 using Solverex.Graphics.Canvas.Primitives;
-using Solverex.Graphics.Canvas.Shapes;
+using Solverex.Graphics.Canvas.Text;
 
 namespace Solverex.Graphics.ShadowGUI;
 

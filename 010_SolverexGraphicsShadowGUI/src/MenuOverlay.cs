@@ -242,7 +242,7 @@ public sealed class MenuOverlay : Overlay
                 float size = menuMetrics.EffectiveThumbnailSize;
                 var thumbRect = RectF.FromXYWH(text.Left, rect.MidY - size * 0.5f, size, size);
                 painter.FillRoundRect(thumbRect, new CornerRadius(metrics.RadiusSmall), Colors.Fade(palette.SurfaceSunken, a));
-                painter.DrawImageContained(thumbnail, thumbRect.Deflate(1), a, SamplingMode.NearestNeighbour);
+                painter.DrawImageContained(thumbnail, thumbRect.Deflate(1), a, SamplingMode.Nearest);
                 text = RectF.FromLTRB(text.Left + column - menuMetrics.TextPadding * 0.6f, text.Top, text.Right, text.Bottom);
             }
             else if (item.IsChecked is { } check)

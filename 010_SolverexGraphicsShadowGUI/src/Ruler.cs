@@ -296,7 +296,7 @@ namespace Solverex.Graphics.ShadowGUI
                 return false;
             }
 
-            stop.Kind = kind;
+            stop = stop with { Kind = kind };
             _tabStops[index] = stop;
 
             TabStopKindChanged?.Invoke(index, kind);
@@ -775,7 +775,7 @@ namespace Solverex.Graphics.ShadowGUI
                         painter.DrawText((step * stride / UnitLength)
                             .ToString(number, System.Globalization.CultureInfo.InvariantCulture),
                             label, font, muted, HorizontalAlignment.Center, VerticalAlignment.Middle,
-                            0, wrap: true);
+                            0, ellipsize: true);
                     }
 
                     // Subdivisions between this mark and the next, longer at the middle.
@@ -952,13 +952,13 @@ namespace Solverex.Graphics.ShadowGUI
         {
             // A resize cursor stays for the whole drag, even after the pointer leaves the marker.
             return _dragging != RulerMarker.None || HitMarker(point) != RulerMarker.None
-                ? (Orientation == Orientation.Horizontal ? CursorKind.ResizeHorizontal : CursorKind.ResizeVertical)
+                ? (Orientation == Orientation.Horizontal ? CursorKind.SizeHorizontal : CursorKind.SizeVertical)
                 : CursorKind.Arrow;
         }
 
         public override void OnPointerDown(Vector2 point, PointerButton button, ShadowContext context)
         {
-            if (button != PointerButton.Primary)
+            if (button != PointerButton.Left)
             {
                 return;
             }
@@ -1026,7 +1026,7 @@ namespace Solverex.Graphics.ShadowGUI
                     {
                         var position = Snap(document - ContentStart, context);
                         var stop = _tabStops[_draggingTab];
-                        stop.Position = position;
+                        stop = stop with { Position = position };
                         _tabStops[_draggingTab] = stop;
                         TabStopMoved?.Invoke(_draggingTab, position);
                     }

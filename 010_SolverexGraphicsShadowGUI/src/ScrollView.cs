@@ -352,7 +352,7 @@ namespace Solverex.Graphics.ShadowGUI
         {
             // The vertical bar is tested first, so the corner where both tracks meet belongs to
             // it.
-            if (button != PointerButton.Primary) return;
+            if (button != PointerButton.Left) return;
             if (ShouldDrawVerticalBar())
             {
                 RectF track = VerticalTrack();

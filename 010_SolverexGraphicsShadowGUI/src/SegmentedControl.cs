@@ -112,7 +112,7 @@ public sealed class SegmentedControl : Widget
     protected override SizeF MeasureCore(SizeF available)
     {
         if (_segments.Count == 0) return new SizeF(0f, SegmentHeight);
-        var font = Fonts.Get(Size == ControlSize.Small ? TextScale.Label : TextScale.Body,
+        var font = Fonts.Get(Size == ControlSize.Small ? TextScale.Caption : TextScale.Body,
             FontWeight.SemiBold);
 
         float widest = 0f;
@@ -180,7 +180,7 @@ public sealed class SegmentedControl : Widget
             painter.StrokeRoundRect(indicator, ir, palette.Border, painter.Metrics.BorderWidth);
         }
 
-        var scale = Size == ControlSize.Small ? TextScale.Label : TextScale.Body;
+        var scale = Size == ControlSize.Small ? TextScale.Caption : TextScale.Body;
         var regular = painter.Fonts.Get(scale, FontWeight.Medium);
         var semibold = painter.Fonts.Get(scale, FontWeight.SemiBold);
 

@@ -231,8 +231,8 @@ public class ShadowApplication : IDisposable
 		ReadOnlySpan<string> themeFamilies = theme.Typography.UiFamilies;
 		themeFamilies.CopyTo(combined.AsSpan()[count..]);
 		count += themeFamilies.Length;
-		typography.UiFamilies = combined;
-		result.Typography = typography;
+		typography = typography with { UiFamilies = combined };
+		result = result with { Typography = typography };
 		return result;
 	}
 

@@ -327,7 +327,7 @@ public class SplitView : Widget
 
     public override void OnPointerDown(Vector2 point, PointerButton button, ShadowContext context)
     {
-        if (button != PointerButton.Primary) return;
+        if (button != PointerButton.Left) return;
         // The hit area grows 3 pixels on each side, making a thin splitter easier to grab; Pick
         // and CursorAt use the same margin.
         var splitter = SplitterRect().Inflate(3);
@@ -372,7 +372,7 @@ public class SplitView : Widget
     public override CursorSpec CursorAt(Vector2 point)
     {
         bool overSplitter = _dragging || SplitterRect().Inflate(3).Contains(point);
-        return overSplitter ? Orientation == Orientation.Horizontal ? CursorKind.HResize : CursorKind.VResize : CursorKind.Default;
+        return overSplitter ? Orientation == Orientation.Horizontal ? CursorKind.SizeHorizontal : CursorKind.SizeVertical : CursorKind.Arrow;
     }
 
     public override Widget? Pick(Vector2 point)

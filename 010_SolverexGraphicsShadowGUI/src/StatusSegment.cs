@@ -219,7 +219,7 @@ public class StatusSegment : Widget
     {
         // Fires only when the release lands inside the segment, so a press that is dragged off
         // cancels.
-        if (inside && button == PointerButton.Primary) Click?.Invoke();
+        if (inside && button == PointerButton.Left) Click?.Invoke();
     }
 
     public override void OnKeyDown(KeyStroke key, ShadowContext context)

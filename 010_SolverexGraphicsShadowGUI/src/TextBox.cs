@@ -411,9 +411,9 @@ public class TextBox : Widget {
     #endregion
 
     private Font ResolveFont() {
-        if (_fontSizeOverride is { } pixels) { return Fonts.Get(pixels, FontWeight.Normal, Monospace ? FontRole.Monospace : FontRole.Interface); }
+        if (_fontSizeOverride is { } pixels) { return Fonts.Get(pixels, FontWeight.Normal, Monospace ? FontRole.Monospace : FontRole.Ui); }
         if (Monospace) { return Fonts.Get(Fonts.SizeFor(TextScale.Code), FontWeight.Normal, FontRole.Monospace); }
-        var scale = _size == ControlSize.Small ? TextScale.Small : TextScale.Body;
+        var scale = _size == ControlSize.Small ? TextScale.Caption : TextScale.Body;
         return Fonts.Get(scale, FontWeight.Normal);
     }
 
@@ -495,7 +495,7 @@ public class TextBox : Widget {
         var block = new TextBlock {
             DefaultStyle = baseStyle,
             MaxWidth = wrap ? MathF.Max(1f, width) : float.PositiveInfinity,
-            Wrapping = wrap ? TextWrapping.Word : TextWrapping.NoWrap,
+            Wrapping = wrap ? TextWrapping.Word : TextWrapping.None,
         };
         // Without a draft the whole text is one run in the base style. With a draft it is split
         // into before, underlined draft and after, and the empty outer runs are skipped.
@@ -646,7 +646,7 @@ public class TextBox : Widget {
     }
 
     public override void OnPointerDown(Vector2 point, PointerButton button, ShadowContext context) {
-        if (button != PointerButton.Primary) {
+        if (button != PointerButton.Left) {
             return;
         }
         AbandonComposition();
@@ -791,13 +791,13 @@ public class TextBox : Widget {
         // word moves and deletes.
         var word = key.Control || (Platform.UsesCommandKey && key.Alt);
         switch (key.Key) {
-            case ShadowKey.Left: Move(forward: false, word ? NavigationGranularity.Word : NavigationGranularity.Grapheme, extend); break;
-            case ShadowKey.Right: Move(forward: true, word ? NavigationGranularity.Word : NavigationGranularity.Grapheme, extend); break;
+            case ShadowKey.Left: Move(forward: false, word ? NavigationGranularity.Word : NavigationGranularity.Character, extend); break;
+            case ShadowKey.Right: Move(forward: true, word ? NavigationGranularity.Word : NavigationGranularity.Character, extend); break;
             // Up and Down act only in a text area and otherwise fall through unconsumed.
             case ShadowKey.Up when _multiline: Move(forward: false, NavigationGranularity.Line, extend); break;
             case ShadowKey.Down when _multiline: Move(forward: true, NavigationGranularity.Line, extend); break;
-            case ShadowKey.Home: Move(forward: false, key.Command ? NavigationGranularity.Text : NavigationGranularity.LineBoundary, extend); break;
-            case ShadowKey.End: Move(forward: true, key.Command ? NavigationGranularity.Text : NavigationGranularity.LineBoundary, extend); break;
+            case ShadowKey.Home: Move(forward: false, key.Command ? NavigationGranularity.Document : NavigationGranularity.LineBoundary, extend); break;
+            case ShadowKey.End: Move(forward: true, key.Command ? NavigationGranularity.Document : NavigationGranularity.LineBoundary, extend); break;
             case ShadowKey.Backspace: DeleteBack(word); break;
             case ShadowKey.Delete: DeleteForward(word); break;
             case ShadowKey.Enter:
@@ -835,7 +835,7 @@ public class TextBox : Widget {
         var layout = EnsureLayout(Bounds.Deflate(Inset).Width);
         // An unshifted Left or Right with a selection collapses it to the edge in that direction
         // instead of moving one more grapheme.
-        if (!extend && !Selection.IsEmpty && granularity == NavigationGranularity.Grapheme) {
+        if (!extend && !Selection.IsEmpty && granularity == NavigationGranularity.Character) {
             var edge = forward ? Selection.End : Selection.Start;
             _caret = new CaretPosition(edge);
             _anchor = edge;
@@ -913,7 +913,7 @@ public class TextBox : Widget {
             }
             var layout = EnsureLayout(Bounds.Deflate(Inset).Width);
             var previous = layout.Navigate(_caret, forward: false,
-                wholeWord ? NavigationGranularity.Word : NavigationGranularity.Grapheme);
+                wholeWord ? NavigationGranularity.Word : NavigationGranularity.Character);
             // Navigation runs on the layout, so Backspace removes a whole grapheme cluster or
             // word. If navigation does not move, nothing is deleted.
             selection = new(previous.SourceIndex, selection.Start);
@@ -941,7 +941,7 @@ public class TextBox : Widget {
             }
             var layout = EnsureLayout(Bounds.Deflate(Inset).Width);
             var end = layout.Navigate(_caret, forward: true,
-                wholeWord ? NavigationGranularity.Word : NavigationGranularity.Grapheme);
+                wholeWord ? NavigationGranularity.Word : NavigationGranularity.Character);
             selection = new(selection.End, end.SourceIndex);
             if (selection.IsEmpty) {
                 return;

@@ -131,7 +131,7 @@ public sealed class TextPreview : Widget
         painter.DrawText(Sample,
             RectF.FromLTRB(left, area.Top, left + width + 4f, area.Bottom),
             font, color, ShadowGUI.HorizontalAlignment.Left, ShadowGUI.VerticalAlignment.Middle,
-            wrap: true);
+            ellipsize: true);
 
         // Line thickness follows the UI scale, rounded and at least 1 pixel; at scale 1.5 it is 2.
         var line = MathF.Max(1f, MathF.Round(painter.Metrics.Scale));

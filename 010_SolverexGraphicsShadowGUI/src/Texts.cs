@@ -148,7 +148,7 @@ public class Label : Widget
 
     public Font ResolveFont()
         => !float.IsNaN(_explicitSize)
-            ? Fonts.Get(_explicitSize, _weight, _scale == TextScale.Code ? FontRole.Code : FontRole.Text, _slant)
+            ? Fonts.Get(_explicitSize, _weight, _scale == TextScale.Code ? FontRole.Monospace : FontRole.Ui, _slant)
             : Fonts.Get(_scale, _weight, _slant);
 
     private void DropLayout()

@@ -119,7 +119,7 @@ public sealed class ToastHost
             if (!e.Retiring && now >= e.ExpiresAt)
                 e.Retiring = true;
 
-            moving |= e.Appear.Step(!e.Retiring, deltaSeconds);
+            moving |= e.Appear.Step(!e.Retiring, deltaSeconds, StateBlend.SpeedForSeconds(_app.Theme.Motion.PopupSeconds));
 
             // An entry is removed once it has faded to 1% or below, without waiting for an exact
             // zero.

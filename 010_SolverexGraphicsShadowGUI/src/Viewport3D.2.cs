@@ -322,7 +322,7 @@ public class Viewport3D : Widget
         Paint paint = new()
         {
             Color = new ColorElement(0, 0, 0, 0),
-            BlendMode = BlendMode.Source,
+            BlendMode = BlendMode.Src,
             IsAntialias = false,
         };
         painter.Canvas.DrawRect(interior.SnapToPixels(), paint);

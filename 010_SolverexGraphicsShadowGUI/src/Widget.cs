@@ -161,7 +161,7 @@ public sealed class NumberBox : Widget
 
     public override void OnPointerDown(Vector2 point, PointerButton button, ShadowContext context)
     {
-        if (button != PointerButton.Primary)
+        if (button != PointerButton.Left)
         {
             return;
         }
@@ -228,7 +228,7 @@ public sealed class NumberBox : Widget
     }
 
     public override CursorSpec CursorAt(Vector2 point)
-        => (CursorSpec)(ShowSteppers && point.X >= Bounds.Right - StepperWidth ? CursorKind.Arrow : DragToChange ? CursorKind.SizeHorizontal : CursorKind.Caret);
+        => (CursorSpec)(ShowSteppers && point.X >= Bounds.Right - StepperWidth ? CursorKind.Arrow : DragToChange ? CursorKind.SizeHorizontal : CursorKind.Text);
 
     private void CommitText()
     {
@@ -356,7 +356,7 @@ public class SplitButton : Control
 
     public Solverex.Graphics.Canvas.Primitives.RectF MainBounds => Solverex.Graphics.Canvas.Primitives.RectF.FromLTRB(Bounds.Left, Bounds.Top, Bounds.Right - ArrowWidth, Bounds.Bottom);
 
-    private float HeightForSize => ShadowGUI.Control.HeightFor(_size);
+    private float HeightForSize => HeightFor(_size);
 
     private float IconSize()
     {
@@ -470,7 +470,7 @@ public class SplitButton : Control
 
     public override void OnPointerDown(Vector2 point, PointerButton button, ShadowContext context)
     {
-        if (button != PointerButton.Primary)
+        if (button != PointerButton.Left)
         {
             return;
         }

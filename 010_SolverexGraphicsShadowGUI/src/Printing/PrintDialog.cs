@@ -559,7 +559,7 @@ public sealed class PrintDialog : FormDialog
         // changes stop crowding the form, with "expand this group when"
         // naming the deviation a closed group must not hide silently.
         var collation = new FormSection(null);
-        _sidesCaption = collation.AddRow("Paper sides", _sides).label;
+        _sidesCaption = collation.AddRow("Paper sides", _sides).Label;
         collation.Add("Include", _include);
         collation.AddFull(_collate);
         collation.AddFull(_reverse);
@@ -654,7 +654,7 @@ public sealed class PrintDialog : FormDialog
         var capabilities = _printer.SelectedItem?.Capabilities ?? PrinterCapabilities.Unknown;
         var enabled = !capabilities.Known || capabilities.Duplex;
         _sides.Enabled = enabled;
-        if (!enabled) _sides.SelectedIndex = (int)DuplexMode.None;
+        if (!enabled) _sides.SelectedIndex = (int)DuplexMode.Simplex;
         if (_sidesCaption is not null) _sidesCaption.Enabled = enabled;
 
         _status.Text = !_model.Printers.IsAvailable

@@ -40,7 +40,7 @@ public sealed record PrintSheet(float Width, float Height,
             // Save before clipping and transforming, and restore to that count after the page
             // draws, so no clip, translate or scale leaks into the next cell or the border.
             var save = sink.Save();
-            sink.ClipRect(placement.Bounds, antiAlias: false);
+            sink.ClipRect(placement.Bounds, antialias: false);
             sink.Translate(placement.Bounds.Left, placement.Bounds.Top);
             sink.Scale(placement.Scale, placement.Scale);
             page.Draw?.Invoke(sink);
