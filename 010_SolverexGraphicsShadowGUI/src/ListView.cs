@@ -2,7 +2,7 @@ using System.Numerics;
 using Solverex.Multimedia.Image;
 using Solverex.Graphics.Canvas;
 using Solverex.Graphics.Canvas.Primitives;
-using Solverex.Graphics.Canvas.Shapes;
+using Solverex.Graphics.Canvas.Text;
 
 namespace Solverex.Graphics.ShadowGUI;
 
@@ -340,7 +340,7 @@ public class ListView<T> : Widget
             }
         }
 
-        var font = painter.Fonts.Get(TextScale.Body, selected ? FontWeight.Medium : FontWeight.Regular);
+        var font = painter.Fonts.Get(TextScale.Body, selected ? FontWeight.Medium : FontWeight.Normal);
         if (DetailSelector is not null)
         {
             var detail = DetailSelector(item);
