@@ -48,4 +48,29 @@ public class DiDSSerializerTests
         Assert.True(DiDSSerializer.FileDeclaresDiDSDocument(path));
         File.Delete(path);
     }
+
+    [Theory]
+    [InlineData("{\"FileVersion\": \"v0.9\", \"FileVersionName\": \"\"}", true)]
+    [InlineData("{\"EditorName\": \"x\", \"FileVersionName\": \"n\", \"FileVersion\": \"v0.1\"}", true)]
+    [InlineData("{\"FileVersion\": \"\", \"FileVersionName\": \"n\"}", false)]
+    [InlineData("{\"Nested\": {\"FileVersion\": \"v0.9\", \"FileVersionName\": \"n\"}}", false)]
+    [InlineData("not json", false)]
+    public void HeaderProbeNeedsBothTopLevelVersionFields(string text, bool declares)
+    {
+        string path = Path.GetTempFileName();
+        File.WriteAllText(path, text);
+        Assert.Equal(declares, DiDSSerializer.FileDeclaresDiDSDocument(path));
+        File.Delete(path);
+    }
+
+    [Theory]
+    [InlineData("v0.8", "older build")]
+    [InlineData("v1.0", "newer Solverex")]
+    public void OnlyTheCurrentVersionIsAccepted(string version, string message)
+    {
+        DiDSVersioningService.RefuseOlderVersion("v0.9");
+        var refusal = Assert.Throws<InvalidOperationException>(() => DiDSVersioningService.RefuseOlderVersion(version));
+        Assert.Contains(message, refusal.Message);
+        Assert.Throws<ArgumentException>(() => DiDSJSONDocumentHelpers.CreateDocument("e", "1", [], fileFormatVersion: "v1.0"));
+    }
 }

@@ -1,0 +1,33 @@
+using Solverex.CoreEngine;
+using Solverex.CoreEngine.Helpers;
+
+namespace Solverex.Tests.CoreEngine;
+
+public class TypeHelperTests
+{
+    public static TheoryData<object, Type, object> Conversions => new()
+    {
+        { new[] { 1.5f, 2f }, typeof(double[]), new[] { 1.5, 2.0 } },
+        { "2.5", typeof(double), 2.5 },
+        { 2, typeof(DayOfWeek), DayOfWeek.Tuesday },
+        { new DateTime(2024, 3, 1, 10, 0, 0), typeof(DateOnly), new DateOnly(2024, 3, 1) },
+        { new GraphInputOutputDefinition { Value = 4, ValueType = typeof(int) }, typeof(long), 4L },
+    };
+
+    [Theory]
+    [MemberData(nameof(Conversions))]
+    public void TryConvertReachesTheTargetType(object value, Type to, object expected)
+    {
+        Assert.True(TypeHelper.TryConvert(value, to, out var result));
+        Assert.Equal(expected, result);
+    }
+
+    [Fact]
+    public void ValuesAreWrappedAsGraphDefinitionsAndBadTextFails()
+    {
+        Assert.True(TypeHelper.TryConvert(7, typeof(GraphInputOutputDefinition), out var wrapped));
+        Assert.Equal(typeof(int), ((GraphInputOutputDefinition)wrapped).ValueType);
+        Assert.False(TypeHelper.TryConvert("seven", typeof(int), out _));
+        Assert.True(TypeHelper.WouldRequireAutomaticDispatch(typeof(double), typeof(Solverex.Matrix.SolverexTensor1D)));
+    }
+}
