@@ -111,6 +111,34 @@ public class CanvasDrawingTests
     }
 
     [Fact]
+    public void DrawImageScalesTheSourceRectOntoTheDestination()
+    {
+        var image = new PixelImage(2, 1);
+        image.GetRowSpan(0)[0] = Red;
+        image.GetRowSpan(0)[1] = Blue;
+        using var surface = PixelSurface.Create(20, 20);
+        surface.Canvas.DrawImage(image, RectF.FromXYWH(1, 0, 1, 1), RectF.FromXYWH(10, 10, 8, 8),
+            new Paint { Sampling = SamplingMode.Nearest });
+
+        Assert.Equal(Blue, surface.GetPixel(11, 11));
+        Assert.Equal(Blue, surface.GetPixel(17, 17));
+        Assert.Equal(0, surface.GetPixel(9, 9).Alpha);
+    }
+
+    [Fact]
+    public void WrittenPixelsReadBackAndOutsideReadsTransparent()
+    {
+        var image = new PixelImage(2, 2);
+        image.GetRowSpan(1)[1] = new ColorElement(10, 20, 30, 255);
+        using var surface = PixelSurface.Create(4, 4);
+        surface.Canvas.WritePixels(RectI.FromXYWH(2, 2, 2, 2), image);
+        var read = surface.Canvas.ReadPixels(RectI.FromXYWH(2, 2, 4, 3));
+
+        Assert.Equal(new ColorElement(10, 20, 30, 255), read.GetRowReadOnlySpan(1)[1]);
+        Assert.Equal(0, read.GetRowReadOnlySpan(1)[3].Alpha);
+    }
+
+    [Fact]
     public void BlurImageFilterSpreadsTheShapePastItsEdge()
     {
         using var surface = PixelSurface.Create(40, 40);
