@@ -442,7 +442,7 @@ internal sealed class GraphPainter
 	private static void Hatch(DrawingCanvas canvas, RectF box, float radius, float zoom, Paint stripe)
 	{
 		canvas.Save();
-		canvas.ClipRoundRect(RoundRectF.FromRect(box, radius), ClipOperation.Intersect, antiAlias: true);
+		canvas.ClipRoundRect(RoundRectF.FromRect(box, radius), ClipOperation.Intersect, antialias: true);
 		var spacing = Math.Max(14f * zoom, 3f);
 		// Starting one box height left of the box makes the diagonals also cover its lower-left
 		// corner; the round-rect clip trims them to the shape.
@@ -606,11 +606,11 @@ internal sealed class GraphPainter
 		var plate = (flow == GraphFlow.RightToLeft ? !error : error)
 			? RectF.FromXYWH(tip.X + 8f, tip.Y - 9f, plateWidth, 18f)
 			: RectF.FromXYWH(tip.X - 8f - plateWidth, tip.Y - 9f, plateWidth, 18f);
-		var prepared = new PreparedWire { Wire = wire, From = pin, Tip = tip, Label = label, Plate = plate };
+		var stub = new PreparedWire { Wire = wire, From = pin, Tip = tip, Label = label, Plate = plate };
 		var dangle = RectF.FromCorners(pin, tip);
 		dangle = dangle.Union(plate);
-		prepared.Reach = dangle.Inflate(6f, 6f);
-		return prepared;
+		stub.Reach = dangle.Inflate(6f, 6f);
+		return stub;
 	}
 
 	private RectF MeasureContent()
@@ -795,7 +795,7 @@ internal sealed class GraphPainter
 
 		public Vector2 From, Control1, Control2, To;
 
-		public required RectF Reach;
+		public RectF Reach;
 
 		public Vector2 Tip;
 

@@ -71,8 +71,9 @@ public class GraphViewTests
         surface.Resize(500, 400);
         surface.FitToContent();
         var image = surface.Render();
-        Assert.Equal(GraphTheme.Dark.Banner, image.GetRowReadOnlySpan(3)[3]);
-        Assert.InRange(Find(image, GraphTheme.Dark.NodeBody).Top, 76 + 24, 400);
+        Assert.All(image.GetRowReadOnlySpan(70).ToArray(), pixel => Assert.Equal(GraphTheme.Dark.Banner, pixel));
+        // Zoom 452 / 600 makes the graph 226 high, centred in the 324 rows below the 76-row banner.
+        Assert.InRange(Find(image, GraphTheme.Dark.NodeBody).Bottom, 346, 351);
     }
 
     [Fact]
