@@ -48,7 +48,7 @@ public class GroupBox : Decorator
         painter.StrokeRoundRect(Bounds, CornerRadius, palette.Border, painter.Metrics.BorderWidth);
         if (Title.Length == 0) return;
         // Header band notched out of the top border.
-        var font = painter.Fonts.Get(TextScale.Caption, FontWeight.Semibold);
+        var font = painter.Fonts.Get(TextScale.Caption, FontWeight.SemiBold);
         float scale = painter.Metrics.Scale;
         float titleWidth = painter.Fonts.MeasureWidth(Title, font) + Round(8 * scale);
         float height = Round(14 * scale);
@@ -57,6 +57,6 @@ public class GroupBox : Decorator
         var header = RectF.FromXYWH(Bounds.Left + Round(10 * scale), Bounds.Top - Round(height * 0.5f), titleWidth, height);
         // Filling with the app background hides the border under the caption, forming the notch.
         painter.FillRect(header, palette.AppBackground);
-        painter.DrawText(Title, header, font, palette.TextMuted, HorizontalAlignment.Center, VerticalAlignment.Middle, 0, wrap: true);
+        painter.DrawText(Title, header, font, palette.TextMuted, HorizontalAlignment.Center, VerticalAlignment.Middle, 0, ellipsize: true);
     }
 }

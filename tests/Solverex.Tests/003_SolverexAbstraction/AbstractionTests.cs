@@ -1,6 +1,6 @@
 using Solverex.Abstraction;
 
-namespace Solverex.Tests;
+namespace Solverex.Tests.Abstraction;
 
 public class AbstractionTests
 {
@@ -13,5 +13,15 @@ public class AbstractionTests
         Assert.False(GraphKindFacts.IsDataflowContext(GraphKind.Events));
         Assert.True(GraphKindFacts.SupportsBreakpoints(GraphKind.StateMachineState));
         Assert.False(GraphKindFacts.SupportsBreakpoints(GraphKind.Flows));
+    }
+
+    [Fact]
+    public void NoGraphKindIsBothDataflowAndProceduralAndTypeDefinitionsAreNeverEntries()
+    {
+        foreach (var kind in Enum.GetValues<GraphKind>())
+        {
+            Assert.False(GraphKindFacts.IsDataflowContext(kind) && GraphKindFacts.IsProceduralContext(kind), kind.ToString());
+            Assert.False(GraphKindFacts.IsTypeDefinition(kind) && GraphKindFacts.CanBeEntry(kind), kind.ToString());
+        }
     }
 }
