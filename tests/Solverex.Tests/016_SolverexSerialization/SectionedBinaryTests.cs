@@ -114,4 +114,12 @@ public class SectionedBinaryTests
         Assert.Null(TypeSerializationHelperStatic.GetTypeFromIdentifier("No.Such.Type"));
         Assert.Null(TypeSerializationHelperStatic.GetTypeFromIdentifier(" "));
     }
+
+    [Fact]
+    public void RenamedTypeIdentifierResolvesToTheCurrentType()
+    {
+        var current = typeof(Solverex.CoreEngine.Types.BasicApplication);
+
+        Assert.Equal(current, TypeSerializationHelperStatic.GetTypeFromIdentifier("Solverex.CoreEngine.Types.ProceduralContextBaseTypeApplication"));
+    }
 }
