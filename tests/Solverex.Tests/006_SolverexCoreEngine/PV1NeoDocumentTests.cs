@@ -68,20 +68,27 @@ public class PV1NeoDocumentTests
     }
 
     [Fact]
-    public void OpeningRefusesAnOlderFormatAndReadingRefusesANewerOne()
+    public void OpeningRefusesAnOlderFormat()
     {
         var older = Write(Sample(PV1NeoDocument.SolverexNeoDOMBinaryFileFormatV1_6VersionString));
         var refusal = Assert.Throws<InvalidOperationException>(() => PV1NeoDocument.DeserializeForOpening(older));
         Assert.Contains("v1.6", refusal.Message);
+    }
 
-        var newer = new MemoryStream();
-        using (var writer = new Solverex.Compression.SimpleCompressedStream(newer))
+    [Theory]
+    [InlineData("Solverex Neo DOM (Binary) v9.9", "newer Solverex")]
+    [InlineData("Not a version", "File corrupted")]
+    public void HeadersOfNoKnownFormatAreRefused(string version, string message)
+    {
+        var stream = new MemoryStream();
+        using (var writer = new Solverex.Compression.SimpleCompressedStream(stream))
         {
-            writer.Writer.Write("Solverex Neo Document Serialization Format");
-            writer.Writer.Write("Solverex Neo DOM (Binary) v9.9");
-            writer.Writer.Write("");
+            foreach (var field in new[] { "Solverex Neo Document Serialization Format", version, "", "id", "v", "r" })
+            {
+                writer.Writer.Write(field);
+            }
         }
-        newer.Position = 0;
-        Assert.Contains("newer Solverex", Assert.Throws<InvalidOperationException>(() => PV1NeoDocument.Deserialize(newer)).Message);
+        stream.Position = 0;
+        Assert.Contains(message, Assert.Throws<InvalidOperationException>(() => PV1NeoDocument.Deserialize(stream)).Message);
     }
 }
