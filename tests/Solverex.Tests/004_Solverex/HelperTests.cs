@@ -70,4 +70,18 @@ public class HelperTests
         Assert.False(EnumRoutines.HasFlag(ac, Bits.A | Bits.B));
         Assert.Throws<OverflowException>(() => EnumRoutines.HasFlag(Signed.Minus, Signed.Minus));
     }
+
+    sealed class Counts : Dictionary<string, int> { }
+
+    [Theory]
+    [InlineData(typeof(List<int>), typeof(List<>), true)]
+    [InlineData(typeof(List<int>), typeof(IEnumerable<>), true)]
+    [InlineData(typeof(Counts), typeof(Dictionary<,>), true)]
+    [InlineData(typeof(Counts), typeof(IReadOnlyDictionary<,>), true)]
+    [InlineData(typeof(string), typeof(List<>), false)]
+    public void OpenGenericMatchesTheTypeItsInterfacesAndItsBases(Type candidate, Type definition, bool expected)
+    {
+        Assert.Equal(expected, TypeRoutines.IsOpenGenericAssignableTo(candidate, definition));
+        Assert.Throws<ArgumentException>(() => TypeRoutines.IsOpenGenericAssignableTo(candidate, typeof(List<int>)));
+    }
 }

@@ -14,4 +14,13 @@ public class CSVHelperTests
         Assert.Equal(["a,b", "say \"hi\""], rows[0]);
         Assert.Equal(["two\nlines", "3"], rows[1]);
     }
+
+    [Fact]
+    public void ParseWithoutHeaderKeepsEveryRecordAndDropsAnUnclosedLastRecord()
+    {
+        var rows = CSVHelper.Parse("a,b\n,\n\"open,c", false, out var headers);
+
+        Assert.Empty(headers);
+        Assert.Equal(new[] { new[] { "a", "b" }, new[] { "", "" } }, rows);
+    }
 }
