@@ -112,8 +112,8 @@ public sealed class SegmentedControl : Widget
     protected override SizeF MeasureCore(SizeF available)
     {
         if (_segments.Count == 0) return new SizeF(0f, SegmentHeight);
-        var font = Fonts.Get(Size == ControlSize.Small ? TextScale.Label : TextScale.Body,
-            FontWeight.Semibold);
+        var font = Fonts.Get(Size == ControlSize.Small ? TextScale.Caption : TextScale.Body,
+            FontWeight.SemiBold);
 
         float widest = 0f;
         foreach (var segment in _segments)
@@ -180,9 +180,9 @@ public sealed class SegmentedControl : Widget
             painter.StrokeRoundRect(indicator, ir, palette.Border, painter.Metrics.BorderWidth);
         }
 
-        var scale = Size == ControlSize.Small ? TextScale.Label : TextScale.Body;
+        var scale = Size == ControlSize.Small ? TextScale.Caption : TextScale.Body;
         var regular = painter.Fonts.Get(scale, FontWeight.Medium);
-        var semibold = painter.Fonts.Get(scale, FontWeight.Semibold);
+        var semibold = painter.Fonts.Get(scale, FontWeight.SemiBold);
 
         for (int i = 0; i < _segments.Count; i++)
         {
