@@ -18,23 +18,6 @@ public enum SurfaceFilter
 }
 
 /// <summary>
-/// What one present attempt did and what it cost, in milliseconds; upload is timed
-/// separately from present.
-/// </summary>
-internal readonly record struct PresentOutcome(
-    bool Presented,
-    bool DeviceLost,
-    double UploadMs,
-    double PresentMs)
-{
-    /// <summary>
-    /// Not presented and no device loss: the result for a frame skipped because the surface has no
-    /// size.
-    /// </summary>
-    public static PresentOutcome None => new(false, false, 0, 0);
-}
-
-/// <summary>
 /// Platform presentation: upload the framebuffer region that changed, draw it
 /// scaled, apply the filter, present.
 /// </summary>

@@ -8,8 +8,8 @@ namespace Solverex.Graphics.ShadowGUI.Maui;
 internal static class FontRegistration
 {
     /// <summary>
-    /// Faces come back in the order of logicalNames, and each logical name is used as its family
-    /// name. The first unreadable asset throws, and faces registered before it stay registered.
+    /// Faces come back in the order of logicalNames; each keeps its own family name, and its
+    /// logical name keys it in the manager. The first unreadable asset throws, and faces registered before it stay registered.
     /// </summary>
     public static async Task<IReadOnlyList<Typeface>> RegisterAsync(
         Func<string, Task<Stream>> open, FontManager manager, IReadOnlyList<string> logicalNames)
@@ -29,7 +29,7 @@ internal static class FontRegistration
                 await stream.CopyToAsync(buffer).ConfigureAwait(false);
                 data = buffer.ToArray();
             }
-            Typeface face = manager.RegisterFontData(data, familyName: name)
+            Typeface face = manager.RegisterFontData(data, nameHint: name)
                 ?? throw new InvalidDataException(
                     $"The font asset '{name}' ({data.Length} bytes) could not be read as a TrueType or OpenType face.");
             faces.Add(face);

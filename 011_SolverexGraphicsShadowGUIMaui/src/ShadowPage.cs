@@ -23,8 +23,8 @@ public class ShadowPage : ContentPage
         Surface = view ?? throw new ArgumentNullException(nameof(view));
         Content = view;
 
-        Padding = new Thickness(0);
-        BackgroundColor = Colors.Black;
+        Padding = new Microsoft.Maui.Thickness(0);
+        BackgroundColor = Microsoft.Maui.Graphics.Colors.Black;
 
         // The surface paints every pixel, so it occupies the whole window.
         SafeAreaEdges = SafeAreaEdges.None;

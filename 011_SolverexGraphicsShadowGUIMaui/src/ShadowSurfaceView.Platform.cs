@@ -2,12 +2,15 @@ using Solverex.Graphics.Canvas;
 using Solverex.Graphics.Canvas.Text;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Dispatching;
+#if WINDOWS
 using Microsoft.UI.Windowing;
+#endif
 
 namespace Solverex.Graphics.ShadowGUI.Maui;
 
 public sealed partial class ShadowSurfaceView
 {
+#if WINDOWS
     private void PlatformUnsubscribeWindowCore(Microsoft.Maui.Controls.Window window)
     {
         // Removes only the AppWindow hook; the MAUI window's events are removed by the caller.
@@ -19,6 +22,16 @@ public sealed partial class ShadowSurfaceView
         // Cleared so a later subscription to the same window hooks Closing again.
         _appWindow = null;
     }
+#else
+    // Only Windows hooks its native window; elsewhere the MAUI window's own events suffice.
+    private void PlatformSubscribeWindowCore(Microsoft.Maui.Controls.Window window)
+    {
+    }
+
+    private void PlatformUnsubscribeWindowCore(Microsoft.Maui.Controls.Window window)
+    {
+    }
+#endif
 
     /// <remarks>
     /// An application started with a clipboard already holding something (or changed while in the background)

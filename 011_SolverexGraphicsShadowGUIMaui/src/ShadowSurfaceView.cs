@@ -4,9 +4,11 @@ using Solverex.Graphics.Canvas.Text;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Handlers;
+#if WINDOWS
 using Microsoft.UI.Windowing;
 
 using AppWindowClosingEventArgs = Microsoft.UI.Windowing.AppWindowClosingEventArgs;
+#endif
 namespace Solverex.Graphics.ShadowGUI.Maui;
 
 /// <summary>
@@ -14,16 +16,19 @@ namespace Solverex.Graphics.ShadowGUI.Maui;
 /// </summary>
 public sealed partial class ShadowSurfaceView : View, IShadowHost
 {
+#if WINDOWS
     /// <summary>
     /// The AppWindow whose Closing is hooked, kept so the handler can be removed when the window
     /// changes.
     /// </summary>
     private AppWindow? _appWindow;
+#endif
     /// <summary>
     /// Set once the view itself decides to close; from then on every Closing is let through, so the
     /// close it starts is not cancelled again.
     /// </summary>
     private bool _closeApproved;
+#if WINDOWS
     /// <summary>
     /// Counts Closing events only to number them in the trace output.
     /// </summary>
@@ -51,6 +56,7 @@ public sealed partial class ShadowSurfaceView : View, IShadowHost
         // through in that case.
         Post(new InputEvent.CloseRequested());
     }
+#endif
 
     /// <summary>Closes the MAUI window containing this view; the closing that follows is let through.</summary>
     private void CloseWindow()
@@ -556,8 +562,8 @@ public sealed partial class ShadowSurfaceView
     internal void PostBackAsEscape()
     {
         // Escape is the host-neutral spelling of back (`ShadowKey.Escape`); a fresh press, then its release.
-        Post(new InputEvent.KeyPressed(ShadowKey.Escape, repeated: false));
-        Post(new InputEvent.KeyReleased(ShadowKey.Escape));
+        Post(new InputEvent.KeyPressed(ShadowKey.Escape, KeyModifiers.None, IsRepeat: false));
+        Post(new InputEvent.KeyReleased(ShadowKey.Escape, KeyModifiers.None));
     }
 
 
@@ -753,8 +759,7 @@ public sealed partial class ShadowSurfaceView
     string IShadowHost.Name => "MAUI";
 
     HostCapabilities IShadowHost.Capabilities =>
-        HostCapabilities.Pointer | HostCapabilities.Keyboard | HostCapabilities.Clipboard
-        | HostCapabilities.SafeArea | HostCapabilities.OpenExternal
+        HostCapabilities.Clipboard
         | (OperatingSystem.IsWindows() ? HostCapabilities.Cursor : HostCapabilities.None);
 
     (int, int) IShadowHost.SurfaceSize => (_geometry.FramebufferWidth, _geometry.FramebufferHeight);
