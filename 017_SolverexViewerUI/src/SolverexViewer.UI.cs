@@ -17,12 +17,12 @@ public sealed class AppArtwork : Widget
         // ways. At scale 1 in the 156-high measure, that gives a 128-unit tile.
         var g = MathF.Min(r.Height - 28*s, 132*s); var x = r.Left + (r.Width - g)/2; var y = r.Top + (r.Height-g)/2;
         p.FillRoundRect(RectF.FromXYWH(x,y,g,g),new CornerRadius(15*s),p.Colors.Primary);
-        p.DrawText("15",RectF.FromXYWH(x+14*s,y+8*s,g-28*s,40*s),p.Fonts.Get(28*s,FontWeight.Regular,FontRole.Primary),p.Colors.OnPrimary,HorizontalAlignment.Right,VerticalAlignment.Middle,0,true);
+        p.DrawText("15",RectF.FromXYWH(x+14*s,y+8*s,g-28*s,40*s),p.Fonts.Get(28*s,FontWeight.Normal,FontRole.Ui),p.Colors.OnPrimary,HorizontalAlignment.Right,VerticalAlignment.Middle,0,true);
         // Four columns and three rows of keys with 5-unit and 4-unit gaps. The fourth column uses
         // the accent colour.
         for (var row=0; row<3; row++) for(var column=0; column<4; column++) { var w=(g-35*s)/4; var h=(g-65*s)/3; p.FillRoundRect(RectF.FromXYWH(x+10*s+column*(w+5*s),y+52*s+row*(h+4*s),w,h),new CornerRadius(3*s),column==3?p.Colors.Accent:p.Colors.OnPrimary); }
-        p.DrawText("+",RectF.FromXYWH(r.Left+18*s,r.Top+16*s,30*s,32*s),p.Fonts.Get(25*s,FontWeight.Regular,FontRole.Primary),p.Colors.Primary,HorizontalAlignment.Left,VerticalAlignment.Middle,0,true);
-        p.DrawText("=",RectF.FromXYWH(r.Right-48*s,r.Bottom-50*s,30*s,32*s),p.Fonts.Get(25*s,FontWeight.Regular,FontRole.Primary),p.Colors.Primary,HorizontalAlignment.Left,VerticalAlignment.Middle,0,true);
+        p.DrawText("+",RectF.FromXYWH(r.Left+18*s,r.Top+16*s,30*s,32*s),p.Fonts.Get(25*s,FontWeight.Normal,FontRole.Ui),p.Colors.Primary,HorizontalAlignment.Left,VerticalAlignment.Middle,0,true);
+        p.DrawText("=",RectF.FromXYWH(r.Right-48*s,r.Bottom-50*s,30*s,32*s),p.Fonts.Get(25*s,FontWeight.Normal,FontRole.Ui),p.Colors.Primary,HorizontalAlignment.Left,VerticalAlignment.Middle,0,true);
     }
 }
 public sealed class GraphWidget : Widget, System.IDisposable
@@ -148,17 +148,17 @@ public sealed class GuiAdapter
             foreach(var child in element.Children)panel.Items.Add(Make(child));
             built=new Card(panel) {PaddingInUnits=new Thickness(16)};break;
         case ElementKind.Label:
-            built=new Label(element.Text,element.Role switch{LabelRole.Display=>TextScale.Display,LabelRole.Title=>TextScale.Title,LabelRole.Heading=>TextScale.Heading,LabelRole.Caption=>TextScale.Caption,_=>TextScale.Body}){Overflow=TextOverflow.Wrap,TextAlignment=element.Alignment==TextAlignment.Center?HorizontalAlignment.Center:element.Alignment==TextAlignment.Right?HorizontalAlignment.Right:HorizontalAlignment.Left,MinHeightInUnits=element.Role==LabelRole.Display?90:24};break;
+            built=new Label(element.Text,element.Role switch{LabelRole.Display=>TextScale.Display,LabelRole.Title=>TextScale.Title,LabelRole.Subtitle=>TextScale.Subtitle,LabelRole.Caption=>TextScale.Caption,_=>TextScale.Body}){Overflow=TextOverflow.Wrap,TextAlignment=element.Alignment==TextAlignment.Center?HorizontalAlignment.Center:element.Alignment==TextAlignment.Right?HorizontalAlignment.Right:HorizontalAlignment.Left,MinHeightInUnits=element.Role==LabelRole.Display?90:24};break;
         case ElementKind.Button:
             // The click reports the intent, falling back to the button text when no intent is set.
-            var button=new Button(element.Text,()=>Invoke(()=>application.ReportClick(element.Intent??element.Text))){MinHeightInUnits=52,Height=float.NaN,HorizontalAlignment=HorizontalAlignment.Stretch,VerticalAlignment=VerticalAlignment.Stretch,Size=ControlSize.Large,Variant=element.Button==ButtonKind.Primary?ButtonVariant.Primary:element.Button==ButtonKind.Danger?ButtonVariant.Danger:ButtonVariant.Secondary};
+            var button=new Button(element.Text,()=>Invoke(()=>application.ReportClick(element.Intent??element.Text))){MinHeightInUnits=52,Height=float.NaN,HorizontalAlignment=HorizontalAlignment.Stretch,VerticalAlignment=VerticalAlignment.Stretch,Size=ControlSize.Large,Variant=element.Button==ButtonKind.Primary?ButtonVariant.Primary:element.Button==ButtonKind.Danger?ButtonVariant.Danger:ButtonVariant.Default};
             built=button;break;
-        case ElementKind.Input:
+        case ElementKind.TextBox:
             var input=new TextBox(element.Text){Placeholder=element.Placeholder??"",MinHeightInUnits=48};
             // Typing writes back to the element so the script sees the value. SyncOne compares
             // texts first, so this does not loop.
             input.TextChanged+=v=>{element.Text=v;element.HostText=v;};built=input;break;
-        case ElementKind.Separator:
+        case ElementKind.Divider:
             built=new Separator();break;
         default:
             built=new Label(""){MinHeightInUnits=8};break;

@@ -60,7 +60,7 @@ public sealed class ViewerScreen : Screen
         }
         foreach (var item in new[] { "Catalog", "Downloads", "More" })
         {
-            nav.Items.Add(new Button(item, () => Navigate(item)) { Weight = compact ? 1 : 0, MinHeightInUnits = 44, HorizontalAlignment = Solverex.Graphics.ShadowGUI.HorizontalAlignment.Stretch, Variant = page == item ? ButtonVariant.Primary : ButtonVariant.Ghost });
+            nav.Items.Add(new Button(item, () => Navigate(item)) { Weight = compact ? 1 : 0, MinHeightInUnits = 44, HorizontalAlignment = Solverex.Graphics.ShadowGUI.HorizontalAlignment.Stretch, Variant = page == item ? ButtonVariant.Primary : ButtonVariant.Subtle });
         }
         if (!compact) { nav.Items.Add(new Spacer()); nav.Items.Add(new Caption("ANDROID + WINDOWS")); nav.Items.Add(new Caption("Made by Cylerex")); }
         var nPanel = new Border(nav) { Dock = nav.Dock, Background = context.Theme.Colors.Surface, BorderColor = context.Theme.Colors.Border };
@@ -73,7 +73,7 @@ public sealed class ViewerScreen : Screen
         // Back button arrow for sub-pages
         if (page is not ("Catalog" or "Downloads" or "More"))
         {
-            main.Items.Add(new Button("‹ Back", () => { Back(); }) { MinHeightInUnits = 36, WidthInUnits = 76, HorizontalAlignment = Solverex.Graphics.ShadowGUI.HorizontalAlignment.Start, Variant = ButtonVariant.Ghost });
+            main.Items.Add(new Button("‹ Back", () => { Back(); }) { MinHeightInUnits = 36, WidthInUnits = 76, HorizontalAlignment = Solverex.Graphics.ShadowGUI.HorizontalAlignment.Left, Variant = ButtonVariant.Subtle });
         } 
         else if (compact)
         {
@@ -196,7 +196,7 @@ public sealed class ViewerScreen : Screen
                 panel.Items.Add(B("JetBrains Mono license", () => openUrl("https://github.com/JetBrains/JetBrainsMono/blob/master/OFL.txt"), false));
                 break;
         }
-        ((DockPanel)content).Items.Add(page == "Graph" && App.SafeBounds.Height / App.DisplayScale >= 650 ? panel : new ScrollView(panel) { HorizontalScroll = ScrollMode.Never });
+        ((DockPanel)content).Items.Add(page == "Graph" && App.SafeBounds.Height / App.DisplayScale >= 650 ? panel : new ScrollView(panel) { HorizontalScroll = ScrollMode.Disabled });
         root.Items.Add(content);
         return root;
     }
@@ -218,7 +218,7 @@ public sealed class ViewerScreen : Screen
                 card.Items.Add(P(app.Description));
                 card.Items.Add(B("View app", () => { selected = app; detailsOrigin = "Catalog"; Navigate("Details"); }));
                 card.Items.Add(new Caption("WORKS OFFLINE  ·  ANDROID + WINDOWS"));
-                results.Items.Add(new Card(card) { PaddingInUnits = new(20), CornerRadius = new(18), Flat = true, MaxWidthInUnits = 560, HorizontalAlignment = Solverex.Graphics.ShadowGUI.HorizontalAlignment.Start });
+                results.Items.Add(new Card(card) { PaddingInUnits = new(20), CornerRadius = new(18), Flat = true, MaxWidthInUnits = 560, HorizontalAlignment = Solverex.Graphics.ShadowGUI.HorizontalAlignment.Left });
             }
         }
         // The same filter as above is repeated to decide on the empty message, and the message is
@@ -294,7 +294,7 @@ public sealed class ViewerScreen : Screen
     /// </summary>
     private void SetStatus(string text) { status = text; if (statusLabel is not null) { statusLabel.Text = text; statusLabel.Visible = !string.IsNullOrEmpty(text); } }
     private static Label P(string text) => new(text) { Overflow = TextOverflow.Wrap };
-    private static Button B(string text, Action action, bool primary = true, bool enabled = true) => new(text, action) { Size = ControlSize.Large, MinHeightInUnits = 44, HorizontalAlignment = Solverex.Graphics.ShadowGUI.HorizontalAlignment.Stretch, Variant = primary ? ButtonVariant.Primary : ButtonVariant.Secondary, Enabled = enabled };
+    private static Button B(string text, Action action, bool primary = true, bool enabled = true) => new(text, action) { Size = ControlSize.Large, MinHeightInUnits = 44, HorizontalAlignment = Solverex.Graphics.ShadowGUI.HorizontalAlignment.Stretch, Variant = primary ? ButtonVariant.Primary : ButtonVariant.Default, Enabled = enabled };
 
     /// <summary>
     /// This forwards IProgress reports to a delegate. It does no thread marshalling itself, so the

@@ -19,6 +19,14 @@ public static class Program
     public static void Main(string[] args)
     {
         var prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:5180/";
+        using var listener = Start(prefix);
+        Console.WriteLine($"Serving the catalog at {prefix}catalog.json");
+        Thread.Sleep(Timeout.Infinite);
+    }
+
+    /// <summary>Builds the packages and the catalog, then serves them from a background thread until the listener stops.</summary>
+    public static HttpListener Start(string prefix)
+    {
         var files = new Dictionary<string, byte[]>();
         var catalog = new List<object>();
         foreach (var app in Apps)
@@ -35,21 +43,27 @@ public static class Program
         }
         files["/catalog.json"] = JsonSerializer.SerializeToUtf8Bytes(new { apps = catalog });
 
-        using var listener = new HttpListener();
+        var listener = new HttpListener();
         listener.Prefixes.Add(prefix);
         listener.Start();
-        Console.WriteLine($"Serving the catalog at {prefix}catalog.json");
-        while (listener.IsListening)
+        var root = new Uri(prefix).AbsolutePath.TrimEnd('/');
+        new Thread(() =>
         {
-            var context = listener.GetContext();
-            var path = new Uri(prefix).AbsolutePath.TrimEnd('/');
-            var local = context.Request.Url!.AbsolutePath;
-            var found = local.StartsWith(path, StringComparison.Ordinal) && files.TryGetValue(local[path.Length..], out var body) ? body : null;
-            context.Response.StatusCode = found is null ? 404 : 200;
-            context.Response.ContentType = local.EndsWith(".json", StringComparison.Ordinal) ? "application/json" : "application/zip";
-            if (found is not null) context.Response.OutputStream.Write(found);
-            context.Response.Close();
-        }
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = listener.GetContext(); }
+                catch (HttpListenerException) { return; }
+                catch (ObjectDisposedException) { return; }
+                var path = context.Request.Url!.AbsolutePath;
+                var found = path.StartsWith(root, StringComparison.Ordinal) && files.TryGetValue(path[root.Length..], out var body) ? body : null;
+                context.Response.StatusCode = found is null ? 404 : 200;
+                context.Response.ContentType = path.EndsWith(".json", StringComparison.Ordinal) ? "application/json" : "application/zip";
+                if (found is not null) context.Response.OutputStream.Write(found);
+                context.Response.Close();
+            }
+        }) { IsBackground = true, Name = "CatalogServer" }.Start();
+        return listener;
     }
 
     /// <summary>A package is a zip of the app's compiled assembly and its graphs (graphs/*.json).</summary>
