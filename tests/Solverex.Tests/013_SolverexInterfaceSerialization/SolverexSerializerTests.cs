@@ -45,6 +45,7 @@ public class SolverexSerializerTests
 
         Assert.Equal(note, SolverexSerializer.DeserializeGeneric(typeof(Note), bytes));
         Assert.Equal(note, SolverexSerializer.DeserializeTextGeneric(typeof(Note), note.SaveAsText()));
+        Assert.Equal("\"3|a|b\"", ((IJsonSerializable)note).SaveAsJson());
     }
 
     [Theory]

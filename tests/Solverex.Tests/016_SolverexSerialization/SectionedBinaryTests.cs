@@ -50,6 +50,7 @@ public class SectionedBinaryTests
         Assert.Equal(reader.DataLength, reader.Position - reader.DataOrigin);
         Assert.False(reader.TryEnter("Body/Missing", out _));
         Assert.Equal(5, reader.Sections().Count());
+        Assert.Contains("    Fragment: Double (8 bytes)", reader.GenerateFileFormatDocumentation());
     }
 
     [Fact]
@@ -76,6 +77,8 @@ public class SectionedBinaryTests
         Assert.Throws<InvalidOperationException>(() => writer.CreateSection("A1"));
         writer.PopSection();
         Assert.Throws<InvalidOperationException>(() => writer.Write(2));
+        Assert.Contains("  Section: A", writer.GenerateFileFormatDocumentation());
+        Assert.Contains("    Fragment: Int32 (4 bytes)", writer.GenerateFileFormatDocumentation());
         Assert.Throws<NotSupportedException>(() => writer.Seek(0, SeekOrigin.Begin));
     }
 
