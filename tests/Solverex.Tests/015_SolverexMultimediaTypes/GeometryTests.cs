@@ -105,6 +105,16 @@ public class CoordinateTests
         AssertClose(new Vector3d(0, -2, 0), spherical.ToCartesian());
     }
 
+    [Fact]
+    public void ObsoleteVectorRoundTripsGeographicAndConvertsToVector3d()
+    {
+        var vector = new Vector3DHD(new GeographicCoordinate(20, -45, 7));
+        GeographicCoordinate back = vector.ToGeographic();
+
+        Assert.Equal((20.0, -45.0, 7.0), (Math.Round(back.Latitude, 9), Math.Round(back.Longitude, 9), Math.Round(back.Altitude, 9)));
+        AssertClose(new GeographicCoordinate(20, -45, 7).ToCartesian(), vector.Vector3DHDToSolverexMathematicsVector3d());
+    }
+
     private static void AssertClose(Vector3d expected, Vector3d actual)
     {
         Assert.Equal(expected.X, actual.X, Tolerance);
