@@ -318,7 +318,7 @@ public sealed class TextShaper
     {
         float verticalScale = runFont.Scale;
         // Horizontal quantities also carry the horizontal stretch; vertical offsets use only the
-        // uniform scale.
+        // uniform scale, and are turned from GPOS's y up to the layout's y down.
         float advanceScale = verticalScale * runFont.ScaleX;
 
         if (_clusterSpans.Length < _buffer.Count)
@@ -356,7 +356,7 @@ public sealed class TextShaper
                 glyph.IsInvisible ? -1 : glyph.GlyphId,
                 advance,
                 glyph.XOffset * advanceScale,
-                glyph.YOffset * verticalScale,
+                -glyph.YOffset * verticalScale,
                 glyph.Cluster,
                 _clusterSpans[index]));
         }

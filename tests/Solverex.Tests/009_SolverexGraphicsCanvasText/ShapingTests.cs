@@ -65,6 +65,21 @@ public class ShapingTests
     }
 
     [Fact]
+    public void MarksAttachAboveTheLigatureComponentTheyFollow()
+    {
+        // Fatha between lam and alef sits over the lam; after the alef it sits over the alef.
+        var onLam = Shape(TestFonts.DejaVu, "\u0644\u064E\u0627");
+        var onAlef = Shape(TestFonts.DejaVu, "\u0644\u0627\u064E");
+
+        Assert.Equal(onLam[0].GlyphIndex, onAlef[0].GlyphIndex);
+        Assert.Equal((1, 0f), (onLam[1].ClusterStart, onLam[1].Advance));
+        Assert.True(onLam[1].OffsetY < 0 && onAlef[1].OffsetY < 0);
+        Assert.True(onLam[1].OffsetX - onAlef[1].OffsetX > 3);
+        // A short letter keeps its mark lower than the tall lam does.
+        Assert.True(Shape(TestFonts.DejaVu, "\u0628\u064E")[1].OffsetY > onLam[1].OffsetY);
+    }
+
+    [Fact]
     public void InvisibleCharactersShapeToNoGlyphAndMissingOnesFallBack()
     {
         var glyphs = Shape(TestFonts.Inter, "a\u200Db\u05D0");

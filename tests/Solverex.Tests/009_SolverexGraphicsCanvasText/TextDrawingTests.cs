@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using Solverex.Graphics.Canvas;
 using Solverex.Graphics.Canvas.Surfaces;
 using Solverex.Graphics.Canvas.Text;
+using Solverex.Graphics.Canvas.Text.Layout;
 using Solverex.Multimedia.Image;
 
 namespace Solverex.Tests.CanvasText;
@@ -23,6 +24,26 @@ public class TextDrawingTests
         Assert.Equal(0, surface.GetPixel((int)left + 1, 26).Alpha);
         Assert.Equal(0, surface.GetPixel((int)left + 8, 14).Alpha);
         Assert.Equal(0, surface.GetPixel(4, 14).Alpha);
+    }
+
+    [Fact]
+    public void DrawTextBlockPaintsRunsInTheirStyleWithDecorations()
+    {
+        var red = new ColorElement(255, 0, 0);
+        var block = new TextBlock { DefaultStyle = new TextStyle { Typeface = TestFonts.DejaVu, FontSize = 20 } };
+        block.Append("II").Append("II", new TextStyle { Typeface = TestFonts.DejaVu, FontSize = 20, Color = red, Decoration = TextDecoration.Underline });
+        using var surface = PixelSurface.Create(80, 40);
+        TextLayoutResult layout = surface.Canvas.DrawTextBlock(block, 5, 5);
+
+        PlacedGlyph first = layout.Glyphs[0], third = layout.Glyphs[2];
+        int stem(PlacedGlyph g) => 5 + (int)(g.X + new Font(TestFonts.DejaVu, 20).GetGlyphBounds(g.GlyphIndex).Left) + 1;
+        int middle = 5 + (int)(layout.Lines[0].Baseline - 7);
+        Assert.Equal(new ColorElement(0, 0, 0), surface.GetPixel(stem(first), middle));
+        Assert.Equal(red, surface.GetPixel(stem(third), middle));
+        // Only the red run is underlined, just below the baseline.
+        int underline = 5 + (int)MathF.Round(layout.Lines[0].Baseline + new Font(TestFonts.DejaVu, 20).Metrics.UnderlinePosition + 0.5f);
+        Assert.True(surface.GetPixel(5 + (int)third.X + 4, underline) is { Red: 255, Green: 0, Alpha: > 200 });
+        Assert.Equal(0, surface.GetPixel(5 + (int)first.X + 4, underline).Alpha);
     }
 
     [Fact]
