@@ -1,0 +1,164 @@
+// Stand-in for the device's MAUI platform (stubs/): no Windows or Android platform exists on these
+// machines, so this program plays its part headless. It sets MAUI's dispatcher and the platform
+// services the Viewer calls (Preferences in memory, FileSystem with app data in a folder and the
+// package fonts from Debian's font packages, Launcher printing the address, Clipboard in memory),
+// builds the real app with MauiProgram.CreateMauiApp(), creates its window through the real App,
+// attaches the view's handler to a surface that keeps frames in memory, and runs the UI thread and
+// the frame clock. Commands come on standard input, one a line:
+//   size W H SCALE | click X Y | drag X1 Y1 X2 Y2 | scroll X Y DELTA | type TEXT | key NAME
+//   wait SECONDS | shot FILE.png | theme dark|light | quit
+// Coordinates are view pixels; NAME is a ShadowKey (Return, Backspace, Up, ...).
+// Usage: MauiHost [APP-DATA-FOLDER] < commands.txt
+using System.Globalization;
+using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.ApplicationModel.DataTransfer;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Platform;
+using Microsoft.Maui.Storage;
+using Solverex.Graphics.ShadowGUI;
+using Solverex.Graphics.ShadowGUI.Maui;
+using PointerButton = Solverex.Graphics.ShadowGUI.PointerButton;
+
+namespace MauiHost;
+
+public sealed class Host : IDisposable
+{
+    private readonly SystemAppInfo _system = new();
+    private Microsoft.Maui.Controls.Application _app = null!;
+    private ShadowSurfaceViewHandler _handler = null!;
+
+    private Host(string appData)
+    {
+        Ui = new UiThread();
+        Ui.Invoke(() => Boot(appData));
+    }
+
+    public UiThread Ui { get; }
+
+    public ShadowSurfaceView View { get; private set; } = null!;
+
+    public MemorySurface Surface { get; private set; } = null!;
+
+    /// <summary>The app asked to exit.</summary>
+    public bool Exited { get; private set; }
+
+    public static Host Start(string appData) => new(appData);
+
+    private void Boot(string appData)
+    {
+        DispatcherProvider.SetCurrent(new UiThread.Provider());
+        SetDefault(typeof(Preferences), "SetDefault", new MemoryPreferences());
+        SetDefault(typeof(FileSystem), "SetCurrent", new FolderFileSystem(appData));
+        SetDefault(typeof(Launcher), "SetDefault", new PrintingLauncher());
+        SetDefault(typeof(Clipboard), "SetDefault", new MemoryClipboard());
+        SetDefault(typeof(AppInfo), "SetCurrent", _system);
+        ShadowSurfaceViewHandler.PlatformViewFactory = _ => Surface = new MemorySurface(Ui);
+
+        var maui = SolverexViewer.Maui.MauiProgram.CreateMauiApp();
+        var context = new MauiContext(maui.Services);
+        _app = (Microsoft.Maui.Controls.Application)maui.Services.GetRequiredService<IApplication>();
+        var window = (Microsoft.Maui.Controls.Window)((IApplication)_app).CreateWindow(new ActivationState(context));
+        View = ((ShadowPage)window.Page!).Surface;
+        View.ExitRequested += _ => Exited = true;
+        View.FrameFailed += (error, count) => Console.Error.WriteLine($"frame failed: {error}");
+        _handler = (ShadowSurfaceViewHandler)View.ToHandler(context);
+        Ui.Tick = _handler.Tick;
+        ((IWindow)window).Created();
+        ((IWindow)window).Activated();
+        // The window opens at the size the app asks for.
+        _handler.Resize((int)window.Width, (int)window.Height, 1);
+    }
+
+    /// <summary>The platform services have internal setters only.</summary>
+    private static void SetDefault(Type type, string setter, object implementation) =>
+        type.GetMethod(setter, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(null, [implementation]);
+
+    /// <summary>Runs one command line, then lets the UI settle. False for quit.</summary>
+    public bool Execute(string line)
+    {
+        var words = line.Trim().Split(' ', 2);
+        var rest = words.Length > 1 ? words[1] : "";
+        var n = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => double.TryParse(w, CultureInfo.InvariantCulture, out var v) ? v : 0).ToArray();
+        switch (words[0])
+        {
+            case "" or "#": return true;
+            case "quit": return false;
+            case "size": Ui.Invoke(() => _handler.Resize((int)n[0], (int)n[1], (float)n[2])); break;
+            case "click":
+                Ui.Invoke(() =>
+                {
+                    _handler.PointerMoved(n[0], n[1]);
+                    _handler.PointerPressed(n[0], n[1], PointerButton.Left);
+                    _handler.PointerReleased(n[0], n[1], PointerButton.Left);
+                });
+                break;
+            case "drag":
+                Ui.Invoke(() => _handler.PointerPressed(n[0], n[1], PointerButton.Left));
+                for (var step = 1; step <= 10; step++)
+                {
+                    Ui.Invoke(() => _handler.PointerMoved(n[0] + (n[2] - n[0]) * step / 10, n[1] + (n[3] - n[1]) * step / 10));
+                    Settle();
+                }
+                Ui.Invoke(() => _handler.PointerReleased(n[2], n[3], PointerButton.Left));
+                break;
+            case "scroll": Ui.Invoke(() => _handler.Scrolled(n[0], n[1], 0, (float)n[2])); break;
+            case "type": Ui.Invoke(() => _handler.TextEntered(rest)); break;
+            case "key":
+                var key = Enum.Parse<ShadowKey>(rest, ignoreCase: true);
+                Ui.Invoke(() =>
+                {
+                    _handler.KeyPressed(key, KeyModifiers.None);
+                    _handler.KeyReleased(key, KeyModifiers.None);
+                });
+                break;
+            case "wait": Thread.Sleep(TimeSpan.FromSeconds(n[0])); break;
+            case "shot":
+                Settle();
+                Ui.Invoke(() => Surface.SavePng(rest));
+                Console.WriteLine($"shot {rest}");
+                break;
+            case "theme":
+                Ui.Invoke(() =>
+                {
+                    _system.RequestedTheme = rest == "dark" ? AppTheme.Dark : AppTheme.Light;
+                    ((IApplication)_app).ThemeChanged();
+                });
+                break;
+            default: throw new ArgumentException($"Unknown command: {line}");
+        }
+        Settle();
+        return true;
+    }
+
+    /// <summary>Waits, for at most five seconds, until nothing is due on the UI thread and the clock has stopped.</summary>
+    public void Settle()
+    {
+        var until = DateTime.UtcNow.AddSeconds(5);
+        do Thread.Sleep(10);
+        while (!Ui.Idle && DateTime.UtcNow < until);
+    }
+
+    public void Dispose() => Ui.Stop();
+
+    public static int Main(string[] args)
+    {
+        var appData = args.Length > 0 ? args[0] : Directory.CreateTempSubdirectory("MauiHost").FullName;
+        using var host = Start(appData);
+        host.Settle();
+        while (Console.ReadLine() is { } line && !host.Exited)
+        {
+            try
+            {
+                if (!host.Execute(line)) break;
+            }
+            catch (Exception error)
+            {
+                Console.Error.WriteLine($"{line}: {error.Message}");
+            }
+        }
+        return 0;
+    }
+}
