@@ -69,7 +69,7 @@ public sealed class ViewerScreen : Screen
 
         // Main content area
         var main = StackPanel.Vertical(6);
-        main.Dock = Dock.Fill;
+        main.Dock = Dock.Top;
         // Back button arrow for sub-pages
         if (page is not ("Catalog" or "Downloads" or "More"))
         {
