@@ -1,8 +1,12 @@
 using System.Buffers.Binary;
 using Solverex.Graphics.Canvas;
+using Solverex.Graphics.Canvas.Primitives;
+using Solverex.Graphics.Canvas.Recording;
 using Solverex.Graphics.Canvas.Surfaces;
 using Solverex.Graphics.Canvas.Text;
 using Solverex.Graphics.Canvas.Text.Layout;
+using Solverex.Graphics.Canvas.Text.Recording;
+using Solverex.Graphics.Canvas.Text.Rendering;
 using Solverex.Multimedia.Image;
 
 namespace Solverex.Tests.CanvasText;
@@ -44,6 +48,52 @@ public class TextDrawingTests
         int underline = 5 + (int)MathF.Round(layout.Lines[0].Baseline + new Font(TestFonts.DejaVu, 20).Metrics.UnderlinePosition + 0.5f);
         Assert.True(surface.GetPixel(5 + (int)third.X + 4, underline) is { Red: 255, Green: 0, Alpha: > 200 });
         Assert.Equal(0, surface.GetPixel(5 + (int)first.X + 4, underline).Alpha);
+    }
+
+    [Fact]
+    public void RenderOptionsRevealRecolourAndMoveGlyphs()
+    {
+        var block = new TextBlock { DefaultStyle = new TextStyle { Typeface = TestFonts.DejaVu, FontSize = 20 } };
+        TextLayoutResult layout = block.Append("II").Layout();
+        int stem(int glyph) => 5 + (int)(layout.Glyphs[glyph].X + new Font(TestFonts.DejaVu, 20).GetGlyphBounds(layout.Glyphs[glyph].GlyphIndex).Left) + 1;
+        int baseline = 5 + (int)layout.Lines[0].Baseline;
+        var green = new ColorElement(0, 200, 0);
+        using var surface = PixelSurface.Create(60, 40);
+        surface.Canvas.DrawTextLayout(layout, 5, 5, new TextRenderOptions
+        {
+            VisibleCharacters = 1,
+            BoundaryFade = 0,
+            ForcedColor = green,
+            // Every glyph moves 6 px down.
+            GlyphEffect = GlyphEffects.FromDelegate((in PlacedGlyph _, int _, int _) => new GlyphAdjustment(new System.Numerics.Vector2(0, 6), 0, 1, 255)),
+        });
+
+        // The "I" stood 14.6 px tall on the baseline; it now reaches 6 px below it.
+        Assert.Equal(0, surface.GetPixel(stem(0), baseline - 12).Alpha);
+        Assert.Equal(green, surface.GetPixel(stem(0), baseline + 3));
+        Assert.Equal(0, surface.GetPixel(stem(1), baseline + 3).Alpha);
+        Assert.Equal(0, surface.GetPixel(stem(1), baseline - 5).Alpha);
+    }
+
+    [Fact]
+    public void RecordedTextReplaysAsOutlinesIntoAnyGeometrySink()
+    {
+        var red = new ColorElement(255, 0, 0);
+        var block = new TextBlock { DefaultStyle = new TextStyle { Typeface = TestFonts.DejaVu, FontSize = 20, Color = red, Decoration = TextDecoration.Underline, DecorationStyle = TextDecorationStyle.Wavy } };
+        TextLayoutResult layout = block.Append("I").Layout();
+        var recorder = new RecordingTextSink(new RectF(0, 0, 40, 40));
+        recorder.DrawTextLayout(layout, 5, 5);
+        RecordedDrawing drawing = recorder.Finish();
+
+        using var surface = PixelSurface.Create(40, 40);
+        drawing.Replay(surface.Canvas);
+        var geometry = new RecordingSink(new RectF(0, 0, 40, 40));
+        drawing.Replay(geometry);
+
+        int stem = 5 + (int)new Font(TestFonts.DejaVu, 20).GetGlyphBounds(layout.Glyphs[0].GlyphIndex).Left + 1;
+        Assert.Equal(red, surface.GetPixel(stem, 5 + (int)layout.Lines[0].Baseline - 7));
+        // A plain geometry sink draws the wavy underline solid and says so.
+        Assert.Contains(geometry.Failures, failure => failure.Contains("Wavy"));
     }
 
     [Fact]

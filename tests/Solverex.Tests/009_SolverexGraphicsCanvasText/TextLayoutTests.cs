@@ -37,6 +37,19 @@ public class TextLayoutTests
     }
 
     [Fact]
+    public void MaxLinesTruncatesWithAnEllipsis()
+    {
+        var block = Block(new Font(TestFonts.DejaVu, 20).MeasureText("one two") + 1);
+        block.MaxLines = 1;
+        TextLayoutResult layout = block.Append("one two three four").Layout();
+
+        Assert.Single(layout.Lines);
+        Assert.True(layout.WasTruncated && layout.Lines[0].IsEllipsized);
+        Assert.Contains(layout.Glyphs, g => g.GlyphIndex == TestFonts.DejaVu.GetGlyphIndex('\u2026'));
+        Assert.True(layout.Width <= block.MaxWidth);
+    }
+
+    [Fact]
     public void CaretMovesByGraphemeWordAndLine()
     {
         var block = Block(new Font(TestFonts.DejaVu, 20).MeasureText("cafe\u0301 ok") + 1);
