@@ -152,7 +152,8 @@ public class TabView : Widget
         }
         if (IsFocused && _selectedIndex < _tabRects.Count)
         {
-            painter.DrawFocusRing(_tabRects[_selectedIndex], new CornerRadius(metrics.RadiusSmall));
+            // Drawn inside the tab, so a scrolling parent that clips at the strip's edge keeps it.
+            painter.DrawFocusRing(_tabRects[_selectedIndex].Deflate(3f), new CornerRadius(metrics.RadiusSmall));
         }
     }
 
