@@ -55,8 +55,8 @@ public sealed class Accelerator
         if ((stroke.Modifiers & (KeyModifiers.Control | KeyModifiers.Alt | KeyModifiers.Super)) != 0)
             return true;
 
-        // Otherwise only one run of keys reaches it.
-        return stroke.Key >= ShadowKey.Up && stroke.Key <= ShadowKey.Tab;
+        // Otherwise only one run of keys reaches it: Escape, Enter and Tab.
+        return stroke.Key >= ShadowKey.Escape && stroke.Key <= ShadowKey.Tab;
     }
 
     /// <summary>
@@ -69,8 +69,7 @@ public sealed class Accelerator
     {
         // KeyStroke is copied by value here, so the caller's stroke is left unchanged.
         var normalized = stroke;
-        normalized.Modifiers = LockKeys.Without(stroke.Modifiers);
-        normalized.IsRepeat = false;
+        normalized = normalized with { Modifiers = LockKeys.Without(stroke.Modifiers), IsRepeat = false };
         return normalized;
     }
 

@@ -86,7 +86,7 @@ public sealed class TextPreview : Widget
         {
             try
             {
-                var weight = Bold ? FontWeight.Bold : FontWeight.Regular;
+                var weight = Bold ? FontWeight.Bold : FontWeight.Normal;
                 var slant = Italic ? FontSlant.Italic : FontSlant.Upright;
                 face = painter.Fonts.Manager.MatchFamily(FontFamily, new FontStyle(weight, FontWidth.Normal, slant));
             }
@@ -97,7 +97,7 @@ public sealed class TextPreview : Widget
         }
         var font = face is not null
             ? new Font(face, pixels)
-            : painter.Fonts.Get(TextScale.Body, Bold ? FontWeight.Bold : FontWeight.Regular, Italic ? FontSlant.Italic : FontSlant.Upright);
+            : painter.Fonts.Get(TextScale.Body, Bold ? FontWeight.Bold : FontWeight.Normal, Italic ? FontSlant.Italic : FontSlant.Upright);
 
         // Measured from the real width so the highlight and the decoration lines can be sized to
         // the text.
@@ -131,7 +131,7 @@ public sealed class TextPreview : Widget
         painter.DrawText(Sample,
             RectF.FromLTRB(left, area.Top, left + width + 4f, area.Bottom),
             font, color, ShadowGUI.HorizontalAlignment.Left, ShadowGUI.VerticalAlignment.Middle,
-            wrap: true);
+            ellipsize: true);
 
         // Line thickness follows the UI scale, rounded and at least 1 pixel; at scale 1.5 it is 2.
         var line = MathF.Max(1f, MathF.Round(painter.Metrics.Scale));
