@@ -129,9 +129,17 @@ public class TextDrawingTests
     [Fact]
     public void ColourGlyphLayersAreDrawnInTheirPaletteColour()
     {
-        byte[] data = File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf");
         int glyph = TestFonts.DejaVu.GetGlyphIndex('I');
-        var typeface = Typeface.FromData(WithColourLayer(data, glyph, new ColorElement(255, 0, 0)))!;
+        byte[] colr = new byte[24], cpal = { 0, 0, 0, 1, 0, 1, 0, 1, 0, 0, 0, 14, 0, 0, 0, 0, 255, 255 };
+        // COLR v0: one base glyph record at 14, one layer record at 20 (the glyph itself, red).
+        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(2), 1);
+        BinaryPrimitives.WriteUInt32BigEndian(colr.AsSpan(4), 14);
+        BinaryPrimitives.WriteUInt32BigEndian(colr.AsSpan(8), 20);
+        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(12), 1);
+        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(14), (ushort)glyph);
+        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(18), 1);
+        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(20), (ushort)glyph);
+        var typeface = Typeface.FromData(WithTables(("COLR", colr), ("CPAL", cpal)))!;
         var font = new Font(typeface, 20);
         using var surface = PixelSurface.Create(40, 30);
         surface.Canvas.DrawText("I", 10, 22, font, Paint.CreateFill(Black));
@@ -142,41 +150,85 @@ public class TextDrawingTests
         Assert.False(TestFonts.DejaVu.HasColorGlyphs);
     }
 
-    /// <summary>The font with COLR v0 and CPAL tables that draw a glyph as itself in one colour.</summary>
-    private static byte[] WithColourLayer(byte[] font, int glyph, ColorElement color)
+    [Fact]
+    public void ColourBitmapGlyphsAreDecodedAndDrawnInPlaceOfTheOutline()
     {
-        int count = BinaryPrimitives.ReadUInt16BigEndian(font.AsSpan(4));
-        int directoryEnd = 12 + count * 16;
-        int body = (font.Length - directoryEnd + 3) & ~3;
-        byte[] colr = new byte[24], cpal = { 0, 0, 0, 1, 0, 1, 0, 1, 0, 0, 0, 14, 0, 0, color.Blue, color.Green, color.Red, 255 };
-        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(2), 1);
-        BinaryPrimitives.WriteUInt32BigEndian(colr.AsSpan(4), 14);
-        BinaryPrimitives.WriteUInt32BigEndian(colr.AsSpan(8), 20);
-        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(12), 1);
-        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(14), (ushort)glyph);
-        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(18), 1);
-        BinaryPrimitives.WriteUInt16BigEndian(colr.AsSpan(20), (ushort)glyph);
+        // sbix with one 20 ppem strike holding a 4x4 blue PNG for "I", its lower-left at the origin;
+        // the strike has an offset for every possible glyph id.
+        int glyph = TestFonts.DejaVu.GetGlyphIndex('I'), glyphs = ushort.MaxValue;
+        byte[] png = Png4x4(new ColorElement(0, 0, 255));
+        int header = 4 + (glyphs + 1) * 4;
+        var sbix = new byte[12 + header + 8 + png.Length];
+        BinaryPrimitives.WriteUInt16BigEndian(sbix, 1);
+        BinaryPrimitives.WriteUInt32BigEndian(sbix.AsSpan(4), 1);
+        BinaryPrimitives.WriteUInt32BigEndian(sbix.AsSpan(8), 12);
+        BinaryPrimitives.WriteUInt16BigEndian(sbix.AsSpan(12), 20);
+        for (int g = 0; g <= glyphs; g++)
+            BinaryPrimitives.WriteUInt32BigEndian(sbix.AsSpan(16 + g * 4), (uint)(header + (g > glyph ? 8 + png.Length : 0)));
+        "png "u8.CopyTo(sbix.AsSpan(12 + header + 4));
+        png.CopyTo(sbix, 12 + header + 8);
+        var font = new Font(Typeface.FromData(WithTables(("sbix", sbix)))!, 20);
+        using var surface = PixelSurface.Create(40, 30);
+        surface.Canvas.DrawText("I", 10, 22, font, Paint.CreateFill(Black));
 
-        // Two more directory records move every table 32 bytes on; the new tables go at the end.
-        var result = new byte[directoryEnd + 32 + body + colr.Length + cpal.Length];
+        Assert.True(surface.GetPixel(12, 20) is { Blue: 255, Red: 0, Alpha: 255 });
+        // The outline, 14.6 px tall, is not drawn.
+        Assert.Equal(0, surface.GetPixel(12, 12).Alpha);
+    }
+
+    /// <summary>DejaVu Sans with extra tables added at the end.</summary>
+    private static byte[] WithTables(params (string Tag, byte[] Data)[] tables)
+    {
+        byte[] font = File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf");
+        int count = BinaryPrimitives.ReadUInt16BigEndian(font.AsSpan(4));
+        int directoryEnd = 12 + count * 16, shift = tables.Length * 16;
+        int at = directoryEnd + shift + ((font.Length - directoryEnd + 3) & ~3);
+        // The new directory records move every table on; the new tables go at the end.
+        var result = new byte[at + tables.Sum(t => (t.Data.Length + 3) & ~3)];
         font.AsSpan(0, directoryEnd).CopyTo(result);
-        font.AsSpan(directoryEnd).CopyTo(result.AsSpan(directoryEnd + 32));
-        BinaryPrimitives.WriteUInt16BigEndian(result.AsSpan(4), (ushort)(count + 2));
+        font.AsSpan(directoryEnd).CopyTo(result.AsSpan(directoryEnd + shift));
+        BinaryPrimitives.WriteUInt16BigEndian(result.AsSpan(4), (ushort)(count + tables.Length));
         for (int i = 0; i < count; i++)
         {
             var offset = result.AsSpan(12 + i * 16 + 8);
-            BinaryPrimitives.WriteUInt32BigEndian(offset, BinaryPrimitives.ReadUInt32BigEndian(offset) + 32);
+            BinaryPrimitives.WriteUInt32BigEndian(offset, BinaryPrimitives.ReadUInt32BigEndian(offset) + (uint)shift);
         }
-        int at = directoryEnd + 32 + body;
-        foreach (var (tag, table) in new[] { ("COLR", colr), ("CPAL", cpal) })
+        foreach (var (tag, data) in tables)
         {
             var record = result.AsSpan(12 + count++ * 16);
             System.Text.Encoding.ASCII.GetBytes(tag).CopyTo(record);
             BinaryPrimitives.WriteUInt32BigEndian(record.Slice(8), (uint)at);
-            BinaryPrimitives.WriteUInt32BigEndian(record.Slice(12), (uint)table.Length);
-            table.CopyTo(result.AsSpan(at));
-            at += table.Length;
+            BinaryPrimitives.WriteUInt32BigEndian(record.Slice(12), (uint)data.Length);
+            data.CopyTo(result.AsSpan(at));
+            at += (data.Length + 3) & ~3;
         }
         return result;
+    }
+
+    /// <summary>A 4x4 RGBA PNG of one colour (chunk CRCs left zero; the decoder does not check them).</summary>
+    private static byte[] Png4x4(ColorElement color)
+    {
+        var rows = new MemoryStream();
+        using (var zlib = new System.IO.Compression.ZLibStream(rows, System.IO.Compression.CompressionLevel.Optimal, leaveOpen: true))
+            for (int y = 0; y < 4; y++)
+            {
+                zlib.WriteByte(0);
+                for (int x = 0; x < 4; x++) zlib.Write(new[] { color.Red, color.Green, color.Blue, color.Alpha });
+            }
+        var png = new MemoryStream();
+        png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+        void Chunk(string type, byte[] data)
+        {
+            var length = new byte[4];
+            BinaryPrimitives.WriteUInt32BigEndian(length, (uint)data.Length);
+            png.Write(length);
+            png.Write(System.Text.Encoding.ASCII.GetBytes(type));
+            png.Write(data);
+            png.Write(new byte[4]);
+        }
+        Chunk("IHDR", new byte[] { 0, 0, 0, 4, 0, 0, 0, 4, 8, 6, 0, 0, 0 });
+        Chunk("IDAT", rows.ToArray());
+        Chunk("IEND", Array.Empty<byte>());
+        return png.ToArray();
     }
 }
