@@ -139,9 +139,9 @@ public readonly struct RectF : IEquatable<RectF>
 
     public RectF Union(Vector2 point)
     {
-        // Starts a zero-area rectangle at the point. That result is still IsEmpty, so a second
-        // call with another point discards it and starts again at that point.
-        if (IsEmpty)
+        // Empty (or unsorted) starts a zero-area rectangle at the point; a zero-area point or
+        // line rectangle grows like any other.
+        if (this == Empty || !(Right >= Left) || !(Bottom >= Top))
         {
             return new RectF(point.X, point.Y, point.X, point.Y);
         }

@@ -282,4 +282,15 @@ public class CanvasRuleTests
         Assert.Equal(Red, surface.GetPixel(6, 6));
         Assert.Equal(0, surface.GetPixel(16, 6).Alpha);
     }
+
+    [Fact]
+    public void UnionWithPointsGrowsALineAndStartsFromEmpty()
+    {
+        // Level ends give a box with no height; the control points must still widen it.
+        var box = RectF.FromCorners(new Vector2(60, 50), new Vector2(640, 50))
+            .Union(new Vector2(-160, 50)).Union(new Vector2(860, 50));
+
+        Assert.Equal(new RectF(-160, 50, 860, 50), box);
+        Assert.Equal(new RectF(3, 4, 3, 4), RectF.Empty.Union(new Vector2(3, 4)));
+    }
 }
