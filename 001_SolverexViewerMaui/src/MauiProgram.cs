@@ -59,8 +59,9 @@ public sealed class App : Microsoft.Maui.Controls.Application
             app.Theme = Theme();
         }));
         // Post runs the update on the app's own queue. Under Light or Dark, Theme() returns the
-        // same result, so only System visibly changes.
-        RequestedThemeChanged += (_, _) => app.Post(() => app.Theme = Theme());
+        // same result, so only System visibly changes. The screen is rebuilt, as after a choice in
+        // Settings, so the colours it took from the old theme go too.
+        RequestedThemeChanged += (_, _) => app.Post(() => { app.Theme = Theme(); app.Screens.Current?.Rebuild(); });
         return app;
 
         // && binds tighter than ||, so "Dark" is always dark, "System" follows RequestedTheme, and

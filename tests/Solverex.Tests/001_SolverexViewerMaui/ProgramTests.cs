@@ -76,7 +76,8 @@ public sealed class ProgramTests : IDisposable
         Assert.False(Dark());
     }
 
-    private bool Dark() => host.Ui.Invoke(() => host.View.Application!.Theme.Name.Contains("Dark", StringComparison.Ordinal));
+    /// <summary>The navigation panel, whose colour the screen takes from the theme when it builds.</summary>
+    private bool Dark() => host.Ui.Invoke(() => host.Surface.Frame!.GetRowReadOnlySpan(400)[100] is { Red: < 128, Green: < 128, Blue: < 128 });
 
     private AccessibleNode? Find(string name) => host.Ui.Invoke(() => host.View.Application is null ? null :
         Accessibility.Describe(host.View.Application).SelectMany(n => n.SelfAndDescendants()).FirstOrDefault(n => n.Name == name));
