@@ -283,9 +283,14 @@ public class ShadowApplicationJobTests
             Items = { new Label("drop here") { Height = 100, FilesDropped = (paths, _, _) => { dropped = paths; return true; } } }
         });
 
-        ui.Post(new InputEvent.FilesDropped(ui.Find<Label>().SurfaceBounds.Center, ["/tmp/a.png"]));
+        var label = ui.Find<Label>();
+
+        ui.Post(new InputEvent.FilesDragOver(label.SurfaceBounds.Center, ["/tmp/a.png"]));
+        Assert.True(label.IsDropTarget);
+        ui.Post(new InputEvent.FilesDropped(label.SurfaceBounds.Center, ["/tmp/a.png"]));
 
         Assert.Equal(["/tmp/a.png"], dropped);
+        Assert.False(label.IsDropTarget);
     }
 
     [Fact]

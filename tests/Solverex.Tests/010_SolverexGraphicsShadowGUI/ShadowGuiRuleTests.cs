@@ -96,6 +96,22 @@ public class ShadowGuiRuleTests
     }
 
     [Fact]
+    public void WheelPastAnInnerScrollViewsEndScrollsTheOuterOne()
+    {
+        var inner = new ScrollView(new Label("short") { Height = 50 }) { Height = 100 };
+        var outer = new ScrollView(new StackPanel(Orientation.Vertical) { Items = { inner, new Label("tall") { Height = 3000 } } });
+        var ui = new Headless(_ => outer);
+        var at = inner.SurfaceBounds.Center;
+
+        ui.Post(new InputEvent.PointerMoved(at));
+        ui.Post(new InputEvent.Scrolled(at, 0, -3));
+        for (var i = 0; i < 60; i++) ui.Frame();
+
+        Assert.Equal(0, inner.Offset.Y);
+        Assert.True(outer.Offset.Y > 0);
+    }
+
+    [Fact]
     public void DisplayScaleScalesThemeLengthsAndUnitSizes()
     {
         var ui = new Headless(_ => new StackPanel(Orientation.Vertical) { Items = { new Label("x") { HeightInUnits = 20 } } });
@@ -123,6 +139,21 @@ public class ShadowGuiRuleTests
         Assert.Equal(2f, contrast.Metrics.BorderWidth);
         Assert.False(contrast.Motion.Enabled);
         Assert.Equal(skylight.Colors.Series(0), skylight.Colors.Series(skylight.Colors.SeriesColors.Length));
+    }
+
+    [Fact]
+    public void LanguageFontsGoAheadOfTheThemeFamiliesWithoutTouchingTheBaseTheme()
+    {
+        var theme = Theme.Skylight();
+        var app = new ShadowApplication(200, 100, theme);
+
+        app.Localization.Use("ja");
+        Assert.Equal("Noto Sans CJK JP", app.Theme.Typography.UiFamilies[0]);
+        Assert.Equal(theme.Typography.UiFamilies, app.Theme.Typography.UiFamilies[^theme.Typography.UiFamilies.Length..]);
+        Assert.Equal("Inter", theme.Typography.UiFamilies[0]);
+
+        app.Localization.Use("en");
+        Assert.Same(theme, app.Theme);
     }
 
     [Fact]
