@@ -81,30 +81,31 @@ public sealed class Host : IDisposable
     {
         var words = line.Trim().Split(' ', 2);
         var rest = words.Length > 1 ? words[1] : "";
-        var n = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => double.TryParse(w, CultureInfo.InvariantCulture, out var v) ? v : 0).ToArray();
+        var numbers = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        double N(int index) => double.Parse(numbers[index], CultureInfo.InvariantCulture);
         switch (words[0])
         {
             case "" or "#": return true;
             case "quit": return false;
-            case "size": Ui.Invoke(() => _handler.Resize((int)n[0], (int)n[1], (float)n[2])); break;
+            case "size": Ui.Invoke(() => _handler.Resize((int)N(0), (int)N(1), (float)N(2))); break;
             case "click":
                 Ui.Invoke(() =>
                 {
-                    _handler.PointerMoved(n[0], n[1]);
-                    _handler.PointerPressed(n[0], n[1], PointerButton.Left);
-                    _handler.PointerReleased(n[0], n[1], PointerButton.Left);
+                    _handler.PointerMoved(N(0), N(1));
+                    _handler.PointerPressed(N(0), N(1), PointerButton.Left);
+                    _handler.PointerReleased(N(0), N(1), PointerButton.Left);
                 });
                 break;
             case "drag":
-                Ui.Invoke(() => _handler.PointerPressed(n[0], n[1], PointerButton.Left));
+                Ui.Invoke(() => _handler.PointerPressed(N(0), N(1), PointerButton.Left));
                 for (var step = 1; step <= 10; step++)
                 {
-                    Ui.Invoke(() => _handler.PointerMoved(n[0] + (n[2] - n[0]) * step / 10, n[1] + (n[3] - n[1]) * step / 10));
+                    Ui.Invoke(() => _handler.PointerMoved(N(0) + (N(2) - N(0)) * step / 10, N(1) + (N(3) - N(1)) * step / 10));
                     Settle();
                 }
-                Ui.Invoke(() => _handler.PointerReleased(n[2], n[3], PointerButton.Left));
+                Ui.Invoke(() => _handler.PointerReleased(N(2), N(3), PointerButton.Left));
                 break;
-            case "scroll": Ui.Invoke(() => _handler.Scrolled(n[0], n[1], 0, (float)n[2])); break;
+            case "scroll": Ui.Invoke(() => _handler.Scrolled(N(0), N(1), 0, (float)N(2))); break;
             case "type": Ui.Invoke(() => _handler.TextEntered(rest)); break;
             case "key":
                 var key = Enum.Parse<ShadowKey>(rest, ignoreCase: true);
@@ -114,9 +115,8 @@ public sealed class Host : IDisposable
                     _handler.KeyReleased(key, KeyModifiers.None);
                 });
                 break;
-            case "wait": Thread.Sleep(TimeSpan.FromSeconds(n[0])); break;
+            case "wait": Thread.Sleep(TimeSpan.FromSeconds(N(0))); break;
             case "shot":
-                Settle();
                 Ui.Invoke(() => Surface.SavePng(rest));
                 Console.WriteLine($"shot {rest}");
                 break;
