@@ -54,8 +54,16 @@ public class Dialog : WidgetOverlay
     /// <summary>Between the title, the body and the button row.</summary>
     private const float GapUnits = 16f;
 
+    /// <summary>
+    /// Room around the body inside its scroll view, so the focus ring of a control at the body's
+    /// edge is not clipped; the scroll view reaches out by as much, so the body still lines up
+    /// with the title.
+    /// </summary>
+    private const float InsetUnits = 4f;
+
     private readonly string _title;
     private readonly ScrollView _scroller;
+    private readonly Border _inset;
     private readonly StackPanel _buttonRow = new(Orientation.Horizontal) { SpacingInUnits = 8f, HorizontalAlignment = HorizontalAlignment.Right };
     private readonly DialogFrame _frame;
     private readonly List<(DialogButton Spec, Button Button)> _buttons = new();
@@ -66,7 +74,8 @@ public class Dialog : WidgetOverlay
     public Dialog(string title, Widget? body = null)
     {
         _title = title ?? string.Empty;
-        _scroller = new ScrollView(body);
+        _inset = new Border(body) { PaddingInUnits = new Thickness(InsetUnits) };
+        _scroller = new ScrollView(_inset);
         _frame = new DialogFrame(new Label(_title, TextScale.Subtitle, FontWeight.SemiBold), _scroller, _buttonRow);
         Content = _frame;
         Placement = PopupPlacement.Center;
@@ -82,8 +91,8 @@ public class Dialog : WidgetOverlay
     /// <summary>The content between the title and the buttons; it scrolls when too tall.</summary>
     public Widget? Body
     {
-        get => _scroller.Content;
-        set => _scroller.Content = value;
+        get => _inset.Child;
+        set => _inset.Child = value;
     }
 
     /// <summary>The card's width at scale 1, narrowed to the surface less the margin.</summary>
@@ -101,10 +110,15 @@ public class Dialog : WidgetOverlay
     /// </summary>
     public Task<DialogResult> Completion => _completion.Task;
 
-    /// <summary>Appends buttons to the row, in the order given.</summary>
+    /// <summary>
+    /// Sets the button row, in the order given, replacing the buttons set before: a subclass
+    /// replaces its base's row.
+    /// </summary>
     public Dialog WithButtons(params DialogButton[] buttons)
     {
         ArgumentNullException.ThrowIfNull(buttons);
+        _buttons.Clear();
+        _buttonRow.Items.Clear();
         foreach (var spec in buttons)
         {
             var result = spec.Result;
@@ -222,6 +236,8 @@ public class Dialog : WidgetOverlay
 
         private float Gap => MathF.Round(GapUnits * Metrics.Scale);
 
+        private float Inset => MathF.Round(InsetUnits * Metrics.Scale);
+
         protected override SizeF MeasureCore(SizeF available)
         {
             float width = MathF.Max(0f, available.Width - Padding.Horizontal);
@@ -229,7 +245,8 @@ public class Dialog : WidgetOverlay
             float title = _title.Measure(open).Height;
             float buttons = _buttons.Measure(open).Height;
             // Offered unbounded height, the scroll view reports its content's full height.
-            float body = _body.Measure(open).Height;
+            float inset = Inset;
+            float body = _body.Measure(new SizeF(width + (inset * 2f), float.PositiveInfinity)).Height - (inset * 2f);
             float height = Padding.Vertical + title + Gap + body + (buttons > 0f ? Gap + buttons : 0f);
             return new SizeF(available.Width, MathF.Min(height, available.Height));
         }
@@ -246,7 +263,8 @@ public class Dialog : WidgetOverlay
                 bottom -= buttons + Gap;
             }
             float top = content.Top + title + Gap;
-            _body.Arrange(RectF.FromLTRB(content.Left, top, content.Right, MathF.Max(top, bottom)));
+            float inset = Inset;
+            _body.Arrange(RectF.FromLTRB(content.Left - inset, top - inset, content.Right + inset, MathF.Max(top, bottom) + inset));
         }
     }
 }

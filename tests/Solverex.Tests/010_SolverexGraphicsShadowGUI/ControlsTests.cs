@@ -1,5 +1,6 @@
 using System.Numerics;
 using Solverex.Graphics.ShadowGUI;
+using Solverex.Graphics.ShadowGUI.Printing;
 
 namespace Solverex.Tests.ShadowGUI;
 
@@ -119,6 +120,18 @@ public class ControlsTests
 
         Assert.True(dialog.Completion.IsCompleted);
         Assert.Equal(expected, await dialog.Completion);
+    }
+
+    [Fact]
+    public void Dialog_SubclassButtonRowReplacesItsBases()
+    {
+        var ui = Show(new Label("behind"));
+        var pages = new[] { new PrintablePage(595, 842, _ => { }) };
+        ui.Screen.OpenOverlay(new PrintDialog(new PrintDialogModel { Pages = pages, Printers = new RecordingPrinterService() }));
+        ui.Frame();
+
+        var row = (StackPanel)ui.Find<Button>(b => b.Text == "Cancel").Parent!;
+        Assert.Equal(["Print", "Print to file…", "Cancel"], row.Items.OfType<Button>().Select(b => b.Text));
     }
 
     [Fact]
