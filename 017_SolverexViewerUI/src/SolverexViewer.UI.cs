@@ -125,7 +125,9 @@ public sealed class GuiAdapter
                 // The row count covers the lowest placed span; unplaced children count as one row
                 // at row 0.
                 var rows=System.Math.Max(1,element.Children.Max(c=>(c.Placement?.Row??0)+(c.Placement?.RowSpan??1)));
-                var grid=new Grid{RowSpacingInUnits=(float)element.Spacing,ColumnSpacingInUnits=(float)element.Spacing};
+                // Star rows share a definite height only; in the Run page's unbounded column they
+                // would be 0 high, so the grid takes the 240 units its uniform sibling starts at.
+                var grid=new Grid{RowSpacingInUnits=(float)element.Spacing,ColumnSpacingInUnits=(float)element.Spacing,HeightInUnits=240};
                 grid.Columns(string.Join(',',System.Linq.Enumerable.Repeat("*",columns)));
                 grid.Rows(string.Join(',',System.Linq.Enumerable.Repeat("*",rows)));
                 for(var i=0;i<element.Children.Count;i++){

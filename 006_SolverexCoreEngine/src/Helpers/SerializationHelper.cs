@@ -301,8 +301,9 @@ namespace Solverex.CoreEngine.Helpers
 
     public static string ConvertJSONToYAML(string json)
     {
-      // Deserialize JSON to object
-      var jsonObject = System.Text.Json.JsonSerializer.Deserialize<object>(json);
+      // JSON is YAML, so YamlDotNet reads it into plain maps, lists and scalars; read as
+      // System.Text.Json's object, it would be a JsonElement, written as its own properties.
+      var jsonObject = new YamlDotNet.Serialization.DeserializerBuilder().Build().Deserialize<object>(json);
 
       // Serialize object to YAML
       var serializer = new YamlDotNet.Serialization.SerializerBuilder()

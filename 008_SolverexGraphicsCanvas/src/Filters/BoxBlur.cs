@@ -44,9 +44,9 @@ public static class BoxBlur
         }
         else if ((boxSize % 2) != 1)
         {
-            // An even width gets a wider third pass. The passes centre with a bias (left =
-            // size/2), so alternating sizes keeps the overall shift small.
-            return (boxSize, boxSize, boxSize + 1);
+            // An even box centres with a half-pixel bias (left = size/2), so an even width is
+            // taken as the odd widths around it, which centre exactly and spread about as far.
+            return (boxSize - 1, boxSize + 1, boxSize + 1);
         }
         else
         {
@@ -61,7 +61,7 @@ public static class BoxBlur
     {
         (int Box1, int Box2, int Box3) = ComputeBoxSizes(sigma);
         (int box1, int box2, int box3) = (Box1, Box2, Box3);
-        // Half the combined reach of the three passes, plus one. For example, boxes of 4, 4 and 5
+        // Half the combined reach of the three passes, plus one. For example, boxes of 3, 5 and 5
         // give a margin of 7.
         return (box1 + box2 + box3) / 2 + 1;
     }

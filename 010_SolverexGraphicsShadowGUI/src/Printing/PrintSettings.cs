@@ -139,6 +139,6 @@ public enum PageSubset
     /// All is the default, so a settings record left at its defaults skips the filter.
     /// </summary>
     All,
-    Even,
     Odd,
+    Even,
 }

@@ -30,4 +30,11 @@ public class TypeHelperTests
         Assert.False(TypeHelper.TryConvert("seven", typeof(int), out _));
         Assert.True(TypeHelper.WouldRequireAutomaticDispatch(typeof(double), typeof(Solverex.Matrix.SolverexTensor1D)));
     }
+
+    [Fact]
+    public void JsonConvertsToYamlAsItsData()
+    {
+        var yaml = SerializationHelper.ConvertJSONToYAML("{\"name\":\"a\",\"items\":[1,2]}");
+        Assert.Equal("name: a\nitems:\n- 1\n- 2\n", yaml.ReplaceLineEndings("\n"));
+    }
 }

@@ -152,6 +152,19 @@ public class CanvasDrawingTests
     }
 
     [Fact]
+    public void BlurStaysCentredOnTheShape()
+    {
+        using var surface = PixelSurface.Create(80, 80);
+        var paint = Paint.CreateFill(Red);
+        paint.ImageFilter = ImageFilter.CreateBlur(2, 2);
+        surface.Canvas.DrawRect(RectF.FromXYWH(20, 20, 40, 40), paint);
+
+        for (var x = 10; x < 40; x++)
+            Assert.Equal(surface.GetPixel(x, 40).Alpha, surface.GetPixel(79 - x, 40).Alpha);
+        Assert.Equal(surface.GetPixel(40, 15).Alpha, surface.GetPixel(40, 64).Alpha);
+    }
+
+    [Fact]
     public void DropShadowDrawsAnOffsetShadowUnderTheShape()
     {
         using var surface = PixelSurface.Create(40, 40);

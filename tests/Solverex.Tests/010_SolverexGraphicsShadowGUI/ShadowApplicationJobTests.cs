@@ -223,6 +223,21 @@ public class ShadowApplicationJobTests
     }
 
     [Fact]
+    public void PrintDialogOddPagesPrintsTheOddPages()
+    {
+        var pages = Enumerable.Repeat(new PrintablePage(595, 842, _ => { }), 5).ToArray();
+        var dialog = new PrintDialog(new PrintDialogModel { Pages = pages, Printers = new RecordingPrinterService() });
+        var ui = new Headless(context => new Button("Print…", () => context.OpenOverlay(dialog)), 1200, 900);
+
+        ui.Click(ui.Find<Button>());
+        ui.Find<Dropdown<string>>(d => d.Name == PrintDialog.IncludeFieldName).SelectedIndex = 1;
+        ui.Click(ui.Find<Button>(b => b.Text == "Print"));
+
+        Assert.Equal(PageSubset.Odd, dialog.Settings.Subset);
+        Assert.Equal(new[] { 0, 2, 4 }, dialog.Settings.SelectPages(pages.Length));
+    }
+
+    [Fact]
     public void ChartPaintsItsSeriesInThePaletteColour()
     {
         var ui = new Headless(_ =>

@@ -212,3 +212,28 @@ public sealed class ViewerTests : IDisposable
         }
     }
 }
+
+/// <summary>A catalog app's screen as the Run page builds it.</summary>
+public sealed class GuiAdapterTests
+{
+    private sealed class Placed : Solverex.GUIApplication.GUIApplication
+    {
+        public readonly List<string> Pressed = [];
+        protected override void Build() { BeginGrid(2); AddButton("one"); AddButton("wide"); PlaceInGrid(1, 0, 1, 2); End(); }
+        protected override void Clicked(string intent) => Pressed.Add(intent);
+    }
+
+    [Fact]
+    public void AButtonPlacedInAGridCanBePressed()
+    {
+        var app = new Placed();
+        app.RunEntry();
+        var ui = new Solverex.Tests.ShadowGUI.Headless(_ => new GuiAdapter(app, error => throw error).Build(), 460, 560);
+
+        var wide = ui.Find<Button>(b => b.Text == "wide");
+        ui.Click(wide);
+
+        Assert.True(wide.SurfaceBounds.Height > 0);
+        Assert.Equal(["wide"], app.Pressed);
+    }
+}
