@@ -21,11 +21,28 @@ public static class ExportHelper
     public static string MarkdownConvertedHTMLTemplate { [MethodImpl(MethodImplOptions.NoInlining)] get => EmbeddedResourceHelper.GetTextResourceStrict("Solverex.CoreEngine.Exporters.Templates.MarkdownConvertedHTMLTemplate.html"); }
 
     /// <summary>
-    /// Currently writes nothing, whatever folder, file name or document is passed.
+    /// Writes <paramref name="indexFileName"/> into <paramref name="folderPath"/>, creating the folder: the clean
+    /// template titled with the document's name and, for each graph, a heading, its nodes and its connections.
     /// </summary>
     public static void ExportCleanChartHTML(string folderPath, string indexFileName, PV1NeoDocument document)
     {
+        static string Encode(string? text) => System.Net.WebUtility.HtmlEncode(text) ?? string.Empty;
+        var content = new System.Text.StringBuilder();
+        foreach (var graph in document.Graphs)
+        {
+            content.AppendLine($"<h2>{Encode(graph.GraphInformation.GraphName)}</h2>").AppendLine("<h3>Nodes</h3>").AppendLine("<ul>");
+            foreach (var node in graph.Nodes ?? [])
+                content.AppendLine($"<li>#{node.Id} {Encode(node.Prototype)} ({Encode(node.ParcelNExTNodeImplementationType)})</li>");
+            content.AppendLine("</ul>").AppendLine("<h3>Connections</h3>").AppendLine("<ul>");
+            foreach (var connection in graph.Connections ?? [])
+                content.AppendLine($"<li>#{connection.SourceNodeId} pin {connection.SourcePin} → #{connection.DestinationNodeId} pin {connection.DestinationPin}</li>");
+            content.AppendLine("</ul>");
+        }
 
+        Directory.CreateDirectory(folderPath);
+        File.WriteAllText(Path.Combine(folderPath, indexFileName), CleanHTMLExportTemplate
+            .Replace("{{Content}}", content.ToString())
+            .Replace("{{Title}}", Encode(document.DocumentInformation.Title)));
     }
 
 }

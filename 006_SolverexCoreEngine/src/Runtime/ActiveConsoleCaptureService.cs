@@ -22,6 +22,14 @@ public sealed class ActiveConsoleCaptureService
 	}
 
 	/// <summary>
+	/// Initializes the console capture service to store the captured output in a log.
+	/// </summary>
+	/// <param name="log">The log that keeps stdout and stderr text.</param>
+	public ActiveConsoleCaptureService(ConsoleLogService log) : this(log.Append)
+	{
+	}
+
+	/// <summary>
 	/// Starts capturing stdout and stderr.
 	/// </summary>
 	public void StartCapture()
