@@ -6,8 +6,9 @@
 // attaches the view's handler to a surface that keeps frames in memory, and runs the UI thread and
 // the frame clock. Commands come on standard input, one a line:
 //   size W H SCALE | click X Y | drag X1 Y1 X2 Y2 | scroll X Y DELTA | type TEXT | key NAME
-//   wait SECONDS | shot FILE.png | theme dark|light | quit
-// Coordinates are view pixels; NAME is a ShadowKey (Return, Backspace, Up, ...).
+//   touch down|move|up ID X Y | wait SECONDS | shot FILE.png | theme dark|light | quit
+// Coordinates are view pixels; NAME is a ShadowKey (Return, Backspace, Up, ...); ID numbers a touch
+// contact, so two contacts down at once make a pinch.
 // Usage: MauiHost [APP-DATA-FOLDER] < commands.txt
 using System.Globalization;
 using System.Reflection;
@@ -104,6 +105,19 @@ public sealed class Host : IDisposable
                     Settle();
                 }
                 Ui.Invoke(() => _handler.PointerReleased(N(2), N(3), PointerButton.Left));
+                break;
+            case "touch":
+                var contact = (long)N(1);
+                Ui.Invoke(() =>
+                {
+                    switch (numbers[0])
+                    {
+                        case "down": _handler.PointerPressed(N(2), N(3), PointerButton.Left, touchId: contact); break;
+                        case "move": _handler.PointerMoved(N(2), N(3), touchId: contact); break;
+                        case "up": _handler.PointerReleased(N(2), N(3), PointerButton.Left, touchId: contact); break;
+                        default: throw new ArgumentException($"Unknown command: {line}");
+                    }
+                });
                 break;
             case "scroll": Ui.Invoke(() => _handler.Scrolled(N(0), N(1), 0, (float)N(2))); break;
             case "type": Ui.Invoke(() => _handler.TextEntered(rest)); break;

@@ -76,6 +76,30 @@ public sealed class ProgramTests : IDisposable
         Assert.False(Dark());
     }
 
+    [Fact]
+    public void TwoContactsMovingApartZoomTheGraphIn()
+    {
+        Click("View app");
+        Click("Download");
+        Until(() => Find("View graph") is not null);
+        Click("View graph");
+        var before = NodeBodyPixels();
+
+        foreach (var line in new[] { "touch down 1 714 465", "touch down 2 754 465", "touch move 1 694 465", "touch move 2 774 465", "touch up 1 694 465", "touch up 2 774 465" })
+            host.Execute(line);
+
+        var after = NodeBodyPixels();
+        Assert.True(after > before * 3 / 2, $"{before} white pixels, then {after}");
+    }
+
+    /// <summary>The white of the node boxes' bodies, in the graph's place between the pager and the zoom buttons.</summary>
+    private int NodeBodyPixels()
+    {
+        var (left, top, right, bottom) = ((int)Find("Previous")!.Bounds.Left, (int)Find("Next")!.Bounds.Bottom, (int)Find("Next")!.Bounds.Right, (int)Find("Fit graph")!.Bounds.Top);
+        return host.Ui.Invoke(() => Enumerable.Range(top, bottom - top)
+            .Sum(y => host.Surface.Frame!.GetRowReadOnlySpan(y)[left..right].ToArray().Count(c => c is { Red: 255, Green: 255, Blue: 255 })));
+    }
+
     /// <summary>The navigation panel, whose colour the screen takes from the theme when it builds.</summary>
     private bool Dark() => host.Ui.Invoke(() => host.Surface.Frame!.GetRowReadOnlySpan(400)[100] is { Red: < 128, Green: < 128, Blue: < 128 });
 
