@@ -30,13 +30,13 @@ public static class ExportHelper
         var content = new System.Text.StringBuilder();
         foreach (var graph in document.Graphs)
         {
-            content.AppendLine($"<h2>{Encode(graph.GraphInformation.GraphName)}</h2>").AppendLine("<h3>Nodes</h3>").AppendLine("<ul>");
+            content.AppendLineLf($"<h2>{Encode(graph.GraphInformation.GraphName)}</h2>").AppendLineLf("<h3>Nodes</h3>").AppendLineLf("<ul>");
             foreach (var node in graph.Nodes ?? [])
-                content.AppendLine($"<li>#{node.Id} {Encode(node.Prototype)} ({Encode(node.ParcelNExTNodeImplementationType)})</li>");
-            content.AppendLine("</ul>").AppendLine("<h3>Connections</h3>").AppendLine("<ul>");
+                content.AppendLineLf($"<li>#{node.Id} {Encode(node.Prototype)} ({Encode(node.ParcelNExTNodeImplementationType)})</li>");
+            content.AppendLineLf("</ul>").AppendLineLf("<h3>Connections</h3>").AppendLineLf("<ul>");
             foreach (var connection in graph.Connections ?? [])
-                content.AppendLine($"<li>#{connection.SourceNodeId} pin {connection.SourcePin} → #{connection.DestinationNodeId} pin {connection.DestinationPin}</li>");
-            content.AppendLine("</ul>");
+                content.AppendLineLf($"<li>#{connection.SourceNodeId} pin {connection.SourcePin} → #{connection.DestinationNodeId} pin {connection.DestinationPin}</li>");
+            content.AppendLineLf("</ul>");
         }
 
         Directory.CreateDirectory(folderPath);

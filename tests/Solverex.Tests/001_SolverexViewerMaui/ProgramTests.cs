@@ -95,7 +95,8 @@ public sealed class ProgramTests : IDisposable
     /// <summary>The white of the node boxes' bodies, in the graph's place between the pager and the zoom buttons.</summary>
     private int NodeBodyPixels()
     {
-        var (left, top, right, bottom) = ((int)Find("Previous")!.Bounds.Left, (int)Find("Next")!.Bounds.Bottom, (int)Find("Next")!.Bounds.Right, (int)Find("Fit graph")!.Bounds.Top);
+        var next = Find("Next")!.Bounds;
+        var (left, top, right, bottom) = ((int)Find("Previous")!.Bounds.Left, (int)next.Bottom, (int)next.Right, (int)Find("Fit graph")!.Bounds.Top);
         return host.Ui.Invoke(() => Enumerable.Range(top, bottom - top)
             .Sum(y => host.Surface.Frame!.GetRowReadOnlySpan(y)[left..right].ToArray().Count(c => c is { Red: 255, Green: 255, Blue: 255 })));
     }
