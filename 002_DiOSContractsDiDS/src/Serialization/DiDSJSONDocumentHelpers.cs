@@ -42,6 +42,16 @@ public static class DiDSJSONDocumentHelpers
     // A stored value of zero or less counts as unset.
     int nextGraphId = document.DocumentInformation.NextGraphId > 0 ? document.DocumentInformation.NextGraphId : 1;
 
+    // Push both counters past every id already present before any new id is handed out.
+    foreach (var existing in document.Graphs)
+    {
+      if (existing.Id >= nextGraphId)
+        nextGraphId = existing.Id + 1;
+      foreach (var existingNode in existing.Nodes ?? System.Array.Empty<DiDSJSONNodeData>())
+        if (existingNode.Id >= nextNodeId)
+          nextNodeId = existingNode.Id + 1;
+    }
+
     foreach (var graph in document.Graphs)
     {
       // An id of 0 means "not yet assigned". Existing ids are kept and push the counter past them.
@@ -67,8 +77,8 @@ public static class DiDSJSONDocumentHelpers
         }
         else if (node.Id >= nextNodeId)
         {
-          // Worked example: counter 1, node ids [0, 5, 0]. The result is [1, 5, 6], the counter
-          // ends at 7, and the map is {0→1, 2→6}.
+          // Worked example: counter 1, node ids [0, 5, 0]. The result is [6, 5, 7], the counter
+          // ends at 8, and the map is {0→6, 2→7}.
           nextNodeId = node.Id + 1;
         }
       }
