@@ -33,7 +33,7 @@ public static class DictionaryRoutines
         // A null comparer keeps the source dictionary's comparer; passing one re-hashes every key,
         // and keys that become equal under it make construction throw.
         return comparer is null
-            ? new Dictionary<TKey, TValue>(source)
+            ? new Dictionary<TKey, TValue>(source, source.Comparer)
             : new Dictionary<TKey, TValue>(source, comparer);
     }
 
