@@ -68,7 +68,7 @@ public class HelperTests
         Assert.Equal(Bits.A | Bits.B | Bits.C, EnumRoutines.ToggleFlag(ac, Bits.B));
         Assert.True(EnumRoutines.HasFlag(ac, Bits.None));
         Assert.False(EnumRoutines.HasFlag(ac, Bits.A | Bits.B));
-        Assert.Throws<OverflowException>(() => EnumRoutines.HasFlag(Signed.Minus, Signed.Minus));
+        Assert.Equal((Signed)0, EnumRoutines.RemoveFlag(Signed.Minus, Signed.Minus));
     }
 
     sealed class Counts : Dictionary<string, int> { }

@@ -230,8 +230,17 @@ namespace Solverex.Base.Types
         private static ulong ToUInt64<TEnum>(TEnum value) where TEnum : struct, Enum
         {
             // Every flag helper goes through this conversion. Members with negative values on
-            // signed underlying types make Convert.ToUInt64 throw OverflowException.
-            return Convert.ToUInt64(value, CultureInfo.InvariantCulture);
+            // signed underlying types are sign-extended into 64-bit space.
+            switch (Type.GetTypeCode(typeof(TEnum)))
+            {
+                case TypeCode.SByte:
+                case TypeCode.Int16:
+                case TypeCode.Int32:
+                case TypeCode.Int64:
+                    return unchecked((ulong)Convert.ToInt64(value, CultureInfo.InvariantCulture));
+                default:
+                    return Convert.ToUInt64(value, CultureInfo.InvariantCulture);
+            }
         }
     }
 }
