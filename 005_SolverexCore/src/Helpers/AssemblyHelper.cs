@@ -16,7 +16,7 @@ namespace Solverex.Core.Helpers
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             get =>
-                Assembly.GetExecutingAssembly().GetName().Version;
+                Assembly.GetCallingAssembly().GetName().Version;
         }
 
         public static void GetAssemblyVersions(Assembly assembly, out string assemblyVersion, out string fileVersion, out string productVersion)
