@@ -6,6 +6,8 @@ public class ExecutionQueue
 {
     private readonly List<SolverexAbstractStandardNode> _queue = [];
 
+    private readonly HashSet<SolverexAbstractStandardNode> _visiting = [];
+
     public Dictionary<string, SolverexAbstractStandardNode> NameLookUp { get; }
 
     public ExecutionQueue(Dictionary<string, SolverexAbstractStandardNode> lookup)
@@ -36,6 +38,8 @@ public class ExecutionQueue
             return;
         }
 
+        if (!_visiting.Add(node)) return;
+
         if (!_queue.Contains(node))
         {
             if (last == null) _queue.Add(node);
@@ -63,5 +67,7 @@ public class ExecutionQueue
 
             if (n.IsProcessorNode()) UpdateNodePosition(node, n);
         }
+
+        _visiting.Remove(node);
     }
 }
