@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using System.Text;
 using System.Linq;
@@ -314,14 +315,14 @@ public static class CustomTextSerializer
         case TypeCode.Single:
         case TypeCode.Double:
         case TypeCode.Decimal:
-            writer.WriteLine(value.ToString());
+            writer.WriteLine(Convert.ToString(value, CultureInfo.InvariantCulture));
             break;
         case TypeCode.String:
             WriteNullableString(writer, (string)value);
             break;
         case TypeCode.DateTime:
             var dt = (DateTime)value;
-            writer.WriteLine(dt.ToBinary().ToString());
+            writer.WriteLine(dt.ToBinary().ToString(CultureInfo.InvariantCulture));
             break;
         default:
             throw new NotSupportedException("Unsupported primitive: " + value.GetType().FullName);
@@ -339,25 +340,25 @@ public static class CustomTextSerializer
         case TypeCode.Boolean:
             return bool.Parse(reader.ReadLine() ?? "false");
         case TypeCode.Byte:
-            return byte.Parse(reader.ReadLine() ?? "0");
+            return byte.Parse(reader.ReadLine() ?? "0", CultureInfo.InvariantCulture);
         case TypeCode.Char:
             return char.Parse(reader.ReadLine() ?? "\0");
         case TypeCode.Double:
-            return double.Parse(reader.ReadLine() ?? "0");
+            return double.Parse(reader.ReadLine() ?? "0", CultureInfo.InvariantCulture);
         case TypeCode.Single:
-            return float.Parse(reader.ReadLine() ?? "0");
+            return float.Parse(reader.ReadLine() ?? "0", CultureInfo.InvariantCulture);
         case TypeCode.Int16:
-            return short.Parse(reader.ReadLine() ?? "0");
+            return short.Parse(reader.ReadLine() ?? "0", CultureInfo.InvariantCulture);
         case TypeCode.Int32:
-            return int.Parse(reader.ReadLine() ?? "0");
+            return int.Parse(reader.ReadLine() ?? "0", CultureInfo.InvariantCulture);
         case TypeCode.Int64:
-            return long.Parse(reader.ReadLine() ?? "0");
+            return long.Parse(reader.ReadLine() ?? "0", CultureInfo.InvariantCulture);
         case TypeCode.Decimal:
-            return decimal.Parse(reader.ReadLine() ?? "0");
+            return decimal.Parse(reader.ReadLine() ?? "0", CultureInfo.InvariantCulture);
         case TypeCode.String:
             return ReadNullableString(reader) ?? "";
         case TypeCode.DateTime:
-            return DateTime.FromBinary(long.Parse(reader.ReadLine() ?? "0"));
+            return DateTime.FromBinary(long.Parse(reader.ReadLine() ?? "0", CultureInfo.InvariantCulture));
         default:
             throw new NotSupportedException($"Unsupported primitive TypeCode: {typeCode}");
         }
