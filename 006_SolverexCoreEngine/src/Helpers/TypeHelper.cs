@@ -501,7 +501,9 @@ public static class TypeHelper
         if (typeof(System.Collections.IList).IsAssignableFrom(inputType) ||
             typeof(System.Collections.ICollection).IsAssignableFrom(inputType))
         {
-            return typeof(System.Collections.IEnumerable).IsAssignableFrom(inputType);
+            var listElementType = GetElementTypeForIList(inputType);
+            return typeof(System.Collections.IEnumerable).IsAssignableFrom(inputType) &&
+                   listElementType != null && IsElementSimpleEnough(listElementType);
         }
 
         // "Modifiable" check: must be enumerable + known BCL generic collection interfaces.
