@@ -981,6 +981,7 @@ public sealed class DrawingCanvas : IGeometrySink
     {
         var inner = paint.Clone();
         inner.ImageFilter = null;
+        inner.BlendMode = BlendMode.SrcOver;
 
         // Stroke outlines extend beyond the geometry; include the stroke radius when computing the filter input.
         var geometryBounds = path.Bounds;
@@ -1019,9 +1020,9 @@ public sealed class DrawingCanvas : IGeometrySink
         }
 
         var filtered = paint.ImageFilter.Apply(input);
-        // The filtered result is blended over with full alpha; the paint's blend mode and alpha
-        // were already used when drawing into the temporary surface.
-        compositeLayerPixels(filtered, BlendMode.SrcOver, 255, null);
+        // The filtered result is blended with the paint's blend mode at full alpha; the paint's
+        // alpha was already used when drawing into the temporary surface.
+        compositeLayerPixels(filtered, paint.BlendMode, 255, null);
     }
 
     private void compositeLayer(CanvasLayer layer)
