@@ -215,10 +215,10 @@ public readonly struct RectF : IEquatable<RectF>
     public RectI Round()
     {
         return new RectI(
-            (int)MathF.Round(Left),
-            (int)MathF.Round(Top),
-            (int)MathF.Round(Right),
-            (int)MathF.Round(Bottom));
+            (int)MathF.Floor(Left + 0.5f),
+            (int)MathF.Floor(Top + 0.5f),
+            (int)MathF.Floor(Right + 0.5f),
+            (int)MathF.Floor(Bottom + 0.5f));
     }
 
     public bool Equals(RectF other)
