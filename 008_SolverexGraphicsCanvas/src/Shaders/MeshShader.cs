@@ -96,9 +96,9 @@ public sealed partial class MeshShader : Shader
             _deviceToLocal = deviceToLocal;
             _affine = localToDevice.IsAffine;
             _paintAlpha = paintAlpha;
-            // Opacity also needs full paint alpha, since Scale would otherwise lower every pixel's
-            // alpha.
-            _opaque = shader.IsOpaque && paintAlpha == 255;
+            // Pixels that no triangle or neighbour search covers are written transparent, so the
+            // context cannot promise opaque output even with opaque colours and full paint alpha.
+            _opaque = false;
 
             int triangles = geometry.TriangleCount;
             _state.EnsureTriangles(triangles);
