@@ -23,9 +23,9 @@ internal sealed class GradientRamp
     {
         _tileMode = tileMode;
         _table = new ColorElement[Resolution];
-        // This starts as the paint-alpha test, and any entry with partial alpha clears it during
-        // the loop below.
-        IsOpaque = paintAlpha == 255;
+        // This starts as the paint-alpha test, false for decal since it leaves pixels outside
+        // [0, 1] transparent, and any entry with partial alpha clears it during the loop below.
+        IsOpaque = paintAlpha == 255 && tileMode != ShaderTileMode.Decal;
         for (int i = 0; i < Resolution; ++i)
         {
             float t = i / (float)(Resolution - 1);
@@ -37,7 +37,7 @@ internal sealed class GradientRamp
         }
     }
 
-    /// <summary>True when no table entry has partial alpha and the paint's flat alpha is 255.</summary>
+    /// <summary>True when no table entry has partial alpha, the paint's flat alpha is 255 and the tile mode is not decal.</summary>
     internal bool IsOpaque { get; }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
