@@ -104,6 +104,11 @@ public sealed class TwoPointConicalGradientShader : GradientShader
                     }
                     // With a = 0 the equation becomes −2b·t + c = 0, so t = c / (2b).
                     t = c / (2f * b);
+                    if (_startRadius + t * _radiusDelta < 0f)
+                    {
+                        output[i] = default;  // No valid radius.
+                        continue;
+                    }
                 }
                 else
                 {
