@@ -424,17 +424,18 @@ public sealed class TextBlock
             // The opportunity array is indexed by each item's first source index. Items inside the
             // same cluster therefore share one break decision.
             BreakOpportunity opportunity = opportunities[item.ClusterStart];
+            bool continuesCluster = i > 0 && items[i - 1].ClusterStart == item.ClusterStart;
 
             // Mandatory breaks (C3): end the line before this item.
-            if (opportunity == BreakOpportunity.Mandatory && i > startIndex)
+            if (opportunity == BreakOpportunity.Mandatory && i > startIndex && !continuesCluster)
             {
                 lines.Add((startIndex, i - startIndex, HardBreak: true));
                 startIndex = i;
-                width = 0;
-                visibleWidth = 0;
+                width = FirstLineIndent;
+                visibleWidth = FirstLineIndent;
                 lastOpportunity = -1;
             }
-            else if (opportunity == BreakOpportunity.Allowed && i > startIndex)
+            else if (opportunity == BreakOpportunity.Allowed && i > startIndex && !continuesCluster)
             {
                 lastOpportunity = i;
             }
@@ -445,7 +446,7 @@ public sealed class TextBlock
 
             // The first item on a line is never moved down, so an item wider than the whole line
             // still sits on a line of its own instead of looping.
-            if (canWrap && newWidth > lineWidth && i > startIndex)
+            if (canWrap && newWidth > lineWidth && i > startIndex && !item.IsSpace)
             {
                 // Overflow (C9): break at the last opportunity on this line, else, when
                 // wrapping by character, mid-word; otherwise the item waits for the next line.
@@ -593,7 +594,7 @@ public sealed class TextBlock
             bool isLastLine = lineIndex == rawLines.Count - 1 || lines.Count + 1 >= lineCap;
             lines.Add(BuildLine(source, items, segmentFonts, glyphs,
                 first, count, baseline, top, bottom, raw.HardBreak, isLastLine,
-                lineIndex == 0, paragraphLevel, reorders, textAscent, textDescent, textXHeight));
+                lineIndex == 0 || rawLines[lineIndex - 1].HardBreak, paragraphLevel, reorders, textAscent, textDescent, textXHeight));
             maxWidth = MathF.Max(maxWidth, lines[^1].Width);
             y = bottom;
         }
@@ -972,9 +973,16 @@ public sealed class TextBlock
         {
             glyphs.RemoveRange(cut + 1, discarded);
             line.GlyphCount -= discarded;
-            // Discarded glyphs are taken off the last run's count only, even when they belonged to
-            // earlier runs.
-            lastRun.GlyphCount = Math.Max(0, lastRun.GlyphCount - discarded);
+            // Discarded glyphs are taken off the runs that held them, last run first.
+            int remaining = discarded;
+            for (int r = lineRuns.Count - 1; r >= 0 && remaining > 0; r--)
+            {
+                int removed = Math.Min(lineRuns[r].GlyphCount, remaining);
+                lineRuns[r].GlyphCount -= removed;
+                remaining -= removed;
+            }
+            // The last run's range ends right after the kept glyphs, so the ellipsis glyphs fall inside it.
+            lastRun.GlyphStart = cut + 1 - lastRun.GlyphCount;
         }
 
         // When every glyph was discarded, the ellipsis starts at the line's left edge.

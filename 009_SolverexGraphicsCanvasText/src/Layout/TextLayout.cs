@@ -106,7 +106,7 @@ public sealed class PlacedRun
     public required Font Font { get; init; }
 
     /// <summary>First glyph index in the parent line's glyph span.</summary>
-    public required int GlyphStart { get; init; }
+    public required int GlyphStart { get; set; }
 
     /// <summary>Number of glyphs in this run.</summary>
     public required int GlyphCount { get; set; }
