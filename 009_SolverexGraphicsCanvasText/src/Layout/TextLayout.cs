@@ -423,14 +423,14 @@ public sealed class TextLayoutResult
                         : TextSegmentation.PreviousWordBoundary(text.AsSpan(), index));
 
             case NavigationGranularity.LineBoundary:
-                // Moving forward lands on SourceStart + SourceLength, which includes any trailing
-                // line break, so the caret goes past the newline.
+                // Moving forward lands before any trailing line break, so the caret stays on the
+                // current line instead of going past the newline.
                 TextLine? currentLine = GetLineAt(index);
                 if (currentLine is null)
                     return position;
 
                 if (forward)
-                    return new CaretPosition(currentLine.SourceStart + currentLine.SourceLength);
+                    return new CaretPosition(currentLine.SourceStart + TrimmedLength(currentLine));
                 else
                     return new CaretPosition(currentLine.SourceStart);
 
@@ -507,6 +507,10 @@ public sealed class TextLayoutResult
         }
 
         int lineIndex = GetLineIndexAt(position.SourceIndex);
+        // A trailing-edge position at the end of the previous line belongs to that line.
+        if (position.AtTrailingEdge && lineIndex > 0
+            && position.SourceIndex == Lines[lineIndex - 1].SourceStart + Lines[lineIndex - 1].SourceLength)
+            lineIndex--;
         TextLine line = Lines[lineIndex];
 
         for (int i = line.GlyphStart; i < line.GlyphStart + line.GlyphCount; i++)
