@@ -315,6 +315,7 @@ public sealed class GposTable : OpenTypeLayoutTable
         else
         {
             buffer[position].XAdvance = entryX + buffer[position].XOffset;
+            buffer[nextPosition].XAdvance -= exitX + buffer[nextPosition].XOffset;
             buffer[nextPosition].XOffset -= exitX;
         }
         // The vertical offset is assigned rather than added, so the following glyph is placed only
