@@ -98,6 +98,7 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
             return false;
         }
         int lookupType = GetLookupType(lookupIndex);
+        int countBefore = buffer.Count;
         foreach (OpenTypeReader sub in GetSubTables(lookupIndex))
         {
             int t = lookupType;
@@ -122,6 +123,10 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
             };
             if (applied)
             {
+                if (t == 2)
+                {
+                    consumed = buffer.Count - countBefore + 1;
+                }
                 return true;
             }
         }
@@ -224,6 +229,7 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
         in GlyphIterator iterator, int position, int depth, int featureValue, out int consumed)
     {
         consumed = 1;
+        int countBefore = buffer.Count;
         int format = table.ReadUInt16(0);
         switch (format)
         {
@@ -269,8 +275,8 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
                         ApplyNestedLookups(rule, 4 + (glyphCount - 1) * 2, nestedCount,
                             buffer, gdef, positions, depth, featureValue);
                         // All matched input glyphs count as consumed, so the caller moves past the
-                        // whole sequence.
-                        consumed = glyphCount;
+                        // whole sequence as it stands after the nested lookups.
+                        consumed = positions[positions.Length - 1] - position + 1 + buffer.Count - countBefore;
                         return true;
                     }
                 }
@@ -323,7 +329,7 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
                     {
                         ApplyNestedLookups(rule, 4 + (glyphCount - 1) * 2, nestedCount,
                             buffer, gdef, positions, depth, featureValue);
-                        consumed = glyphCount;
+                        consumed = positions[positions.Length - 1] - position + 1 + buffer.Count - countBefore;
                         return true;
                     }
                 }
@@ -353,7 +359,7 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
                     }
                 }
                 ApplyNestedLookups(table, 6 + glyphCount * 2, nestedCount, buffer, gdef, positions, depth, featureValue);
-                consumed = glyphCount;
+                consumed = positions[positions.Length - 1] - position + 1 + buffer.Count - countBefore;
                 return true;
             }
             default:
@@ -362,7 +368,7 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
     }
 
     /// <summary>
-    /// Runs the nested lookup records of a matched rule, last record first, each at its
+    /// Runs the nested lookup records of a matched rule in the order given, each at its
     /// position in the matched input sequence.
     /// </summary>
     void ApplyNestedLookups(OpenTypeReader rule, int recordOffset, int recordCount, GlyphBuffer buffer,
@@ -374,9 +380,10 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
         {
             return;
         }
-        // Records run last to first. A record that changes the number of glyphs shifts later
-        // positions, but the positions recorded before it stay valid.
-        for (int r = recordCount - 1; r >= 0; r--)
+        // Records run in the order given. A record that changes the number of glyphs shifts the
+        // recorded positions after its target by the same amount.
+        int[] positions = sequence.ToArray();
+        for (int r = 0; r < recordCount; r++)
         {
             int sequenceIndex = rule.ReadUInt16(recordOffset + r * 4);
             int nestedLookup = rule.ReadUInt16(recordOffset + r * 4 + 2);
@@ -384,7 +391,7 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
             {
                 continue;
             }
-            int target = sequence[sequenceIndex];
+            int target = positions[sequenceIndex];
             // A target may fall outside the buffer after earlier records have resized it; such
             // records are skipped.
             if ((uint)target >= (uint)buffer.Count)
@@ -395,7 +402,19 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
             int markSet = (flags & LookupFlags.UseMarkFilteringSet) != 0
                 ? GetMarkFilteringSet(nestedLookup) : 0;
             var nestedIterator = new GlyphIterator(buffer, flags, gdef, markSet);
+            int before = buffer.Count;
             ApplyAt(nestedLookup, buffer, gdef, in nestedIterator, target, depth + 1, featureValue, out _);
+            int delta = buffer.Count - before;
+            if (delta != 0)
+            {
+                for (int k = 0; k < positions.Length; k++)
+                {
+                    if (positions[k] > target)
+                    {
+                        positions[k] += delta;
+                    }
+                }
+            }
         }
     }
 
