@@ -13,10 +13,10 @@ namespace Solverex.Graphics.Canvas.Text.Shaping;
 public sealed class TextShaper
 {
     /// <summary>
-    /// Keyed by code point and primary family; a null value records that no fallback exists, so the
-    /// font manager is asked only once per pair.
+    /// Keyed by code point, primary family and style; a null value records that no fallback exists,
+    /// so the font manager is asked only once per key.
     /// </summary>
-    private readonly Dictionary<(int CodePoint, string FamilyName), Typeface?> _fallbackCache = new();
+    private readonly Dictionary<(int CodePoint, string FamilyName, FontStyle Style), Typeface?> _fallbackCache = new();
     private readonly GlyphBuffer _buffer = new();
     private readonly List<int> _codePoints = [];
     private readonly List<int> _clusters = [];
@@ -408,7 +408,7 @@ public sealed class TextShaper
         if (primary.GetGlyphIndex(codePoint) != 0 || !EnableFallback || IsInvisible(codePoint))
             return primary;
 
-        var key = (codePoint, primary.FamilyName);
+        var key = (codePoint, primary.FamilyName, primary.Style);
         if (_fallbackCache.TryGetValue(key, out var cached))
             return cached ?? primary;
 
