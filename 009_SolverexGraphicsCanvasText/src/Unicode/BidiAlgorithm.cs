@@ -509,7 +509,7 @@ public sealed class BidiAlgorithm
                 int last = current[^1];
                 // A sequence continues only while a run ends in an isolate initiator whose
                 // matching PDI starts a later run.
-                if (!UnicodeData.IsIsolateInitiator(_classes[last])) break;
+                if (!UnicodeData.IsIsolateInitiator(_originalClasses[last])) break;
                 int pdi = _matchingPdi[last];
                 if (pdi >= _length || !runByStart.TryGetValue(pdi, out int next) || used[next]) break;
                 currentRun = next;
