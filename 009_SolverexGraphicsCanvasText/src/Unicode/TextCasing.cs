@@ -190,9 +190,9 @@ public static partial class TextCasing
         var index = start;
         while (index < end)
         {
-            // The pair test is bounded by end, not text.Length, so a range ending between two
-            // halves treats the high surrogate as a lone unit.
-            var high = char.IsHighSurrogate(text[index]) && index + 1 < end && char.IsLowSurrogate(text[index + 1]);
+            // The pair test looks past end up to text.Length, so a range ending between two
+            // halves still converts the whole code point.
+            var high = char.IsHighSurrogate(text[index]) && index + 1 < text.Length && char.IsLowSurrogate(text[index + 1]);
             var length = high ? 2 : 1;
             // A lone surrogate is passed as its own code unit value; ConvertFromUtf32 in LowerOf
             // and UpperOf may throw on such a value.
@@ -297,8 +297,8 @@ public static partial class TextCasing
         var index = start;
         while (index < end)
         {
-            // Surrogate units are not letters when tested one at a time, so astral letters split
-            // words and are skipped here.
+            // Astral letters are tested as whole code points at their high surrogate; a lone low
+            // surrogate is not a word character and is skipped here.
             if (!IsWordCharacter(text, index))
             {
                 index++;
@@ -310,10 +310,10 @@ public static partial class TextCasing
             // at the range edge ends the word there.
             while (index < end && (IsWordCharacter(text, index) || IsJoiningApostrophe(text, index, end)))
             {
-                index++;
+                index += char.IsSurrogatePair(text, index) ? 2 : 1;
             }
 
-            yield return (wordStart, index);
+            yield return (wordStart, Math.Min(index, end));
         }
     }
 
