@@ -43,6 +43,7 @@ public class Chart : Widget
     private readonly List<ChartSeries> _series = new();
     private readonly List<string> _categories = new();
     private int _hoverIndex = -1;
+    private RectF _plotArea;
 
     /// <summary>Raised when a point or slice is activated.</summary>
     public event Action<int>? CategoryActivated;
@@ -226,7 +227,7 @@ public class Chart : Widget
         Font axisFont = painter.Fonts.Get(TextScale.Caption);
 
         // Title, then legend, are cut from the content before the plot is laid out, so both reduce
-        // the plot area; the hit test in CategoryAt still uses the full content bounds.
+        // the plot area; the resulting area is kept for the hit test in CategoryAt.
         if (Title.Length > 0)
         {
             RectF header = content.CutTop(24, out content);
@@ -241,6 +242,7 @@ public class Chart : Widget
 
         if (Kind is ChartKind.Pie or ChartKind.Donut)
         {
+            _plotArea = content;
             DrawPie(painter, content, axisFont);
             return;
         }
@@ -254,6 +256,7 @@ public class Chart : Widget
         RectF categoryStrip = _categories.Count > 0 && ShowAxes ? content.CutBottom(18, out content) : RectF.Empty;
         RectF axisStrip = axisWidth > 0 ? content.CutLeft(axisWidth, out content) : RectF.Empty;
         RectF plot = content;
+        _plotArea = plot;
 
         if (ShowGrid || ShowAxes)
         {
@@ -452,7 +455,7 @@ public class Chart : Widget
         float slot = plot.Width / length;
         // Zero is clamped into the range so bars grow from the nearest edge when the range
         // excludes zero.
-        float baseline = ValueToY(plot, Math.Clamp(0, minimum, maximum), minimum, maximum);
+        float baseline = ValueToY(plot, Math.Max(minimum, Math.Min(0, maximum)), minimum, maximum);
         for (int i = 0; i < length; i++)
         {
             RectF cell = RectF.FromXYWH(plot.Left + slot * i, plot.Top, slot, plot.Height);
@@ -620,13 +623,13 @@ public class Chart : Widget
         {
             return -1;
         }
+        RectF area = _plotArea.IsEmpty ? content : _plotArea;
         if (Kind is ChartKind.Pie or ChartKind.Donut)
         {
-            Vector2 offset = point - content.Center;
-            // The radius must match DrawPie's 0.42 factor, but it is measured on the full content
-            // bounds. DrawPie uses bounds already reduced by the title and legend strips, so hits
-            // can drift from the drawn slices when those strips are shown.
-            float radius = MathF.Min(content.Width, content.Height) * 0.42f;
+            Vector2 offset = point - area.Center;
+            // The radius must match DrawPie's 0.42 factor, measured on the same bounds DrawPie
+            // used after the title and legend strips were cut.
+            float radius = MathF.Min(area.Width, area.Height) * 0.42f;
             if (offset.Length() > radius)
             {
                 return -1;
@@ -665,10 +668,10 @@ public class Chart : Widget
             }
             return -1;
         }
-        // Cartesian hits divide the full content width into equal slots, clamped to a valid index.
+        // Cartesian hits divide the plot width into equal slots, clamped to a valid index.
         // This matches bar slots but not line points, which sit on slot edges.
-        float slot = content.Width / length;
-        return Math.Clamp((int)((point.X - content.Left) / slot), 0, length - 1);
+        float slot = area.Width / length;
+        return Math.Clamp((int)((point.X - area.Left) / slot), 0, length - 1);
     }
 }
 
