@@ -114,13 +114,16 @@ public static class Colors
         if (over.Alpha == 0) return under;
         if (over.Alpha == 255) return over;
 
-        // Each channel is over·a + under·(1 − a). White at alpha 128 over black gives 128.
+        // Each channel is (over·a + under·ua·(1 − a)) / outA, where outA = a + ua·(1 − a). White at
+        // alpha 128 over opaque black gives 128.
         float a = over.Alpha / 255f;
+        float ub = under.Alpha / 255f * (1f - a);
+        float outA = a + ub;
         return new ColorElement(
-            (byte)MathF.Round(over.Red * a + under.Red * (1f - a)),
-            (byte)MathF.Round(over.Green * a + under.Green * (1f - a)),
-            (byte)MathF.Round(over.Blue * a + under.Blue * (1f - a)),
-            under.Alpha);
+            (byte)MathF.Round((over.Red * a + under.Red * ub) / outA),
+            (byte)MathF.Round((over.Green * a + under.Green * ub) / outA),
+            (byte)MathF.Round((over.Blue * a + under.Blue * ub) / outA),
+            (byte)MathF.Round(outA * 255f));
     }
 
     /// <summary>Moves toward white by <paramref name="amount"/> in [0, 1] in sRGB space.</summary>
