@@ -251,6 +251,7 @@ public class DataTable<T> : Widget
         Array.Sort(order, comparison);
 
         _selected.Clear();
+        int focused = _focusedRow, anchor = _rangeAnchor;
         // The selected index set is rebuilt from the permutation: the row that moved from
         // order[target] to target keeps its selected flag, so the same rows remain selected after
         // the sort.
@@ -258,6 +259,8 @@ public class DataTable<T> : Widget
         {
             _rows[target] = rows[order[target]];
             if (selected[order[target]]) _selected.Add(target);
+            if (order[target] == focused) _focusedRow = target;
+            if (order[target] == anchor) _rangeAnchor = target;
         }
     }
 
@@ -755,7 +758,7 @@ public class DataTable<T> : Widget
             case ShadowKey.Home: next = 0; break;
             case ShadowKey.End: next = _rows.Count - 1; break;
             case ShadowKey.Enter:
-                if (_focusedRow >= 0) RowActivated?.Invoke(_rows[_focusedRow]);
+                if (_focusedRow >= 0 && _focusedRow < _rows.Count) RowActivated?.Invoke(_rows[_focusedRow]);
                 context.Input.Consume(key.Key); return;
             case ShadowKey.A when key.Command && SelectionMode == SelectionMode.Extended:
                 _selected.Clear();
