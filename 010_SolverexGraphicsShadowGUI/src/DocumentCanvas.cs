@@ -348,7 +348,7 @@ public class DocumentCanvas : Widget
         return Math.Clamp(origin, low, MathF.Max(low, high));
     }
 
-    float CoerceZoom(float zoom) => Math.Clamp(zoom, _minZoom, _maxZoom);
+    float CoerceZoom(float zoom) => Math.Clamp(zoom, _minZoom, MathF.Max(_minZoom, _maxZoom));
 
     /// <summary>
     ///     Set the viewport directly. The single place the origin and zoom change,
