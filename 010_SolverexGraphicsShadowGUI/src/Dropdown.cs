@@ -333,6 +333,7 @@ public class Dropdown<T> : Widget, IChoiceField
     {
         private readonly Dropdown<T> _owner;
         private readonly ListView<T> _list;
+        private bool _moving;
 
         public DropdownOverlay(Dropdown<T> owner)
         {
@@ -350,9 +351,16 @@ public class Dropdown<T> : Widget, IChoiceField
             // pre-highlight does not commit.
             _list.SelectedIndex = owner._selectedIndex;
             _list.ItemActivated += _ => Commit();
-            // Every change to the list's selection commits, which includes MoveHighlight from the
-            // field's Up and Down keys.
-            _list.SelectionChanged += _ => Commit();
+            // A change to the list's selection commits, except a MoveHighlight from the field's Up
+            // and Down keys or a key other than Space in the focused list, which only moves the
+            // highlight; Enter activates the row, which commits.
+            _list.SelectionChanged += _ =>
+            {
+                if (!_moving && App.Input.KeyStrokes.All(k => k.Key == ShadowKey.Space))
+                {
+                    Commit();
+                }
+            };
             Content = _list;
             Placement = PopupPlacement.Below;
             CloseOnClickOutside = true;
@@ -388,7 +396,15 @@ public class Dropdown<T> : Widget, IChoiceField
                 return;
             }
 
-            _list.SelectedIndex = Math.Clamp(_list.SelectedIndex + delta, 0, _list.Items.Count - 1);
+            _moving = true;
+            try
+            {
+                _list.SelectedIndex = Math.Clamp(_list.SelectedIndex + delta, 0, _list.Items.Count - 1);
+            }
+            finally
+            {
+                _moving = false;
+            }
         }
 
         private void Commit()
