@@ -61,7 +61,7 @@ public sealed class FileDialog : WidgetOverlay {
     string _query = string.Empty;
     bool _showHidden;
     bool _completed;
-    readonly TaskCompletionSource<string[]> _completion = new();
+    TaskCompletionSource<string[]> _completion = new();
 
     public FileDialog(FileDialogMode mode, FileDialogRequest? request = null) {
         _mode = mode;
@@ -106,6 +106,11 @@ public sealed class FileDialog : WidgetOverlay {
     public override void OnOpen(ShadowContext context) {
         // Should only build the first time this dialog is opened - followupe calls will just reuse the value
         Content ??= BuildContent(context);
+
+        // A reopened dialog starts a fresh result
+        _completed = false;
+        if (_completion.Task.IsCompleted)
+            _completion = new();
 
         MaximumSize = OuterSize(context);
         base.OnOpen(context);
