@@ -326,7 +326,7 @@ namespace Solverex.Graphics.ShadowGUI
         }
 
         /// <summary>Whether the key is held.</summary>
-        public bool KeyDown(ShadowKey key) => !_keyboardCaptured && _keysDown.Contains(key);
+        public bool KeyDown(ShadowKey key) => !IsConsumed(key) && _keysDown.Contains(key);
 
         /// <summary>
         /// Whether the key is held, ignoring keyboard capture.
