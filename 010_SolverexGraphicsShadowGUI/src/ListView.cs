@@ -31,9 +31,10 @@ public class ListView<T> : Widget
         _items.Clear();
         _items.AddRange(items);
         _selected.Clear();
-        // Replacing the items drops the selection and anchor stays stale; focus starts on the
+        // Replacing the items drops the selection; focus and anchor start on the
         // first row so keyboard navigation works at once.
         _focusedIndex = _items.Count > 0 ? 0 : -1;
+        _rangeAnchor = _focusedIndex;
         _scroll.Snap(0);
         Refresh();
     }
