@@ -20,6 +20,7 @@ public sealed class MenuOverlay : Overlay
     private float _width, _height;
     private int _highlighted = -1;
     private double _hoverAt = double.PositiveInfinity;
+    private Vector2 _lastPointer;
     private bool _anyThumbnail;
     private TooltipOverlay? _itemTooltip;
 
@@ -194,7 +195,7 @@ public sealed class MenuOverlay : Overlay
         // A hovered row with a nested menu opens it after 0.22 seconds of dwell, sooner than the
         // 0.55 tooltip delay; the index check keeps the same submenu from being reopened every
         // frame.
-        if (_highlighted >= 0 && _highlighted < _items.Count && _items[_highlighted].HasSubMenu
+        if (_highlighted >= 0 && _highlighted < _items.Count && _items[_highlighted].HasSubMenu && _items[_highlighted].IsEnabled
             && _submenuIndex != _highlighted && context.Time - _hoverAt > 0.22) OpenSubmenu(_highlighted, context);
         return changed;
     }
@@ -292,7 +293,9 @@ public sealed class MenuOverlay : Overlay
         if (inThisMenu)
         {
             int hit = ItemAt(input.PointerPosition);
-            if (hit != _highlighted)
+            bool pointerMoved = input.PointerPosition != _lastPointer;
+            _lastPointer = input.PointerPosition;
+            if (hit != _highlighted && pointerMoved)
             {
                 ClearItemTooltip();
                 _highlighted = hit;
