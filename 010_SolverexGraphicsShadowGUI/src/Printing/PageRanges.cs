@@ -51,6 +51,12 @@ public static class PageRanges
 
             if (index > start)
             {
+                // A number with no dash before it begins a new segment, so "1 5" gives pages 1 and 5.
+                if (numbers.Count > 0 && !openEnded)
+                {
+                    Join(numbers, pages, pageCount);
+                    numbers.Clear();
+                }
                 numbers.Add((int)number);
                 openEnded = false;
             }
