@@ -729,8 +729,9 @@ namespace Solverex.Graphics.ShadowGUI
             for (int side = -1; side <= 1; side += 2)
             {
                 // The trailing pass starts at step 0 and the leading pass at step 1, so the
-                // content-start mark is drawn once. 200 steps in each direction bound the loop.
-                for (int step = side < 0 ? 1 : 0; step < 200; step++)
+                // content-start mark is drawn once. The page's length in strides bounds the loop.
+                var steps = (int)MathF.Ceiling((MathF.Abs(PageExtent) + MathF.Abs(ContentStart)) / stride) + 2;
+                for (int step = side < 0 ? 1 : 0; step < steps; step++)
                 {
                     var at = ContentStart + side * step * stride;
                     // Marks stop one stride beyond either end of the page. That leaves room for
@@ -784,7 +785,7 @@ namespace Solverex.Graphics.ShadowGUI
                     // Example in inches at zoom 1: the gap is 96 pixels, and 96 / 8 = 12 keeps 8
                     // divisions. At zoom 0.25 the gap is 24, so 24 / 8 = 3 halves to 4 divisions,
                     // 6 pixels apart.
-                    for (var gap = MathF.Abs(DocumentToLocal(at + side * stride) - local);
+                    for (var gap = MathF.Abs(DocumentToLocal(at + stride) - local);
                          divisions > 1 && gap / divisions < 4 * scale;
                          divisions /= 2)
                     {
@@ -792,7 +793,7 @@ namespace Solverex.Graphics.ShadowGUI
 
                     for (int subdivision = 1; subdivision < divisions; subdivision++)
                     {
-                        var subAt = at + side * subdivision * stride / divisions;
+                        var subAt = at + subdivision * stride / divisions;
                         var subLocal = DocumentToLocal(subAt);
                         if (subLocal < from || subLocal > to)
                         {
@@ -832,7 +833,7 @@ namespace Solverex.Graphics.ShadowGUI
                 var stop = _tabStops[index];
                 var at = DocumentToLocal(ContentStart + stop.Position);
                 // Stops beyond the ruler's ends, give or take a glyph's half-width, are skipped.
-                if (at < Bounds.Left - size || at > Bounds.Right + size)
+                if (at < (horizontal ? Bounds.Left : Bounds.Top) - size || at > (horizontal ? Bounds.Right : Bounds.Bottom) + size)
                 {
                     continue;
                 }
