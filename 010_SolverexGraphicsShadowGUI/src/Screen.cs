@@ -804,6 +804,13 @@ public abstract class Screen : IDisposable
 		{
 			this._root = next;
 			this._router.Root = next;
+
+			if (!this._entered)
+			{
+				this._entered = true;
+				this.OnEnter();
+			}
+
 			this.App!.DamageAll();
 			return;
 		}
