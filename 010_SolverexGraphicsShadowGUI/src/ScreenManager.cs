@@ -58,15 +58,14 @@ public sealed class ScreenManager : IDisposable
 			// disposed.
 			existing.RaiseExit();
 
-			if (!ReferenceEquals(existing, screen))
+			if (!ReferenceEquals(existing, screen) && !ReferenceEquals(existing, previous))
 				existing.Dispose();
 		}
 
 		this._stack.Clear();
 		this.Attach(screen);
 		this._stack.Add(screen);
-		// The old top screen is already disposed when it was on the stack, so the transition draws
-		// a disposed screen or skips it.
+		// The old top screen is left to the transition, which disposes it when it ends or at once.
 		this.BeginTransition(previous, transition, forward: true);
 		this.CurrentChanged?.Invoke(screen);
 	}
