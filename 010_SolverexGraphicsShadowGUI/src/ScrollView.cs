@@ -52,6 +52,7 @@ namespace Solverex.Graphics.ShadowGUI
             get => new(_offsetX.Value, _offsetY.Value);
             set
             {
+                Vector2 before = new(_offsetX.Target, _offsetY.Target);
                 _offsetX.Target = value.X;
                 _offsetY.Target = value.Y;
                 ClampTargets();
@@ -61,6 +62,8 @@ namespace Solverex.Graphics.ShadowGUI
                     _offsetY.Snap(_offsetY.Target);
                 }
                 InvalidateArrange();
+                if (System.MathF.Abs(_offsetX.Target - before.X) >= 0.01f || System.MathF.Abs(_offsetY.Target - before.Y) >= 0.01f)
+                    Scrolled?.Invoke(new Vector2(_offsetX.Target, _offsetY.Target));
             }
         }
 
@@ -404,8 +407,10 @@ namespace Solverex.Graphics.ShadowGUI
                 // travel is 2 units per pixel; the floor of 1 avoids division by zero.
                 float travel = System.MathF.Max(1f, track.Height - thumbHeight);
                 float contentTravel = MaximumOffset.Y / travel;
+                float before = _offsetY.Target;
                 _offsetY.Target = System.Math.Clamp(_dragOffsetStart + (point.Y - _dragStart) * contentTravel, 0f, MaximumOffset.Y);
                 _offsetY.Snap(_offsetY.Target); // Dragging is immediate, never gliding.
+                if (System.MathF.Abs(_offsetY.Target - before) >= 0.01f) Scrolled?.Invoke(new Vector2(_offsetX.Target, _offsetY.Target));
                 InvalidateArrange();
                 InvalidateVisual();
             }
@@ -415,8 +420,10 @@ namespace Solverex.Graphics.ShadowGUI
                 float thumbWidth = HorizontalThumb(track).Width;
                 float travel = System.MathF.Max(1f, track.Width - thumbWidth);
                 float contentTravel = MaximumOffset.X / travel;
+                float before = _offsetX.Target;
                 _offsetX.Target = System.Math.Clamp(_dragOffsetStart + (point.X - _dragStart) * contentTravel, 0f, MaximumOffset.X);
                 _offsetX.Snap(_offsetX.Target);
+                if (System.MathF.Abs(_offsetX.Target - before) >= 0.01f) Scrolled?.Invoke(new Vector2(_offsetX.Target, _offsetY.Target));
                 InvalidateArrange();
                 InvalidateVisual();
             }
