@@ -46,6 +46,7 @@ public sealed class SegmentedControl : Widget
         // Resetting to 0 leaves Selected null until segments are added again, since Selected
         // checks the index against the count.
         _selectedIndex = 0;
+        _indicator.Target = 0;
         InvalidateMeasure();
     }
 
@@ -68,6 +69,7 @@ public sealed class SegmentedControl : Widget
         // The selection is clamped without raising SelectionChanged, even if shrinking the list
         // moved it.
         _selectedIndex = Math.Clamp(_selectedIndex, 0, Math.Max(0, _segments.Count - 1));
+        _indicator.Target = _selectedIndex;
         InvalidateMeasure();
     }
 
