@@ -131,7 +131,7 @@ public sealed class ShadowCursor
     /// hotspot at <paramref name="pointer"/>.
     /// </summary>
     public RectF BoundsAt(Vector2 pointer) => RectF.FromXYWH(
-        pointer.X - Hotspot.X, pointer.Y - Hotspot.Y, Width, Height);
+        pointer.X - Hotspot.X / Scale, pointer.Y - Hotspot.Y / Scale, Width / Scale, Height / Scale);
 
     /// <summary>Which frame is up <paramref name="seconds"/> into the animation.</summary>
     public int FrameIndexAt(double seconds)
