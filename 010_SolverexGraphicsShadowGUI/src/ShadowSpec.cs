@@ -42,7 +42,7 @@ public readonly record struct ShadowSpec : IEquatable<ShadowSpec>
     }
 
     /// <summary>True when the shadow contributes something observable.</summary>
-    public bool IsVisible => Strength > 0.001f && (Blur > 0f || Spread > 0f);
+    public bool IsVisible => Strength > 0.001f && (Blur > 0f || Spread > 0f || OffsetY != 0f);
 
     /// <summary>
     /// All-zero spec; IsVisible is false for it, and Scaled by any factor keeps it invisible
