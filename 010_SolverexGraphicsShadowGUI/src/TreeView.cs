@@ -271,6 +271,13 @@ namespace Solverex.Graphics.ShadowGUI
         public override bool Update(float deltaSeconds)
         {
             bool activity = base.Update(deltaSeconds);
+            // Rows or size may have shrunk since the target was set, so keep it in range.
+            float clampedTarget = Math.Clamp(_scroll.Target, 0f, MaximumScroll);
+            if (clampedTarget != _scroll.Target)
+            {
+                _scroll.Target = clampedTarget;
+                activity = true;
+            }
             if (_scroll.Step(deltaSeconds, Theme.Motion.GlideSpeed))
             {
                 InvalidateVisual();
