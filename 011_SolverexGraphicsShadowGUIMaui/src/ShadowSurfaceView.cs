@@ -167,7 +167,11 @@ public sealed partial class ShadowSurfaceView
             UpdateAvailability();
             Scheduler.RequestFrame();
         };
-        Unloaded += (_, _) => UpdateAvailability();
+        Unloaded += (_, _) =>
+        {
+            UnsubscribeWindow();
+            UpdateAvailability();
+        };
     }
 
     /// <summary>The application attached to this view, once it has one.</summary>
@@ -620,6 +624,22 @@ public sealed partial class ShadowSurfaceView
         {
             PlatformSetTitle(_title);
         }
+    }
+
+    /// <summary>Removes the window handlers so an unloaded view is not kept by its window; Loaded subscribes again.</summary>
+    private void UnsubscribeWindow()
+    {
+        if (_window is null)
+        {
+            return;
+        }
+
+        _window.Activated -= OnWindowActivated;
+        _window.Deactivated -= OnWindowDeactivated;
+        _window.Stopped -= OnWindowStopped;
+        _window.Resumed -= OnWindowResumed;
+        PlatformUnsubscribeWindow(_window);
+        _window = null;
     }
 
     private void OnWindowActivated(object? sender, EventArgs e)
