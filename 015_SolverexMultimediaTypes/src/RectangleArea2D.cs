@@ -243,7 +243,7 @@ namespace Solverex.Multimedia.Types
         public static bool operator !=(RectangleArea2D left, RectangleArea2D right) => !(left == right);
 
         /// <inheritdoc />
-        public override string ToString() => $"X={X}, Y={Y}, Width={Width}, Height={Height}";
+        public override string ToString() => FormattableString.Invariant($"X={X}, Y={Y}, Width={Width}, Height={Height}");
 
         /// <summary>
         /// Parses a string in the format "X=..., Y=..., Width=..., Height=..." into a <see cref="RectangleArea2D"/>.
