@@ -30,8 +30,8 @@ namespace Solverex.Multimedia.Types
         public SphericalCoordinate3D(Vector3d cartesian)
         {
             R = Math.Sqrt(cartesian.X * cartesian.X + cartesian.Y * cartesian.Y + cartesian.Z * cartesian.Z);
-            // At the origin R is 0 and Z / R is NaN, so Theta becomes NaN.
-            Theta = Math.Acos(cartesian.Z / R);
+            // At the origin R is 0 and Z / R would be NaN, so Theta is set to 0 there.
+            Theta = R == 0 ? 0 : Math.Acos(cartesian.Z / R);
             Phi = Math.Atan2(cartesian.Y, cartesian.X);
             // Atan2 returns (-π, π]; adding 2π maps it to [0, 2π), e.g. -π/2 becomes 3π/2.
             if (Phi < 0) Phi += 2 * Math.PI; // Normalize to [0, 2π)
