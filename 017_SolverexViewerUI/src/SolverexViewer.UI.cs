@@ -123,8 +123,8 @@ public sealed class GuiAdapter
             {
                 var columns=System.Math.Max(1,element.Columns);
                 // The row count covers the lowest placed span; unplaced children count as one row
-                // at row 0.
-                var rows=System.Math.Max(1,element.Children.Max(c=>(c.Placement?.Row??0)+(c.Placement?.RowSpan??1)));
+                // at the row their reading order gives them.
+                var rows=System.Math.Max(1,element.Children.Select((c,i)=>c.Placement is{}p?p.Row+p.RowSpan:i/columns+1).Max());
                 // Star rows share a definite height only; in the Run page's unbounded column they
                 // would be 0 high, so the grid takes the 240 units its uniform sibling starts at.
                 var grid=new Grid{RowSpacingInUnits=(float)element.Spacing,ColumnSpacingInUnits=(float)element.Spacing,HeightInUnits=240};
