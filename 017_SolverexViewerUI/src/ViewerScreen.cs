@@ -36,7 +36,7 @@ public sealed class ViewerScreen : Screen
         if (key.Key == ShadowKey.Backspace) { if (page != "Catalog") Back(); else App.Exit(); return true; }
         // Only these keys go to a running app. Return is renamed to Enter and the arrow keys keep
         // their enum names.
-        if (running is not null && adapter is not null && key.Key is ShadowKey.Return or ShadowKey.Up or ShadowKey.Down or ShadowKey.Right) { adapter.Invoke(() => running.ReportKey(key.Key == ShadowKey.Return ? "Enter" : key.Key.ToString())); return true; }
+        if (running is not null && adapter is not null && key.Key is ShadowKey.Return or ShadowKey.Up or ShadowKey.Down or ShadowKey.Left or ShadowKey.Right) { adapter.Invoke(() => running.ReportKey(key.Key == ShadowKey.Return ? "Enter" : key.Key.ToString())); return true; }
         return false;
     }
     protected override Widget Build(ShadowContext context)
