@@ -73,4 +73,17 @@ public class DiDSSerializerTests
         Assert.Contains(message, refusal.Message);
         Assert.Throws<ArgumentException>(() => DiDSJSONDocumentHelpers.CreateDocument("e", "1", [], fileFormatVersion: "v1.0"));
     }
+
+    [Fact]
+    public void NewIdsSkipTheIdsAlreadyInTheDocument()
+    {
+        var first = new DiDSJSONGraphData { Nodes = [new DiDSJSONBaseNode(), new DiDSJSONBaseNode { Id = 1 }] };
+        var second = new DiDSJSONGraphData { Id = 1, Nodes = [] };
+        var document = DiDSJSONDocumentHelpers.CreateDocument("Editor", "1.0", [first, second]);
+
+        document.EnsureIdentity();
+
+        Assert.Equal(2, first.Id);
+        Assert.Equal(2, first.Nodes[0].Id);
+    }
 }

@@ -30,4 +30,20 @@ public class DependencySolverTests
         Assert.Equal([a, b, c], queue.Nodes());
         Assert.Same(b, document.NodeGUIDs.Reverse[1]);
     }
+
+    [Fact]
+    public void NodesFeedingEachOtherAreQueuedOnce()
+    {
+        var document = new SolverexAbstractStandardDocument();
+        var graph = document.AddGraph("Main");
+        var x = new SolverexAbstractStandardNode("X", "Math.Add", new() { ["In"] = "@Y.Out" }) { Tags = [] };
+        var y = new SolverexAbstractStandardNode("Y", "Math.Add", new() { ["In"] = "@X.Out" }) { Tags = [] };
+        document.AddNode(graph, x);
+        document.AddNode(graph, y);
+
+        var queue = new ExecutionQueue(document.Nodes.ToLookup());
+        queue.Initialize([x]);
+
+        Assert.Equal([y, x], queue.Nodes());
+    }
 }

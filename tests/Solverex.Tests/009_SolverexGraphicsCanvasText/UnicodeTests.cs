@@ -97,6 +97,11 @@ public class UnicodeTests
     [InlineData("hello wORLD, don't", LetterCase.Title, "Hello World, Don't")]
     [InlineData("aBc", LetterCase.Toggle, "AbC")]
     [InlineData("first one. SECOND one? third", LetterCase.Sentence, "First one. Second one? Third")]
+    [InlineData("\U00010428\U00010429 x", LetterCase.Title, "\U00010400\U00010429 X")]
     public void CaseMappingFollowsTheLanguageRules(string text, LetterCase change, string expected)
         => Assert.Equal(expected, TextCasing.Apply(text, change));
+
+    [Fact]
+    public void ARangeEndingInsideAPairCasesTheWholeCharacter()
+        => Assert.Equal("A\U00010400b", TextCasing.Apply("a\U00010428b", 0, 2, LetterCase.Upper));
 }

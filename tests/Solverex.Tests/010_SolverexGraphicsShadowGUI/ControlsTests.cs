@@ -181,4 +181,65 @@ public class ControlsTests
             Directory.Delete(folder, true);
         }
     }
+
+    [Fact]
+    public void Dropdown_UpAndDownMoveTheHighlightAndEnterChoosesIt()
+    {
+        var dropdown = new Dropdown("one", "two", "three");
+        var ui = Show(dropdown);
+        ui.Click(dropdown);
+        ui.Frame();
+
+        ui.Key(ShadowKey.Down);
+        ui.Key(ShadowKey.Down);
+        ui.Frame();
+        Assert.True(dropdown.IsOpen);
+        Assert.Equal(0, dropdown.SelectedIndex);
+
+        ui.Key(ShadowKey.Enter);
+        ui.Frame();
+        Assert.False(dropdown.IsOpen);
+        Assert.Equal(2, dropdown.SelectedIndex);
+    }
+
+    [Fact]
+    public void FileDialog_OpenedAgainClosesAgainWithANewResult()
+    {
+        var folder = Directory.CreateTempSubdirectory("shadowgui").FullName;
+        var dialog = new FileDialog(FileDialogMode.Open, new FileDialogRequest { InitialDirectory = folder });
+        var ui = new Headless(context => new Button("Open", () => context.OpenOverlay(dialog)));
+
+        ui.Click(ui.Find<Button>());
+        ui.Key(ShadowKey.Escape);
+        var first = dialog.Completion;
+        ui.Click(ui.Find<Button>());
+        ui.Key(ShadowKey.Escape);
+
+        Assert.Empty(ui.Screen.Overlays);
+        Assert.NotSame(first, dialog.Completion);
+        Assert.Empty(dialog.Completion.Result);
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void CrossedLimitsAndIndicesPastTheRowsDoNotThrow()
+    {
+        var chart = new Chart { Kind = ChartKind.Bar, MinimumValue = 100 };
+        chart.Add("sales", 10, 20);
+        var table = new DataTable<string>();
+        table.AddColumn("Name", s => s);
+        table.SetRows(["x", "y"]);
+        var activated = 0;
+        table.RowActivated += _ => activated++;
+        var ui = Show(chart, table);
+        ui.Frame();
+
+        ui.Click(table);
+        table.SelectedIndex = 5;
+        ui.Key(ShadowKey.Enter);
+        var canvas = new DocumentCanvas { MinZoom = 50 };
+
+        Assert.Equal(0, activated);
+        Assert.Equal(50, canvas.Zoom);
+    }
 }
