@@ -6,7 +6,6 @@ using Solverex.Graphics.Canvas;
 using Solverex.Graphics.Canvas.Primitives;
 using Solverex.Graphics.Canvas.Surfaces;
 using Solverex.Multimedia.Image;
-using geSpriteTime = System.Single;
 
 namespace Solverex.Graphics.ShadowGUI;
 
@@ -14,7 +13,7 @@ namespace Solverex.Graphics.ShadowGUI;
 /// One image of a cursor animation, with the time it stays up before the
 /// next one replaces it.
 /// </summary>
-public readonly record struct CursorFrame(PixelImage Image, geSpriteTime Seconds)
+public readonly record struct CursorFrame(PixelImage Image, float Seconds)
 {
     /// <summary>A frame shown for a twelfth of a second.</summary>
     public CursorFrame(PixelImage image) : this(image, 1f / 12f)
@@ -115,7 +114,7 @@ public sealed class ShadowCursor
     public bool Loops { get; }
 
     /// <summary>One pass of the animation, in seconds.</summary>
-    public geSpriteTime Duration { get; }
+    public float Duration { get; }
 
     /// <summary>True when there is more than one frame to show.</summary>
     public bool IsAnimated => _frames.Length > 1;
