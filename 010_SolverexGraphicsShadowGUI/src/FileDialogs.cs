@@ -1,116 +1,80 @@
+using System.Threading.Tasks;
+
 namespace Solverex.Graphics.ShadowGUI;
 
-using System;
-
-using System.IO;
-
 /// <summary>
-/// A recognized document type for the native open and save dialogs.
+/// Shortcuts for the common dialogs, so callers don't reproduce titles and filter text. Each
+/// returns null when the user declines; the caller decides what null means (a cancelled open is
+/// not an error).
 /// </summary>
-/// <param name="Name">A readable label.</param>
-/// <param name="Extensions">Recognized extensions without the leading dot; an empty value matches every file.</param>
-/// <param name="NameKey">Localization key for the label; may be null.</param>
-public readonly record struct FileTypeFilter( string Name, string[] Extensions, string ? NameKey = null ) {
+public static class FileDialogs
+{
     /// <summary>
-    /// Matches every file.
+    /// Prefers the host's native dialogs when there are any; otherwise opens the toolkit's own file
+    /// dialog as an overlay and hands back its completion task.
     /// </summary>
-	public static readonly FileTypeFilter All = new( "All files", Array.Empty<string >( ) , "shadow.file.filterAll" );
-
-    /// <summary>
-    /// Common image documents.
-    /// </summary>
-	public static FileTypeFilter Images {
-		get {
-			// Each read builds a fresh array, so a caller changing the list cannot alter what
-			// later callers see.
-			return new( "Images", new[]{"png", "jpg", "jpeg", "bmp", "gif", "tga", "webp", "tif", "tiff"}, "shadow.file.filterImages" );
-		}
-	}
-
-    /// <summary>
-    /// Common audio documents.
-    /// </summary>
-	public static FileTypeFilter Audio {
-		get {
-			return new( "Audio", new[]{"wav", "mp3", "flac", "ogg", "m4a", "aac"}, "shadow.file.filterAudio" );
-		}
-	}
-
-    /// <summary>
-    /// Common video documents.
-    /// </summary>
-	public static FileTypeFilter Video {
-		get {
-			return new( "Video", new[]{"mp4", "mov", "avi", "mkv", "webm"}, "shadow.file.filterVideo" );
-		}
-	}
-
-    /// <summary>
-    /// Plain text documents.
-    /// </summary>
-	public static FileTypeFilter Text {
-		get {
-			return new( "Text", new[]{"txt", "md", "log", "json", "xml", "csv"}, "shadow.file.filterText" );
-		}
-	}
-
-    /// <summary>
-    /// Whether a path's extension is recognized; an empty extension list matches every path.
-    /// </summary>
-    public bool Matches( string path ) {
-        // An empty list means "all files", so it must be checked before the extension, which would
-        // otherwise reject extensionless paths.
-        if( Extensions.Length == 0 )
-            return true;
-        var ext = Path.GetExtension( path );
-        // Path.GetExtension returns an empty string when there is no extension and just "." for a
-        // trailing dot, so both fall through as unmatched.
-        if( ext.Length <= 1 )
-            return false;
-        // Skipping the dot lets "photo.PNG" match the stored "png", since extensions are kept
-        // without it.
-        var extension = ext.AsSpan( 1 );
-        foreach( var candidate in Extensions ) {
-            // Comparison is ordinal and case-insensitive, so "JPEG" and "jpeg" are the same type
-            // regardless of culture.
-            if( extension.Equals( candidate.AsSpan( ) , StringComparison.OrdinalIgnoreCase ) )
-                return true;
+    public static Task<string[]> OpenFilesAsync(ShadowContext context, FileDialogRequest request = null)
+    {
+        request ??= new();
+        var native = context.Host?.NativeDialogs;
+        if (native is not null)
+        {
+            return native.OpenFilesAsync(Titled(context, request, "shadow.file.openTitle"));
         }
-        return false;
+
+        var dialog = new FileDialog(FileDialogMode.Open, request);
+        context.OpenOverlay(dialog);
+        return dialog.Completion;
     }
-}
 
-/// <summary>
-/// A parameterized native file dialog.
-/// </summary>
-public sealed record FileDialogRequest {
-    /// <summary>
-    /// A message heading the dialog; null keeps the platform default.
-    /// </summary>
-	public string ? Title { get; init; }
+    /// <summary>One file, or null.</summary>
+    public static async Task<string> OpenFileAsync(ShadowContext context, FileDialogRequest request = null)
+    {
+        request ??= new();
+        // Forces a single pick even when the caller's request allowed several; an empty result
+        // becomes null.
+        var files = await OpenFilesAsync(context, request with { AllowMultiple = false });
+        return files.Length == 0 ? null : files[0];
+    }
+
+    public static async Task<string> SaveFileAsync(ShadowContext context, FileDialogRequest request = null)
+    {
+        request ??= new();
+        var native = context.Host?.NativeDialogs;
+        if (native is not null)
+        {
+            // The native path's result is returned as-is, so any null it yields reaches the caller
+            // unchanged.
+            return await native.SaveFileAsync(Titled(context, request, "shadow.file.saveTitle"));
+        }
+
+        var dialog = new FileDialog(FileDialogMode.Save, request);
+        context.OpenOverlay(dialog);
+        var chosen = await dialog.Completion;
+        // The overlay completes with an array; empty means declined, and only the first entry is
+        // kept.
+        return chosen.Length == 0 ? null : chosen[0];
+    }
+
+    public static async Task<string> PickFolderAsync(ShadowContext context, FileDialogRequest request = null)
+    {
+        request ??= new();
+        var native = context.Host?.NativeDialogs;
+        if (native is not null)
+        {
+            return await native.PickFolderAsync(Titled(context, request, "shadow.file.chooseFolderTitle"));
+        }
+
+        var dialog = new FileDialog(FileDialogMode.PickFolder, request);
+        context.OpenOverlay(dialog);
+        var chosen = await dialog.Completion;
+        return chosen.Length == 0 ? null : chosen[0];
+    }
 
     /// <summary>
-    /// A directory the dialog opens in; null keeps the platform default.
+    /// A caller-supplied title wins; only a null title is filled from the localized string for the
+    /// given key.
     /// </summary>
-	public string ? InitialDirectory { get; init; }
-
-    /// <summary>
-    /// A suggested name for a save destination; null keeps the platform default.
-    /// </summary>
-	public string ? InitialFileName { get; init; }
-
-    /// <summary>
-    /// The selectable document types.
-    /// </summary>
-	public FileTypeFilter[] Filters { get; init; } = new[]{ FileTypeFilter.All };
-
-    /// <summary>
-    /// Whether an open dialog selects several files.
-    /// </summary>
-	public bool AllowMultiple { get; init; }
-
-    /// <summary>
-    /// The extension a save destination takes when none is typed, without the leading dot.
-    /// </summary>
-	public string ? DefaultExtension { get; init; }
+    private static FileDialogRequest Titled(ShadowContext context, FileDialogRequest request, string key) =>
+        request.Title is not null ? request : request with { Title = context.Strings[key] };
 }

@@ -1,175 +1,37 @@
-using System;
-using System.Collections.Generic;
-using System.Numerics;
-using System.Threading;
-using System.Threading.Tasks;
+using Microsoft.Graphics.Canvas.UI.Xaml;
+using Microsoft.UI;
+using Microsoft.UI.Input;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
 
 namespace Solverex.Graphics.ShadowGUI.Maui;
 
-internal sealed class ContactMap
+/// <summary>The Windows native container: a focusable grid holding the SwapChainPanel.</summary>
+public sealed class ShadowSurfacePanel : Grid
 {
-  private readonly Dictionary<long, Entry> _contacts = [];
-
-  public int Count => _contacts.Count;
-
-  /// <summary>
-  /// This is a live view of the keys; copy it before calling Remove or Reconcile while iterating.
-  /// </summary>
-  public IReadOnlyCollection<long> PlatformIds => _contacts.Keys;
-
-  /// <summary>Adds (or repositions) a press. An existing mapping is returned untouched.</summary>
-  public int Add(long platformId, Vector2 position)
-  {
-    // A repeated press keeps its id and only takes the new position.
-    if (_contacts.TryGetValue(platformId, out var entry))
+    internal ShadowSurfacePanel()
     {
-      entry.Position = position;
-      return entry.Id;
+        SwapChainPanel = new CanvasSwapChainPanel();
+        Children.Add(SwapChainPanel);
+
+        // Without a background the grid receives no pointer events, and without those it cannot
+        // be focused to receive keyboard events.
+        Background = new SolidColorBrush(Colors.Black);
+
+        // Focusable, with no visual focus chrome rendered on top of the surface.
+        IsTabStop = true;
+        // Keeps Tab focus cycling within the panel so Tab reaches the application and does not
+        // leave the surface.
+        TabFocusNavigation = KeyboardNavigationMode.Cycle;
+        // Focus visuals would be drawn over the swap chain content.
+        UseSystemFocusVisuals = false;
     }
 
-    var id = SmallestFreeId();
-    _contacts[platformId] = new Entry(id, position);
-    return id;
-  }
+    internal CanvasSwapChainPanel SwapChainPanel { get; }
 
-  /// <summary>Repositions a contact; <paramref name="moved"/> reports a genuine position change.</summary>
-  public bool TryMove(long platformId, Vector2 position, out int id, out bool moved)
-  {
-    if (_contacts.TryGetValue(platformId, out var entry))
-    {
-      id = entry.Id;
-      moved = entry.Position != position;
-      entry.Position = position;
-      return true;
-    }
-    id = 0;
-    moved = false;
-    return false;
-  }
-
-  public bool TryGet(long platformId, out int id)
-  {
-    if (_contacts.TryGetValue(platformId, out var entry))
-    {
-      id = entry.Id;
-      return true;
-    }
-    id = 0;
-    return false;
-  }
-
-  public bool Remove(long platformId, out int id, out Vector2 lastPosition)
-  {
-    if (_contacts.Remove(platformId, out var entry))
-    {
-      id = entry.Id;
-      lastPosition = entry.Position;
-      return true;
-    }
-    id = 0;
-    lastPosition = default;
-    return false;
-  }
-
-  /// <summary>
-  /// Drops every contact whose platform point is reported not down, returning their ids and last positions.
-  /// </summary>
-  public List<(int Id, Vector2 LastPosition)> Reconcile(Func<long, bool> stillDown)
-  {
-    ArgumentNullException.ThrowIfNull(stillDown);
-
-    var released = new List<(int Id, Vector2 LastPosition)>();
-    List<long>? lost = null;
-    foreach (var (platformId, entry) in _contacts)
-    {
-      if (stillDown(platformId))
-        continue;
-      (lost ??= []).Add(platformId);
-      released.Add((entry.Id, entry.Position));
-    }
-    // Removal waits until after the loop, because changing a Dictionary while enumerating it
-    // throws.
-    if (lost != null)
-      foreach (var platformId in lost)
-        _contacts.Remove(platformId);
-    return released;
-  }
-
-  /// <summary>Drops every tracked contact, returning their ids and last positions.</summary>
-  public List<(int Id, Vector2 LastPosition)> CancelAll() => Reconcile(_ => false);
-
-  private int SmallestFreeId()
-  {
-    // Ids start at 1, so 0 never names a contact. With n contacts some id in 1..n+1 is free and
-    // the loop ends; ids {1, 3} give 2.
-    for (var id = 1; ; id++)
-    {
-      var taken = false;
-      foreach (var entry in _contacts.Values)
-      {
-        if (entry.Id == id)
-        {
-          taken = true;
-          break;
-        }
-      }
-      if (!taken)
-        return id;
-    }
-  }
-
-  private sealed class Entry(int id, Vector2 position)
-  {
-    public int Id { get; } = id;
-    public Vector2 Position { get; set; } = position;
-  }
-}
-
-/// <summary>
-/// Cached clipboard text, replaced by drops and refreshed from the platform clipboard.
-/// </summary>
-internal sealed class ClipboardCache
-{
-  private string? _text;
-  private long _generation;
-
-  /// <summary>
-  /// The cached platform clipboard text. Readers may run on any thread, so the field reads are volatile.
-  /// </summary>
-  public string? Text => Volatile.Read(in _text);
-
-  /// <summary> Replaces the cached text with a drop's content. </summary>
-  public void Set(string text)
-  {
-    // The generation moves first so a refresh that snapshotted before this drop sees a changed
-    // value and skips its write.
-    Interlocked.Increment(ref _generation);
-    Volatile.Write(ref _text, text);
-  }
-
-  /// <summary>
-  /// Refreshes the cached text from the platform clipboard.
-  /// A drop that landed mid-read wins: the snapshot is taken before the read, and the write subsequent to it is
-  /// skipped when a concurrent <see cref="Set"/> advanced the generation.
-  /// </summary>
-  public async Task RefreshAsync(Func<Task<string?>> read)
-  {
-    ArgumentNullException.ThrowIfNull(read);
-    var generation = Interlocked.Read(ref _generation);
-    string? text;
-    try
-    {
-      text = await read().ConfigureAwait(false);
-    }
-    catch (Exception)
-    {
-      // A failing clipboard read must not fault the refresh callers.
-      return;
-    }
-    // Bumping the generation by CAS skips the write when a Set (or another refresh) advanced it
-    // since the snapshot: snapshot 4, a drop makes it 5, the exchange expecting 4 fails and the
-    // drop's text stays.
-    if (Interlocked.CompareExchange(ref _generation, generation + 1, generation) == generation)
-      Volatile.Write(ref _text, text);
-  }
+    /// <summary>`null` restores the platform default (the arrow).</summary>
+    internal void ApplyCursor(InputSystemCursorShape? shape)
+        => ProtectedCursor = shape is { } s ? InputSystemCursor.Create(s) : null;
 }
