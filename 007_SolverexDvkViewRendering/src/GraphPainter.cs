@@ -341,23 +341,23 @@ internal sealed class GraphPainter
 		canvas.DrawRoundRect(box, radius, radius, _bodyFill);
 
 		// Header: the frame's rounded top corners cap it, so the strip below stops where it has to.
-		var export = Math.Min(HeaderHeight * zoom, box.Height);
-		if (export >= 2f)
+		var headerHeight = Math.Min(HeaderHeight * zoom, box.Height);
+		if (headerHeight >= 2f)
 		{
-			canvas.DrawRoundRect(RectF.FromXYWH(box.Left, box.Top, box.Width, export), radius, radius, node.HeaderFill);
+			canvas.DrawRoundRect(RectF.FromXYWH(box.Left, box.Top, box.Width, headerHeight), radius, radius, node.HeaderFill);
 			// The rounded header also rounds its bottom corners; this square strip covers them so
 			// the header meets the body with a straight edge.
-			if (export > radius)
-				canvas.DrawRect(RectF.FromXYWH(box.Left, box.Top + radius, box.Width, export - radius), node.HeaderFill);
+			if (headerHeight > radius)
+				canvas.DrawRect(RectF.FromXYWH(box.Left, box.Top + radius, box.Width, headerHeight - radius), node.HeaderFill);
 			if (node.Broken && 14f * zoom >= 3f)
 				Hatch(canvas, box, radius, zoom, inks.Hatch);
 		}
 		var edge = node.Broken ? inks.DangerStroke : node.Node.PositionMissing ? inks.WarningStroke : inks.NodeStroke;
 		canvas.DrawRoundRect(box, radius, radius, edge);
-		if (export >= 2f)
+		if (headerHeight >= 2f)
 		{
 			var rule = node.Broken ? inks.DangerRule : node.Node.PositionMissing ? inks.WarningRule : inks.NodeRule;
-			canvas.DrawLine(box.Left, box.Top + export, box.Right, box.Top + export, rule);
+			canvas.DrawLine(box.Left, box.Top + headerHeight, box.Right, box.Top + headerHeight, rule);
 		}
 
 		if (15f * zoom >= MinimumLegibleText)
@@ -409,17 +409,17 @@ internal sealed class GraphPainter
 		var mirrored = _graph.Flow == GraphFlow.RightToLeft;
 		var inputX = mirrored ? box.Right - NodePadding * zoom : box.Left + NodePadding * zoom;
 		var outputX = mirrored ? box.Left + NodePadding * zoom : box.Right - NodePadding * zoom;
-		var translateEnd = mirrored ? TextAlign.Right : TextAlign.Left;
-		var widthEnd = mirrored ? TextAlign.Left : TextAlign.Right;
+		var inputAlign = mirrored ? TextAlign.Right : TextAlign.Left;
+		var outputAlign = mirrored ? TextAlign.Left : TextAlign.Right;
 		foreach (var pin in node.Inputs)
 		{
 			var point = view.ToDevice(pin.Point);
 			canvas.DrawCircle(point, pinRadius, _accentFill);
 			if (textFits)
 			{
-				canvas.DrawText(pin.Label, inputX, point.Y + 4f * zoom, translateEnd, bodyFont, _textFill);
+				canvas.DrawText(pin.Label, inputX, point.Y + 4f * zoom, inputAlign, bodyFont, _textFill);
 				if (detailFits && pin.Detail is not null)
-					canvas.DrawText(pin.Detail, view.X(pin.DetailX), point.Y + 4f * zoom, translateEnd, detailFont, pin.DetailIsLiteral ? _literalFill : _mutedFill);
+					canvas.DrawText(pin.Detail, view.X(pin.DetailX), point.Y + 4f * zoom, inputAlign, detailFont, pin.DetailIsLiteral ? _literalFill : _mutedFill);
 			}
 		}
 		foreach (var pin in node.Outputs)
@@ -427,7 +427,7 @@ internal sealed class GraphPainter
 			var point = view.ToDevice(pin.Point);
 			canvas.DrawCircle(point, pinRadius, _wireFill);
 			if (textFits)
-				canvas.DrawText(pin.Label, outputX, point.Y + 4f * zoom, widthEnd, bodyFont, _textFill);
+				canvas.DrawText(pin.Label, outputX, point.Y + 4f * zoom, outputAlign, bodyFont, _textFill);
 		}
 	}
 
@@ -519,7 +519,7 @@ internal sealed class GraphPainter
 			return prepared;                // top-to-bottom pins carry no labels
 
 		var text = RenderFonts.At(12f);
-		var both = RenderFonts.At(10f);
+		var detailFont = RenderFonts.At(10f);
 		var inputEnd = box.Width / 2f - 16f;
 		var start = flow == GraphFlow.RightToLeft ? box.Right - 12f : box.Left + 12f;
 		var longestOutput = 0f;
@@ -545,11 +545,11 @@ internal sealed class GraphPainter
 			// in its place.
 			if (!string.IsNullOrEmpty(pin.Literal) && !pin.IsConnected)
 			{
-				preparedPin.Detail = both.Ellipsize(pin.Literal, slotWidth, 0f, "…");
+				preparedPin.Detail = detailFont.Ellipsize(pin.Literal, slotWidth, 0f, "…");
 				preparedPin.DetailIsLiteral = true;
 			}
 			else if (!string.IsNullOrEmpty(pin.TypeName))
-				preparedPin.Detail = both.Ellipsize(pin.TypeName, slotWidth, 0f, "…");
+				preparedPin.Detail = detailFont.Ellipsize(pin.TypeName, slotWidth, 0f, "…");
 		}
 		for (var i = 0; i < node.Outputs.Count; i++)
 			prepared.Outputs[i].Label = text.Ellipsize(node.Outputs[i].Title, inputEnd, 0f, "…");
@@ -587,23 +587,23 @@ internal sealed class GraphPainter
 
 		// A dangling wire with a known source is missing its target, and it is drawn from the
 		// source's output; otherwise it hangs from the target's input.
-		var error = wire.FromNode >= 0;
-		var anchor = error ? wire.FromNode : wire.ToNode;
+		var missingTarget = wire.FromNode >= 0;
+		var anchor = missingTarget ? wire.FromNode : wire.ToNode;
 		// With neither end present there is nothing to anchor to. An empty reach means it is never
 		// drawn, never picked, and left out of the content bounds.
 		if (anchor < 0)
 			return new PreparedWire { Wire = wire, Reach = RectF.Empty };
 		var node = _graph.Nodes[anchor];
-		var pin = error ? PinPoint(node, wire.FromPin, node.Outputs.Count, false, flow) : PinPoint(node, wire.ToPin, node.Inputs.Count, true, flow);
-		var direction = GraphImageRenderer.StubDirection(flow, error);
+		var pin = missingTarget ? PinPoint(node, wire.FromPin, node.Outputs.Count, false, flow) : PinPoint(node, wire.ToPin, node.Inputs.Count, true, flow);
+		var direction = GraphImageRenderer.StubDirection(flow, missingTarget);
 		var tip = pin + direction * 64f;
-		var identity = error ? wire.ToNodeId : wire.FromNodeId;
+		var identity = missingTarget ? wire.ToNodeId : wire.FromNodeId;
 		// The label names the node id that is absent, which is the far end from the anchor.
 		var label = "#" + identity.ToString(CultureInfo.InvariantCulture) + " not here";
 		var plateWidth = RenderFonts.SemiboldAt(11f).MeasureText(label.AsSpan()) + 14f;
 		// The plate sits on the side the stub points to, past the tip, and mirrors for
 		// right-to-left flow.
-		var plate = (flow == GraphFlow.RightToLeft ? !error : error)
+		var plate = (flow == GraphFlow.RightToLeft ? !missingTarget : missingTarget)
 			? RectF.FromXYWH(tip.X + 8f, tip.Y - 9f, plateWidth, 18f)
 			: RectF.FromXYWH(tip.X - 8f - plateWidth, tip.Y - 9f, plateWidth, 18f);
 		var stub = new PreparedWire { Wire = wire, From = pin, Tip = tip, Label = label, Plate = plate };

@@ -124,7 +124,7 @@ namespace DiOS.Contracts.DiDS.Serialization
                     // need no model to survive until the save unwraps them.
                     JsonObject placeholder = new()
                     {
-                        ["ImplementationType"] = "Cylerex.Solverex.ParcelNExT.UnreadableNode",
+                        ["ImplementationType"] = DiDSJSONNodeData.UnreadableNodeDiscriminator,
                         ["Message"] = discriminator is null
                             ? "This node record declares no type."
                             : $"No node model for {discriminator}. The package that provides it may not be installed.",

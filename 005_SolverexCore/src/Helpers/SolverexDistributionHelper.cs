@@ -41,9 +41,9 @@ namespace Solverex.Core.Helpers
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                Assembly callingAssembly = Assembly.GetExecutingAssembly();
-                var assemblyCodeBaseResolvedPath = Uri.UnescapeDataString(new UriBuilder(callingAssembly.CodeBase).Path);
-                assemblyCodeBaseResolvedPath = FixPotentialIssueWithGodotContextAssemblyCodeBase(callingAssembly, assemblyCodeBaseResolvedPath);
+                Assembly executingAssembly = Assembly.GetExecutingAssembly();
+                var assemblyCodeBaseResolvedPath = Uri.UnescapeDataString(new UriBuilder(executingAssembly.CodeBase).Path);
+                assemblyCodeBaseResolvedPath = FixPotentialIssueWithGodotContextAssemblyCodeBase(executingAssembly, assemblyCodeBaseResolvedPath);
                 return Path.GetDirectoryName(assemblyCodeBaseResolvedPath);
             }
         }

@@ -55,9 +55,9 @@ public class ExecutionQueue
             }
         }
 
-        foreach (var i in node.GetInputNodes(NameLookUp))
+        foreach (var input in node.GetInputNodes(NameLookUp))
         {
-            var n = i;
+            var n = input;
             // Knot nodes are followed to the node they relay; Single throws unless a knot has
             // exactly one attribute.
             while (n.Target == "Solverex.Construct.Node.Knot")

@@ -28,7 +28,7 @@ namespace Solverex.CoreEngine.Helpers
 
     /// <summary>
     /// The layout is a 4-byte length prefix followed by UTF-8 bytes. A length of -1 marks null, and
-    /// an empty string writes 0, so null and "" stay distinct. For example, "hi" becomes 6 bytes: 2
+    /// an empty string writes 0, so null and "" stay distinct. For example, "hi" becomes 6 bytes: 4
     /// for the length, then 'h' and 'i'.
     /// </summary>
     public static byte[] SerializeNullableString (string data)

@@ -202,7 +202,7 @@ public static class TypeHelper
         if (collectionType.IsArray) {
             // Any array whose element is an open generic parameter counts as a match for every
             // test type.
-            return collectionType.GetElementType() == testType || collectionType.GetElementType().IsGenericParameter; ;
+            return collectionType.GetElementType() == testType || collectionType.GetElementType().IsGenericParameter;
         }
 
         if (collectionType.IsGenericType) {
@@ -936,24 +936,24 @@ public static class TypeHelper
     /// <returns>If the literal text is a literal for it the targeted type, it will return the text as-is. Otherwise, it will try to convert to it's corresponding type. Otherwise, the original type is returned.</returns>
     public static object ParseFromString(string text, System.Type targetType) {
         System.Type type = Nullable.GetUnderlyingType(targetType) ?? targetType;
-        string n_text = text ?? "";
+        string nonNullText = text ?? "";
 
         if(type == typeof(string)){
-            return n_text;
+            return nonNullText;
         }
         // Blank text for a Nullable target gives null; for a non-nullable numeric target it falls
         // through, fails to parse and the text itself is returned.
-        if (string.IsNullOrWhiteSpace(n_text) && Nullable.GetUnderlyingType(targetType) != null) {
+        if (string.IsNullOrWhiteSpace(nonNullText) && Nullable.GetUnderlyingType(targetType) != null) {
             return null;
         }
 
-        if (type == typeof(bool) && bool.TryParse(n_text, out bool ab)) {
+        if (type == typeof(bool) && bool.TryParse(nonNullText, out bool ab)) {
             return ab;
         }
 
         if (type.IsEnum) {
             try {
-                return Enum.Parse(type, n_text, ignoreCase: true);
+                return Enum.Parse(type, nonNullText, ignoreCase: true);
             }
             catch {
                 // An unknown enum name yields the enum's default (zero) value instead of an error.
@@ -966,42 +966,42 @@ public static class TypeHelper
             // Numbers are parsed with the invariant culture, so "1.5" is read the same on every
             // machine; integer styles reject a decimal point, so "1.5" for int returns the text.
             if (type == typeof(byte)) {
-                return byte.Parse(n_text, NumberStyles.Integer, CultureInfo.InvariantCulture);
+                return byte.Parse(nonNullText, NumberStyles.Integer, CultureInfo.InvariantCulture);
             }
             if (type == typeof(sbyte)) {
-                return sbyte.Parse(n_text, NumberStyles.Integer, CultureInfo.InvariantCulture);
+                return sbyte.Parse(nonNullText, NumberStyles.Integer, CultureInfo.InvariantCulture);
             }
             if (type == typeof(short)) {
-                return short.Parse(n_text, NumberStyles.Integer, CultureInfo.InvariantCulture);
+                return short.Parse(nonNullText, NumberStyles.Integer, CultureInfo.InvariantCulture);
             }
             if (type == typeof(ushort)) {
-                return ushort.Parse(n_text, NumberStyles.Integer, CultureInfo.InvariantCulture);
+                return ushort.Parse(nonNullText, NumberStyles.Integer, CultureInfo.InvariantCulture);
             }
             if (type == typeof(int)) {
-                return int.Parse(n_text, NumberStyles.Integer, CultureInfo.InvariantCulture);
+                return int.Parse(nonNullText, NumberStyles.Integer, CultureInfo.InvariantCulture);
             }
             if (type == typeof(uint)) {
-                return uint.Parse(n_text, NumberStyles.Integer, CultureInfo.InvariantCulture);
+                return uint.Parse(nonNullText, NumberStyles.Integer, CultureInfo.InvariantCulture);
             }
             if (type == typeof(long)) {
-                return long.Parse(n_text, NumberStyles.Integer, CultureInfo.InvariantCulture);
+                return long.Parse(nonNullText, NumberStyles.Integer, CultureInfo.InvariantCulture);
             }
             if (type == typeof(ulong)) {
-                return ulong.Parse(n_text, NumberStyles.Integer, CultureInfo.InvariantCulture);
+                return ulong.Parse(nonNullText, NumberStyles.Integer, CultureInfo.InvariantCulture);
             }
             if (type == typeof(float)) {
-                return float.Parse(n_text, CultureInfo.InvariantCulture);
+                return float.Parse(nonNullText, CultureInfo.InvariantCulture);
             }
             if (type == typeof(double)) {
-                return double.Parse(n_text, CultureInfo.InvariantCulture);
+                return double.Parse(nonNullText, CultureInfo.InvariantCulture);
             }
             if (type == typeof(decimal)) {
-                return decimal.Parse(n_text, CultureInfo.InvariantCulture);
+                return decimal.Parse(nonNullText, CultureInfo.InvariantCulture);
             }
         } catch {}
         // Callers must expect a string back whenever parsing fails or the type is unsupported, not
         // a value of the target type.
-        return n_text;
+        return nonNullText;
     }
     public static void TryParse(string value, out object result) {
         // Order decides the result: "1" becomes an int, not a double, and "true" a bool. These
@@ -1013,7 +1013,6 @@ public static class TypeHelper
         result = value;
     }
     public static decimal ToDecimal(object value, Type valueType) {
-        Type t = Nullable.GetUnderlyingType(valueType) ?? valueType;
         if (value == null) return 0m;
         // Null and unconvertible values both give 0, so a failure cannot be told apart from a real
         // zero.

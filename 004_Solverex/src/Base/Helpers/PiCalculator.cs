@@ -25,8 +25,7 @@ public static class PiCalculator
 
         // Chudnovsky constants
         var C1 = new BigInteger(426880);
-        // Raising to the power 1 leaves 10005 unchanged.
-        var C2 = BigInteger.Pow(new BigInteger(10005), 1); // 10005
+        var C2 = new BigInteger(10005);
         // We'll compute sqrt(10005 * 10^(2*totalDigits)) = sqrt(10005)*10^totalDigits
         BigInteger sqrtC2 = Sqrt(C2 * scale * scale); // ≈ sqrt(10005) * scale
 

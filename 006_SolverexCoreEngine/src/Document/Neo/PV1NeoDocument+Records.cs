@@ -18,7 +18,7 @@ public sealed partial class PV1NeoDocument
    public sealed class FormatMetadata // General file format related information.
    {
       private string _FileformatIdentifier = "Solverex Neo Document Serialization Format";
-      private string _FileFormatFullVersionID = "Solverex Neo DOM (Binary) v1.7";
+      private string _FileFormatFullVersionID = PV1NeoDocument.CurrentNeoDOMFileFormatVersionID;
       private string _FileFormatRemark = "A portable strongly-typed document graph serialization format.";
       private string _EditorName = "PV1 Neo";
       private string _EditorVersion = "0.75.5";

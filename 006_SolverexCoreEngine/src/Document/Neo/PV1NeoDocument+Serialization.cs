@@ -272,11 +272,11 @@ public sealed partial class PV1NeoDocument
                var serializedData = reader.ReadBytes(serializedDataLength);
 
                // Custom data whose type this build doesn't know, or whose type is not an ISolverexSerializable, is skipped.
-               var memberType = TypeSerializationHelperStatic.GetTypeFromIdentifier(typeIdentifier);
-               if (memberType is not null && typeof(ISolverexSerializable).IsAssignableFrom(memberType))
+               var customDataType = TypeSerializationHelperStatic.GetTypeFromIdentifier(typeIdentifier);
+               if (customDataType is not null && typeof(ISolverexSerializable).IsAssignableFrom(customDataType))
                {
-                  var archetype = (ISolverexSerializable)SolverexSerializer.DeserializeGeneric(memberType, serializedData);
-                  nodes[i].CustomData[key] = archetype;
+                  var customValue = (ISolverexSerializable)SolverexSerializer.DeserializeGeneric(customDataType, serializedData);
+                  nodes[i].CustomData[key] = customValue;
                }
             }
          }

@@ -526,7 +526,7 @@ public sealed partial class PV1NeoDocument
                var key = dataEntry.Key;
                var serializableData = dataEntry.Value;
 
-               // 1. Get the type identifier for the serializable data.
+               // Get the type identifier for the serializable data.
                string typeIdentifier = TypeSerializationHelperStatic.GetTypeIdentifier(serializableData.GetType());
                byte[] serializedData = serializableData.SerializeIntoBytes();
                writer.Write(key);
