@@ -246,7 +246,7 @@ public class GUIApplication
     /// <summary>
     /// Nothing here caps this queue; it grows until TakePendingNotices empties it.
     /// </summary>
-    private readonly List<string> _pendingToasts = [];
+    private readonly List<string> _pendingNotices = [];
 
     /// <summary>
     /// Queues a notice for the window to show; successive calls queue in
@@ -256,7 +256,7 @@ public class GUIApplication
     public void ShowNotice(string message)
     {
         // Whitespace-only messages are still queued; only null and "" are dropped.
-        if (!string.IsNullOrEmpty(message)) _pendingToasts.Add(message);
+        if (!string.IsNullOrEmpty(message)) _pendingNotices.Add(message);
     }
 
     /// <summary>
@@ -267,8 +267,8 @@ public class GUIApplication
     {
         // A copy is taken before clearing, so a caller holding the array is unaffected by notices
         // queued later.
-        string[] pending = _pendingToasts.ToArray();
-        _pendingToasts.Clear();
+        string[] pending = _pendingNotices.ToArray();
+        _pendingNotices.Clear();
         return pending;
     }
 
@@ -295,13 +295,13 @@ public class GUIApplication
     /// <param name="spacing">The gap between consecutive children, in pixels.</param>
     /// <param name="name">A name for the container itself, or null for none.</param>
     public void BeginColumn(double spacing = 10, string? name = null) =>
-        Screen.Open(new ScreenElement(ElementKind.Column) { Name = Blank(name), Spacing = spacing });
+        Screen.Open(new ScreenElement(ElementKind.Column) { Name = NullIfBlank(name), Spacing = spacing });
 
     /// <summary>Opens a row: its children are arranged left to right.</summary>
     /// <param name="spacing">The gap between consecutive children, in pixels.</param>
     /// <param name="name">A name for the container itself, or null for none.</param>
     public void BeginRow(double spacing = 8, string? name = null) =>
-        Screen.Open(new ScreenElement(ElementKind.Row) { Name = Blank(name), Spacing = spacing });
+        Screen.Open(new ScreenElement(ElementKind.Row) { Name = NullIfBlank(name), Spacing = spacing });
 
     /// <summary>
     /// Opens a grid of the given number of columns and, optionally, rows.
@@ -314,7 +314,7 @@ public class GUIApplication
     {
         if (columns < 1) throw new ArgumentOutOfRangeException(nameof(columns), columns, "A grid needs at least one column.");
         if (rows < 0) throw new ArgumentOutOfRangeException(nameof(rows), rows, "A grid's row count is a count, or 0 for as many as needed.");
-        Screen.Open(new ScreenElement(ElementKind.Grid) { Name = Blank(name), Columns = columns, Rows = rows, Spacing = spacing });
+        Screen.Open(new ScreenElement(ElementKind.Grid) { Name = NullIfBlank(name), Columns = columns, Rows = rows, Spacing = spacing });
     }
 
     /// <summary>
@@ -324,7 +324,7 @@ public class GUIApplication
     /// <param name="subtitle">The words shown beneath the title, or null for none.</param>
     /// <param name="name">A name for the container itself, or null for none.</param>
     public void BeginCard(string? title = null, string? subtitle = null, string? name = null) =>
-        Screen.Open(new ScreenElement(ElementKind.Card) { Name = Blank(name), Text = title ?? string.Empty, Subtitle = Blank(subtitle) });
+        Screen.Open(new ScreenElement(ElementKind.Card) { Name = NullIfBlank(name), Text = title ?? string.Empty, Subtitle = NullIfBlank(subtitle) });
 
     /// <summary>Closes the container Begin opened most recently.</summary>
     public void End() => Screen.End();
@@ -337,7 +337,7 @@ public class GUIApplication
     /// <param name="role">What kind of words these are: body, caption, subtitle, title, or display.</param>
     /// <param name="alignment">Where the words are set: Left, Center, or Right.</param>
     public void AddLabel(string text = "", string? name = null, LabelRole role = LabelRole.Body, TextAlignment alignment = TextAlignment.Left) =>
-        Screen.Add(new ScreenElement(ElementKind.Label) { Name = Blank(name), Text = text ?? string.Empty, Role = role, Alignment = alignment });
+        Screen.Add(new ScreenElement(ElementKind.Label) { Name = NullIfBlank(name), Text = text ?? string.Empty, Role = role, Alignment = alignment });
 
     /// <summary>
     /// Adds a button bound to this intent, or to its caption when no intent is
@@ -352,13 +352,13 @@ public class GUIApplication
     {
         // Whitespace is treated as missing too: intent "  " with text "Save" binds to "Save", and
         // when both are blank, nothing can be bound and it throws.
-        string bound = Blank(intent) ?? Blank(text) ?? throw new ArgumentException(
+        string bound = NullIfBlank(intent) ?? NullIfBlank(text) ?? throw new ArgumentException(
             "A button with no caption needs an intent, or pressing it would mean nothing.", nameof(intent));
         // A button falls back to its bound intent for a name, so two buttons bound to the same
         // intent without names of their own collide as duplicate names in Add.
         Screen.Add(new ScreenElement(ElementKind.Button)
         {
-            Name = Blank(name) ?? bound,
+            Name = NullIfBlank(name) ?? bound,
             Text = text ?? string.Empty,
             Intent = bound,
             Button = kind,
@@ -471,7 +471,7 @@ public class GUIApplication
     /// Turns whitespace-only into null, so "  " counts as no name at all, and there is no clash
     /// over blank names.
     /// </summary>
-    private static string? Blank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
+    private static string? NullIfBlank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
 
     /// <summary>The keys known by name rather than by the character they print.</summary>
     public static readonly string[] NamedKeys =

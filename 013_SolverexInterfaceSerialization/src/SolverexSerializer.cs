@@ -8,7 +8,7 @@ namespace Solverex.Interface.Serialization;
 /// <summary>Provides generic helpers for interacting with <see cref="ISolverexSerializable"/> implementations across multiple formats.</summary>
 public static partial class SolverexSerializer
 {
-    private static readonly MethodInfo LoadFromTextMethod = typeof(SolverexSerializer)
+    private static readonly MethodInfo DeserializeTextMethod = typeof(SolverexSerializer)
         .GetMethods(BindingFlags.Public | BindingFlags.Static)
         .Single(method => method.Name == nameof(DeserializeText) && method.IsGenericMethodDefinition);
 
@@ -26,7 +26,7 @@ public static partial class SolverexSerializer
 
     /// <summary>Reconstructs a strongly-typed instance from its textual representation using reflection.</summary>
     public static ISolverexSerializable DeserializeTextGeneric(Type type, string text) =>
-        InvokeDeserializeGeneric(type, text, LoadFromTextMethod, "text");
+        InvokeDeserializeGeneric(type, text, DeserializeTextMethod, "text");
 
     /// <summary>Reconstructs a strongly-typed instance from its binary representation using reflection.</summary>
     public static ISolverexSerializable DeserializeGeneric(Type type, byte[] data) =>

@@ -79,7 +79,7 @@ public sealed class VectorField2D
     /// The lambda allocates small arrays per pixel. Fine for simple graph/testing work,
     /// but for performance-sensitive graphs prefer the overload using ChannelKernel.
     /// </summary>
-    static void Eample()
+    static void Example()
     {
         VectorField2D field = new VectorField2D(1024, 1024, 3, [1f, 1f, 1f]);
         var output = field.Multiply(3).Apply(v => new[]
@@ -332,7 +332,7 @@ public sealed class VectorField2D
     ///
     /// Example:
     ///
-    /// var roto = field.Apply(v => new[]
+    /// var result = field.Apply(v => new[]
     /// {
     ///     v[0] + 10,
     ///     v[1] * 2,
@@ -358,7 +358,7 @@ public sealed class VectorField2D
     ///
     /// 3-channel field -> 4-channel field:
     ///
-    /// var out = field.Apply(4, v => new[]
+    /// var result = field.Apply(4, v => new[]
     /// {
     ///     v[0],
     ///     v[1],
@@ -678,8 +678,7 @@ public sealed class VectorField2D
 
             case NodeKind.MultiplyScalar:
                 {
-                    var srcOp = _opA!;
-                    srcOp.CopyVectorUnchecked(x, y, destination);
+                    _opA!.CopyVectorUnchecked(x, y, destination);
 
                     for (int c = 0; c < destination.Length; c++)
                         destination[c] *= _scalar;
@@ -689,8 +688,7 @@ public sealed class VectorField2D
 
             case NodeKind.AddScalar:
                 {
-                    var srcOp = _opA!;
-                    srcOp.CopyVectorUnchecked(x, y, destination);
+                    _opA!.CopyVectorUnchecked(x, y, destination);
 
                     for (int c = 0; c < destination.Length; c++)
                         destination[c] += _scalar;

@@ -189,9 +189,9 @@ public readonly struct Vector3DHD
     }
     public GeographicCoordinate ToGeographic()
     {
-        // The radius passed in is 6371.0, the mean Earth radius in kilometres, so this assumes the
-        // vector is in kilometres.
-        return GeographicCoordinate.FromSpherical(ToSpherical(), 6371.0);
+        // The radius passed in is EarthRadius, the mean Earth radius in kilometres, so this assumes
+        // the vector is in kilometres.
+        return GeographicCoordinate.FromSpherical(ToSpherical(), GeographicCoordinate.EarthRadius);
     }
     public override string ToString()
     {

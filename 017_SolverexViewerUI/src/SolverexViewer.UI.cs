@@ -10,19 +10,19 @@ namespace SolverexViewer.UI;
 public sealed class AppArtwork : Widget
 {
     protected override SizeF MeasureCore(SizeF available) => new(available.Width, 156);
-    protected override void DrawCore(ShadowPainter p)
+    protected override void DrawCore(ShadowPainter painter)
     {
-        var r = ContentBounds; var s = App?.DisplayScale ?? 1f; p.FillRoundRect(r, new CornerRadius(14*s), p.Colors.PrimarySoft);
+        var bounds = ContentBounds; var scale = App?.DisplayScale ?? 1f; painter.FillRoundRect(bounds, new CornerRadius(14*scale), painter.Colors.PrimarySoft);
         // The tile side is the height minus a 28-unit margin, capped at 132, and centred both
         // ways. At scale 1 in the 156-high measure, that gives a 128-unit tile.
-        var g = MathF.Min(r.Height - 28*s, 132*s); var x = r.Left + (r.Width - g)/2; var y = r.Top + (r.Height-g)/2;
-        p.FillRoundRect(RectF.FromXYWH(x,y,g,g),new CornerRadius(15*s),p.Colors.Primary);
-        p.DrawText("15",RectF.FromXYWH(x+14*s,y+8*s,g-28*s,40*s),p.Fonts.Get(28*s,FontWeight.Normal,FontRole.Ui),p.Colors.OnPrimary,HorizontalAlignment.Right,VerticalAlignment.Middle,0,true);
+        var tileSize = MathF.Min(bounds.Height - 28*scale, 132*scale); var x = bounds.Left + (bounds.Width - tileSize)/2; var y = bounds.Top + (bounds.Height-tileSize)/2;
+        painter.FillRoundRect(RectF.FromXYWH(x,y,tileSize,tileSize),new CornerRadius(15*scale),painter.Colors.Primary);
+        painter.DrawText("15",RectF.FromXYWH(x+14*scale,y+8*scale,tileSize-28*scale,40*scale),painter.Fonts.Get(28*scale,FontWeight.Normal,FontRole.Ui),painter.Colors.OnPrimary,HorizontalAlignment.Right,VerticalAlignment.Middle,0,true);
         // Four columns and three rows of keys with 5-unit and 4-unit gaps. The fourth column uses
         // the accent colour.
-        for (var row=0; row<3; row++) for(var column=0; column<4; column++) { var w=(g-35*s)/4; var h=(g-65*s)/3; p.FillRoundRect(RectF.FromXYWH(x+10*s+column*(w+5*s),y+52*s+row*(h+4*s),w,h),new CornerRadius(3*s),column==3?p.Colors.Accent:p.Colors.OnPrimary); }
-        p.DrawText("+",RectF.FromXYWH(r.Left+18*s,r.Top+16*s,30*s,32*s),p.Fonts.Get(25*s,FontWeight.Normal,FontRole.Ui),p.Colors.Primary,HorizontalAlignment.Left,VerticalAlignment.Middle,0,true);
-        p.DrawText("=",RectF.FromXYWH(r.Right-48*s,r.Bottom-50*s,30*s,32*s),p.Fonts.Get(25*s,FontWeight.Normal,FontRole.Ui),p.Colors.Primary,HorizontalAlignment.Left,VerticalAlignment.Middle,0,true);
+        for (var row=0; row<3; row++) for(var column=0; column<4; column++) { var w=(tileSize-35*scale)/4; var h=(tileSize-65*scale)/3; painter.FillRoundRect(RectF.FromXYWH(x+10*scale+column*(w+5*scale),y+52*scale+row*(h+4*scale),w,h),new CornerRadius(3*scale),column==3?painter.Colors.Accent:painter.Colors.OnPrimary); }
+        painter.DrawText("+",RectF.FromXYWH(bounds.Left+18*scale,bounds.Top+16*scale,30*scale,32*scale),painter.Fonts.Get(25*scale,FontWeight.Normal,FontRole.Ui),painter.Colors.Primary,HorizontalAlignment.Left,VerticalAlignment.Middle,0,true);
+        painter.DrawText("=",RectF.FromXYWH(bounds.Right-48*scale,bounds.Bottom-50*scale,30*scale,32*scale),painter.Fonts.Get(25*scale,FontWeight.Normal,FontRole.Ui),painter.Colors.Primary,HorizontalAlignment.Left,VerticalAlignment.Middle,0,true);
     }
 }
 public sealed class GraphWidget : Widget, System.IDisposable
@@ -153,8 +153,7 @@ public sealed class GuiAdapter
             built=new Label(element.Text,element.Role switch{LabelRole.Display=>TextScale.Display,LabelRole.Title=>TextScale.Title,LabelRole.Subtitle=>TextScale.Subtitle,LabelRole.Caption=>TextScale.Caption,_=>TextScale.Body}){Overflow=TextOverflow.Wrap,TextAlignment=element.Alignment==TextAlignment.Center?HorizontalAlignment.Center:element.Alignment==TextAlignment.Right?HorizontalAlignment.Right:HorizontalAlignment.Left,MinHeightInUnits=element.Role==LabelRole.Display?90:24};break;
         case ElementKind.Button:
             // The click reports the intent, falling back to the button text when no intent is set.
-            var button=new Button(element.Text,()=>Invoke(()=>application.ReportClick(element.Intent??element.Text))){MinHeightInUnits=52,Height=float.NaN,HorizontalAlignment=HorizontalAlignment.Stretch,VerticalAlignment=VerticalAlignment.Stretch,Size=ControlSize.Large,Variant=element.Button==ButtonKind.Primary?ButtonVariant.Primary:element.Button==ButtonKind.Danger?ButtonVariant.Danger:ButtonVariant.Default};
-            built=button;break;
+            built=new Button(element.Text,()=>Invoke(()=>application.ReportClick(element.Intent??element.Text))){MinHeightInUnits=52,Height=float.NaN,HorizontalAlignment=HorizontalAlignment.Stretch,VerticalAlignment=VerticalAlignment.Stretch,Size=ControlSize.Large,Variant=element.Button==ButtonKind.Primary?ButtonVariant.Primary:element.Button==ButtonKind.Danger?ButtonVariant.Danger:ButtonVariant.Default};break;
         case ElementKind.TextBox:
             var input=new TextBox(element.Text){Placeholder=element.Placeholder??"",MinHeightInUnits=48};
             // Typing writes back to the element so the script sees the value. SyncOne compares
@@ -177,13 +176,13 @@ public sealed class GuiAdapter
         return built;
     }
     void Sync(){foreach(var binding in bindings)SyncOne(binding.Element,binding.Widget!);}
-    static void SyncOne(ScreenElement e,Widget w){
-        w.Visible=e.Visible;
-        w.Enabled=e.Enabled;
-        if(w is Label l)l.Text=e.Text;
-        if(w is Button b)b.Text=e.Text;
+    static void SyncOne(ScreenElement element,Widget widget){
+        widget.Visible=element.Visible;
+        widget.Enabled=element.Enabled;
+        if(widget is Label label)label.Text=element.Text;
+        if(widget is Button button)button.Text=element.Text;
         // Only assign when the text differs, so the box is not reset on every frame while the user
         // types.
-        if(w is TextBox t&&t.Text!=e.Text)t.Text=e.Text;
+        if(widget is TextBox textBox&&textBox.Text!=element.Text)textBox.Text=element.Text;
     }
 }

@@ -63,9 +63,9 @@ public sealed class ViewerScreen : Screen
             nav.Items.Add(new Button(item, () => Navigate(item)) { Weight = compact ? 1 : 0, MinHeightInUnits = 44, HorizontalAlignment = Solverex.Graphics.ShadowGUI.HorizontalAlignment.Stretch, Variant = page == item ? ButtonVariant.Primary : ButtonVariant.Subtle });
         }
         if (!compact) { nav.Items.Add(new Spacer()); nav.Items.Add(new Caption("ANDROID + WINDOWS")); nav.Items.Add(new Caption("Made by Cylerex")); }
-        var nPanel = new Border(nav) { Dock = nav.Dock, Background = context.Theme.Colors.Surface, BorderColor = context.Theme.Colors.Border };
-        if (!compact) nPanel.WidthInUnits = 190;
-        ((DockPanel)root).Items.Add(nPanel);
+        var navPanel = new Border(nav) { Dock = nav.Dock, Background = context.Theme.Colors.Surface, BorderColor = context.Theme.Colors.Border };
+        if (!compact) navPanel.WidthInUnits = 190;
+        root.Items.Add(navPanel);
 
         // Main content area
         var main = StackPanel.Vertical(6);
@@ -84,7 +84,7 @@ public sealed class ViewerScreen : Screen
         statusLabel = new Label(status) { Overflow = TextOverflow.Wrap, Visible = !string.IsNullOrEmpty(status), MinHeightInUnits = 22 };
         main.Items.Add(statusLabel);
 
-        ((DockPanel)content).Items.Add(main);
+        content.Items.Add(main);
         // Wider catalog: add a marketing side panel on desktop
         if (!compact && page == "Catalog")
         {
@@ -94,14 +94,14 @@ public sealed class ViewerScreen : Screen
             side.MarginInUnits = new Thickness(24,24,0,0);
             side.Items.Add(new Caption("THE SOLVEREX WAY"));
             side.Items.Add(new Label("Built visually.\nRuns locally.", TextScale.Title, FontWeight.Normal) { Overflow = TextOverflow.Wrap });
-            side.Items.Add(P("Discover apps made from visual programs, then look inside to see how they work."));
+            side.Items.Add(Paragraph("Discover apps made from visual programs, then look inside to see how they work."));
             side.Items.Add(new Separator(Orientation.Horizontal));
             side.Items.Add(new Label("01   Find an app", TextScale.Title, FontWeight.Normal));
-            side.Items.Add(P("Browse the official catalog."));
+            side.Items.Add(Paragraph("Browse the official catalog."));
             side.Items.Add(new Label("02   Make it yours", TextScale.Title, FontWeight.Normal));
-            side.Items.Add(P("Download once. Run it offline."));
+            side.Items.Add(Paragraph("Download once. Run it offline."));
             side.Items.Add(new Label("03   Look inside", TextScale.Title, FontWeight.Normal));
-            side.Items.Add(P("Pan and zoom through its graph."));
+            side.Items.Add(Paragraph("Pan and zoom through its graph."));
             content.Items.Add(side);
         }
         var panel = StackPanel.Vertical(16);
@@ -111,43 +111,43 @@ public sealed class ViewerScreen : Screen
             case "Catalog":
                 var search = new TextBox(query) { Placeholder = "Find your next app", HeightInUnits = 44, MaximumLength = 100, Weight = 1 };
                 var row = StackPanel.Horizontal(8); search.TextChanged += text => { query = text; PopulateResults(); }; row.Items.Add(search);
-                var b = B(busy ? "…" : "Refresh", () => _ = Refresh(), false, !busy); b.WidthInUnits = 82; row.Items.Add(b);
+                var refreshButton = ActionButton(busy ? "…" : "Refresh", () => _ = Refresh(), false, !busy); refreshButton.WidthInUnits = 82; row.Items.Add(refreshButton);
                 panel.Items.Add(row); results = StackPanel.Vertical(16); panel.Items.Add(results); PopulateResults(); break;
             case "Downloads":
                 var installed = store.Installed();
-                panel.Items.Add(P(installed.Count == 0 ? "Download an app from the catalog to use it here without a connection." : "Available on this device"));
+                panel.Items.Add(Paragraph(installed.Count == 0 ? "Download an app from the catalog to use it here without a connection." : "Available on this device"));
                 foreach (var saved in installed)
                 {
                     var card = StackPanel.Vertical(12);
                     card.Items.Add(new AppArtwork { HeightInUnits = 120 });
                     card.Items.Add(new Heading(saved.App.Name, TextScale.Subtitle));
                     card.Items.Add(new Caption("v" + saved.App.Version + " · " + "Ready offline"));
-                    card.Items.Add(B("Run", () => { selected = saved.App; detailsOrigin = "Downloads"; Run(saved); }));
-                    card.Items.Add(B("App details", () => { selected = saved.App; detailsOrigin = "Downloads"; Navigate("Details"); }, false));
+                    card.Items.Add(ActionButton("Run", () => { selected = saved.App; detailsOrigin = "Downloads"; Run(saved); }));
+                    card.Items.Add(ActionButton("App details", () => { selected = saved.App; detailsOrigin = "Downloads"; Navigate("Details"); }, false));
                     panel.Items.Add(new Card(card) { PaddingInUnits = new(20), CornerRadius = new(18), Flat = true, MaxWidthInUnits = 560 });
                 }
-                if (installed.Count == 0) panel.Items.Add(B("Browse catalog", () => Navigate("Catalog"), true));
+                if (installed.Count == 0) panel.Items.Add(ActionButton("Browse catalog", () => Navigate("Catalog"), true));
                 break;
             case "Details":
                 if (selected is null) break;
                 panel.Items.Add(new AppArtwork { HeightInUnits = 150 });
                 panel.Items.Add(new Caption(selected.Category.ToUpperInvariant() + " / " + selected.Publisher));
-                panel.Items.Add(P(selected.Description));
-                panel.Items.Add(P($"Version {selected.Version}\n{selected.Bytes / 1024.0:0.#} KB download · Compiled runtime\nAndroid & Windows"));
+                panel.Items.Add(Paragraph(selected.Description));
+                panel.Items.Add(Paragraph($"Version {selected.Version}\n{selected.Bytes / 1024.0:0.#} KB download · Compiled runtime\nAndroid & Windows"));
                 var savedApp = FindSelected();
-                if (savedApp is null) { panel.Items.Add(B(busy ? "Downloading…" : "Download", () => _ = Download(), true, !busy)); }
-                else panel.Items.Add(B("Run", () => Run(savedApp)));
-                if (savedApp is not null) panel.Items.Add(B("View graph", () => Navigate("Graph"), false));
-                if (savedApp is not null) panel.Items.Add(B("Remove download", () => Navigate("Remove"), false));
+                if (savedApp is null) { panel.Items.Add(ActionButton(busy ? "Downloading…" : "Download", () => _ = Download(), true, !busy)); }
+                else panel.Items.Add(ActionButton("Run", () => Run(savedApp)));
+                if (savedApp is not null) panel.Items.Add(ActionButton("View graph", () => Navigate("Graph"), false));
+                if (savedApp is not null) panel.Items.Add(ActionButton("Remove download", () => Navigate("Remove"), false));
                 // Cancelling only signals the token; the download's catch handler reports the
                 // cancellation.
-                if (busy) panel.Items.Add(B("Cancel download", () => operation?.Cancel(), false));
-                panel.Items.Add(P("Downloads come from the official Solverex catalog. Apps run on your device; review their descriptions before use."));
+                if (busy) panel.Items.Add(ActionButton("Cancel download", () => operation?.Cancel(), false));
+                panel.Items.Add(Paragraph("Downloads come from the official Solverex catalog. Apps run on your device; review their descriptions before use."));
                 break;
             case "Remove":
-                panel.Items.Add(P($"Remove {selected?.Name} from this device? You can download it again from the catalog."));
-                panel.Items.Add(B("Remove", () => { var toRemove = FindSelected(); if (toRemove is not null) store.Remove(toRemove); Navigate("Downloads"); }));
-                panel.Items.Add(B("Keep app", Back, false));
+                panel.Items.Add(Paragraph($"Remove {selected?.Name} from this device? You can download it again from the catalog."));
+                panel.Items.Add(ActionButton("Remove", () => { var toRemove = FindSelected(); if (toRemove is not null) store.Remove(toRemove); Navigate("Downloads"); }));
+                panel.Items.Add(ActionButton("Keep app", Back, false));
                 break;
             case "Run":
                 if (adapter is null) break;
@@ -165,38 +165,38 @@ public sealed class ViewerScreen : Screen
                 // the last one viewed. Previous wraps around, so with 3 graphs at index 0 it
                 // computes (0+3-1)%3 = 2. Each step calls Navigate to rebuild, and that disposes
                 // the old GraphWidget. The zoom steps 0.8 and 1.25 undo each other.
-                try { var graphs = CompiledApp.Graphs(FindSelected()); if (graphs.Length == 0) { panel.Items.Add(P("No graphs in this package.")); break; } graphIndex = Math.Clamp(graphIndex, 0, graphs.Length - 1); var pager=new UniformGrid{Columns=3,HeightInUnits=50}; pager.Items.Add(B("Previous",()=>{graphIndex=(graphIndex+graphs.Length-1)%graphs.Length;Navigate("Graph");},false)); pager.Items.Add(new Caption($"{graphIndex+1} / {graphs.Length}")); pager.Items.Add(B("Next",()=>{graphIndex=(graphIndex+1)%graphs.Length;Navigate("Graph");},false)); panel.Items.Add(pager); panel.Items.Add(P(graphs[graphIndex].Name)); graph?.Dispose(); graph = new GraphWidget(graphs[graphIndex], App.Theme.Name.Contains("Dark", StringComparison.Ordinal)) { Weight = 1, MinHeightInUnits = 260 }; panel.Items.Add(graph); panel.Weight = 1; if(App.SafeBounds.Height/App.DisplayScale<650)graph.HeightInUnits=320; var controls = new UniformGrid{Columns=3,HeightInUnits=50}; controls.Items.Add(B("−",()=>graph.Zoom(.8f),false));controls.Items.Add(B("Fit graph",()=>graph.Fit(),false));controls.Items.Add(B("+",()=>graph.Zoom(1.25f),false));panel.Items.Add(controls);panel.Items.Add(new Caption("Drag to pan · Use + and − to zoom"));
-                } catch (Exception error) { panel.Items.Add(P($"Cannot open this graph: {error.Message}")); }
+                try { var graphs = CompiledApp.Graphs(FindSelected()); if (graphs.Length == 0) { panel.Items.Add(Paragraph("No graphs in this package.")); break; } graphIndex = Math.Clamp(graphIndex, 0, graphs.Length - 1); var pager=new UniformGrid{Columns=3,HeightInUnits=50}; pager.Items.Add(ActionButton("Previous",()=>{graphIndex=(graphIndex+graphs.Length-1)%graphs.Length;Navigate("Graph");},false)); pager.Items.Add(new Caption($"{graphIndex+1} / {graphs.Length}")); pager.Items.Add(ActionButton("Next",()=>{graphIndex=(graphIndex+1)%graphs.Length;Navigate("Graph");},false)); panel.Items.Add(pager); panel.Items.Add(Paragraph(graphs[graphIndex].Name)); graph?.Dispose(); graph = new GraphWidget(graphs[graphIndex], App.Theme.Name.Contains("Dark", StringComparison.Ordinal)) { Weight = 1, MinHeightInUnits = 260 }; panel.Items.Add(graph); panel.Weight = 1; if(App.SafeBounds.Height/App.DisplayScale<650)graph.HeightInUnits=320; var controls = new UniformGrid{Columns=3,HeightInUnits=50}; controls.Items.Add(ActionButton("−",()=>graph.Zoom(.8f),false));controls.Items.Add(ActionButton("Fit graph",()=>graph.Fit(),false));controls.Items.Add(ActionButton("+",()=>graph.Zoom(1.25f),false));panel.Items.Add(controls);panel.Items.Add(new Caption("Drag to pan · Use + and − to zoom"));
+                } catch (Exception error) { panel.Items.Add(Paragraph($"Cannot open this graph: {error.Message}")); }
                 break;
             case "More":
-                foreach (var item in new[] { "Settings", "About", "Privacy", "Open-source notices" }) panel.Items.Add(B(item, () => Navigate(item), false));
+                foreach (var item in new[] { "Settings", "About", "Privacy", "Open-source notices" }) panel.Items.Add(ActionButton(item, () => Navigate(item), false));
                 break;
             case "Settings":
                 panel.Items.Add(new Caption("APPEARANCE"));
                 // The theme cycles System, then Light, then Dark, then back to System. Any
                 // unrecognised value resets to System.
-                panel.Items.Add(B("Theme: " + getTheme(), () => { var next = getTheme() switch { "System" => "Light", "Light" => "Dark", _ => "System" }; setTheme(next); Rebuild(); }, false));
+                panel.Items.Add(ActionButton("Theme: " + getTheme(), () => { var next = getTheme() switch { "System" => "Light", "Light" => "Dark", _ => "System" }; setTheme(next); Rebuild(); }, false));
                 panel.Items.Add(new Caption("STORAGE"));
-                panel.Items.Add(P("Downloaded apps remain on this device until you remove them."));
-                panel.Items.Add(B("Manage downloads", () => Navigate("Downloads"), false));
-                panel.Items.Add(new Caption("CATALOG")); panel.Items.Add(P("catalog.example"));
-                panel.Items.Add(B("Refresh catalog", () => _ = Refresh(), false, !busy));
+                panel.Items.Add(Paragraph("Downloaded apps remain on this device until you remove them."));
+                panel.Items.Add(ActionButton("Manage downloads", () => Navigate("Downloads"), false));
+                panel.Items.Add(new Caption("CATALOG")); panel.Items.Add(Paragraph("catalog.example"));
+                panel.Items.Add(ActionButton("Refresh catalog", () => _ = Refresh(), false, !busy));
                 break;
             case "About":
-                panel.Items.Add(new Heading("Solverex™ Viewer", TextScale.Subtitle)); panel.Items.Add(new Caption("Version 0.1.1")); panel.Items.Add(P("Browse, download and run apps built with Solverex. Explore their visual programs on your phone or desktop."));
-                panel.Items.Add(B("Visit home.example", () => openUrl("https://home.example/"), false));
-                panel.Items.Add(B("Help & updates", () => openUrl("https://help.example/"), false));
-                panel.Items.Add(P("© 2026 Cylerex Technologies, Inc."));
+                panel.Items.Add(new Heading("Solverex™ Viewer", TextScale.Subtitle)); panel.Items.Add(new Caption("Version 0.1.1")); panel.Items.Add(Paragraph("Browse, download and run apps built with Solverex. Explore their visual programs on your phone or desktop."));
+                panel.Items.Add(ActionButton("Visit home.example", () => openUrl("https://home.example/"), false));
+                panel.Items.Add(ActionButton("Help & updates", () => openUrl("https://help.example/"), false));
+                panel.Items.Add(Paragraph("© 2026 Cylerex Technologies, Inc."));
                 break;
             case "Privacy":
-                panel.Items.Add(P(PrivacyText)); panel.Items.Add(B("Contact Cylerex", () => openUrl("https://company.example/"), false)); break;
+                panel.Items.Add(Paragraph(PrivacyText)); panel.Items.Add(ActionButton("Contact Cylerex", () => openUrl("https://company.example/"), false)); break;
             case "Open-source notices":
-                panel.Items.Add(P("Solverex Viewer uses .NET MAUI, Solverex Graphics Canvas and ShadowGUI. Inter and JetBrains Mono are distributed under the SIL Open Font License 1.1. Dependency license notices are included with this distribution."));
-                panel.Items.Add(B("Inter font license", () => openUrl("https://github.com/rsms/inter/blob/master/LICENSE.txt"), false));
-                panel.Items.Add(B("JetBrains Mono license", () => openUrl("https://github.com/JetBrains/JetBrainsMono/blob/master/OFL.txt"), false));
+                panel.Items.Add(Paragraph("Solverex Viewer uses .NET MAUI, Solverex Graphics Canvas and ShadowGUI. Inter and JetBrains Mono are distributed under the SIL Open Font License 1.1. Dependency license notices are included with this distribution."));
+                panel.Items.Add(ActionButton("Inter font license", () => openUrl("https://github.com/rsms/inter/blob/master/LICENSE.txt"), false));
+                panel.Items.Add(ActionButton("JetBrains Mono license", () => openUrl("https://github.com/JetBrains/JetBrainsMono/blob/master/OFL.txt"), false));
                 break;
         }
-        ((DockPanel)content).Items.Add(page == "Graph" && App.SafeBounds.Height / App.DisplayScale >= 650 ? panel : new ScrollView(panel) { HorizontalScroll = ScrollMode.Disabled });
+        content.Items.Add(page == "Graph" && App.SafeBounds.Height / App.DisplayScale >= 650 ? panel : new ScrollView(panel) { HorizontalScroll = ScrollMode.Disabled });
         root.Items.Add(content);
         return root;
     }
@@ -215,15 +215,15 @@ public sealed class ViewerScreen : Screen
                 card.Items.Add(new AppArtwork { HeightInUnits = 156 });
                 card.Items.Add(new Heading(app.Name, TextScale.Subtitle));
                 card.Items.Add(new Caption(app.Publisher + " · v" + app.Version));
-                card.Items.Add(P(app.Description));
-                card.Items.Add(B("View app", () => { selected = app; detailsOrigin = "Catalog"; Navigate("Details"); }));
+                card.Items.Add(Paragraph(app.Description));
+                card.Items.Add(ActionButton("View app", () => { selected = app; detailsOrigin = "Catalog"; Navigate("Details"); }));
                 card.Items.Add(new Caption("WORKS OFFLINE  ·  ANDROID + WINDOWS"));
                 results.Items.Add(new Card(card) { PaddingInUnits = new(20), CornerRadius = new(18), Flat = true, MaxWidthInUnits = 560, HorizontalAlignment = Solverex.Graphics.ShadowGUI.HorizontalAlignment.Left });
             }
         }
         // The same filter as above is repeated to decide on the empty message, and the message is
         // skipped while a refresh is still in flight.
-        if (((catalog?.Apps ?? []).Where(a => a.Platforms.Contains(platform) && a.RuntimeVersion == 1 && (a.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || a.Description.Contains(query, StringComparison.OrdinalIgnoreCase))).Count() == 0) && busy == false) results.Items.Add(P(catalog == null ? "Refresh to browse available apps. Your downloads are always available." : "No matching apps."));
+        if (((catalog?.Apps ?? []).Where(a => a.Platforms.Contains(platform) && a.RuntimeVersion == 1 && (a.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || a.Description.Contains(query, StringComparison.OrdinalIgnoreCase))).Count() == 0) && busy == false) results.Items.Add(Paragraph(catalog == null ? "Refresh to browse available apps. Your downloads are always available." : "No matching apps."));
     }
     private async Task Refresh()
     {
@@ -274,7 +274,7 @@ public sealed class ViewerScreen : Screen
         // catalog search keeps its own input. The buffer is consumed afterwards so characters are
         // not delivered twice.
         if (App.Input.HasText && Focused is not TextBox)
-        { foreach (var character in App.Input.Text) adapter.Invoke(new Action(() => running.ReportKey(character.ToString()))); App.Input.ConsumeText(); }
+        { foreach (var character in App.Input.Text) adapter.Invoke(() => running.ReportKey(character.ToString())); App.Input.ConsumeText(); }
         adapter.Update(seconds);
         foreach (var notice in running.TakePendingNotices()) SetStatus(notice);
         // A close request leaves through Back, which returns to Details when an app is selected.
@@ -293,8 +293,8 @@ public sealed class ViewerScreen : Screen
     /// tree. The field is also stored so the next Build keeps the same message.
     /// </summary>
     private void SetStatus(string text) { status = text; if (statusLabel is not null) { statusLabel.Text = text; statusLabel.Visible = !string.IsNullOrEmpty(text); } }
-    private static Label P(string text) => new(text) { Overflow = TextOverflow.Wrap };
-    private static Button B(string text, Action action, bool primary = true, bool enabled = true) => new(text, action) { Size = ControlSize.Large, MinHeightInUnits = 44, HorizontalAlignment = Solverex.Graphics.ShadowGUI.HorizontalAlignment.Stretch, Variant = primary ? ButtonVariant.Primary : ButtonVariant.Default, Enabled = enabled };
+    private static Label Paragraph(string text) => new(text) { Overflow = TextOverflow.Wrap };
+    private static Button ActionButton(string text, Action action, bool primary = true, bool enabled = true) => new(text, action) { Size = ControlSize.Large, MinHeightInUnits = 44, HorizontalAlignment = Solverex.Graphics.ShadowGUI.HorizontalAlignment.Stretch, Variant = primary ? ButtonVariant.Primary : ButtonVariant.Default, Enabled = enabled };
 
     /// <summary>
     /// This forwards IProgress reports to a delegate. It does no thread marshalling itself, so the

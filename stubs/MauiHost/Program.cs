@@ -51,11 +51,11 @@ public sealed class Host : IDisposable
     private void Boot(string appData)
     {
         DispatcherProvider.SetCurrent(new UiThread.Provider());
-        SetDefault(typeof(Preferences), "SetDefault", new MemoryPreferences());
-        SetDefault(typeof(FileSystem), "SetCurrent", new FolderFileSystem(appData));
-        SetDefault(typeof(Launcher), "SetDefault", new PrintingLauncher());
-        SetDefault(typeof(Clipboard), "SetDefault", new MemoryClipboard());
-        SetDefault(typeof(AppInfo), "SetCurrent", _system);
+        SetPlatformService(typeof(Preferences), "SetDefault", new MemoryPreferences());
+        SetPlatformService(typeof(FileSystem), "SetCurrent", new FolderFileSystem(appData));
+        SetPlatformService(typeof(Launcher), "SetDefault", new PrintingLauncher());
+        SetPlatformService(typeof(Clipboard), "SetDefault", new MemoryClipboard());
+        SetPlatformService(typeof(AppInfo), "SetCurrent", _system);
         ShadowSurfaceViewHandler.PlatformViewFactory = _ => Surface = new MemorySurface(Ui);
 
         var maui = SolverexViewer.Maui.MauiProgram.CreateMauiApp();
@@ -74,7 +74,7 @@ public sealed class Host : IDisposable
     }
 
     /// <summary>The platform services have internal setters only.</summary>
-    private static void SetDefault(Type type, string setter, object implementation) =>
+    private static void SetPlatformService(Type type, string setter, object implementation) =>
         type.GetMethod(setter, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(null, [implementation]);
 
     /// <summary>Runs one command line, then lets the UI settle. False for quit.</summary>
@@ -83,43 +83,43 @@ public sealed class Host : IDisposable
         var words = line.Trim().Split(' ', 2);
         var rest = words.Length > 1 ? words[1] : "";
         var numbers = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        double N(int index) => double.Parse(numbers[index], CultureInfo.InvariantCulture);
+        double Number(int index) => double.Parse(numbers[index], CultureInfo.InvariantCulture);
         switch (words[0])
         {
             case "" or "#": return true;
             case "quit": return false;
-            case "size": Ui.Invoke(() => _handler.Resize((int)N(0), (int)N(1), (float)N(2))); break;
+            case "size": Ui.Invoke(() => _handler.Resize((int)Number(0), (int)Number(1), (float)Number(2))); break;
             case "click":
                 Ui.Invoke(() =>
                 {
-                    _handler.PointerMoved(N(0), N(1));
-                    _handler.PointerPressed(N(0), N(1), PointerButton.Left);
-                    _handler.PointerReleased(N(0), N(1), PointerButton.Left);
+                    _handler.PointerMoved(Number(0), Number(1));
+                    _handler.PointerPressed(Number(0), Number(1), PointerButton.Left);
+                    _handler.PointerReleased(Number(0), Number(1), PointerButton.Left);
                 });
                 break;
             case "drag":
-                Ui.Invoke(() => _handler.PointerPressed(N(0), N(1), PointerButton.Left));
+                Ui.Invoke(() => _handler.PointerPressed(Number(0), Number(1), PointerButton.Left));
                 for (var step = 1; step <= 10; step++)
                 {
-                    Ui.Invoke(() => _handler.PointerMoved(N(0) + (N(2) - N(0)) * step / 10, N(1) + (N(3) - N(1)) * step / 10));
+                    Ui.Invoke(() => _handler.PointerMoved(Number(0) + (Number(2) - Number(0)) * step / 10, Number(1) + (Number(3) - Number(1)) * step / 10));
                     Settle();
                 }
-                Ui.Invoke(() => _handler.PointerReleased(N(2), N(3), PointerButton.Left));
+                Ui.Invoke(() => _handler.PointerReleased(Number(2), Number(3), PointerButton.Left));
                 break;
             case "touch":
-                var contact = (long)N(1);
+                var contact = (long)Number(1);
                 Ui.Invoke(() =>
                 {
                     switch (numbers[0])
                     {
-                        case "down": _handler.PointerPressed(N(2), N(3), PointerButton.Left, touchId: contact); break;
-                        case "move": _handler.PointerMoved(N(2), N(3), touchId: contact); break;
-                        case "up": _handler.PointerReleased(N(2), N(3), PointerButton.Left, touchId: contact); break;
+                        case "down": _handler.PointerPressed(Number(2), Number(3), PointerButton.Left, touchId: contact); break;
+                        case "move": _handler.PointerMoved(Number(2), Number(3), touchId: contact); break;
+                        case "up": _handler.PointerReleased(Number(2), Number(3), PointerButton.Left, touchId: contact); break;
                         default: throw new ArgumentException($"Unknown command: {line}");
                     }
                 });
                 break;
-            case "scroll": Ui.Invoke(() => _handler.Scrolled(N(0), N(1), 0, (float)N(2))); break;
+            case "scroll": Ui.Invoke(() => _handler.Scrolled(Number(0), Number(1), 0, (float)Number(2))); break;
             case "type": Ui.Invoke(() => _handler.TextEntered(rest)); break;
             case "key":
                 var key = Enum.Parse<ShadowKey>(rest, ignoreCase: true);
@@ -129,7 +129,7 @@ public sealed class Host : IDisposable
                     _handler.KeyReleased(key, KeyModifiers.None);
                 });
                 break;
-            case "wait": Thread.Sleep(TimeSpan.FromSeconds(N(0))); break;
+            case "wait": Thread.Sleep(TimeSpan.FromSeconds(Number(0))); break;
             case "shot":
                 Ui.Invoke(() => Surface.SavePng(rest));
                 Console.WriteLine($"shot {rest}");
