@@ -24,7 +24,7 @@ public class Button : Control
         {
             Click += onClick;
         }
-        Cursor = (CursorSpec)CursorKind.Hand;
+        Cursor = CursorKind.Hand;
         HorizontalAlignment = HorizontalAlignment.Left;
         VerticalAlignment = VerticalAlignment.Middle;
     }

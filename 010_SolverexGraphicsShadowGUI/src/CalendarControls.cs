@@ -51,7 +51,7 @@ public class Calendar : Widget
         _selected = selected;
         DateOnly start = selected ?? DateOnly.FromDateTime(DateTime.Now);
         _displayMonth = new DateOnly(start.Year, start.Month, 1);
-        Cursor = (CursorSpec)CursorKind.Hand;
+        Cursor = CursorKind.Hand;
     }
 
     /// <summary>The selected day, or <c>null</c> for none. Changing it raises <see cref="SelectionChanged"/>.</summary>
@@ -526,7 +526,7 @@ public sealed class DatePicker : Widget
     public DatePicker(DateOnly? initial = null)
     {
         _date = initial;
-        Cursor = (CursorSpec)CursorKind.Hand;
+        Cursor = CursorKind.Hand;
         VerticalAlignment = VerticalAlignment.Middle;
     }
 

@@ -26,7 +26,7 @@ public class CheckBox : Control
         {
             CheckedChanged += value => changed(value == true);
         }
-        Cursor = (CursorSpec)CursorKind.Hand;
+        Cursor = CursorKind.Hand;
         HorizontalAlignment = HorizontalAlignment.Left;
         VerticalAlignment = VerticalAlignment.Middle;
     }

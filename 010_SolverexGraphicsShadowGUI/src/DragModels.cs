@@ -212,7 +212,7 @@ public sealed class DragSession
     }
 
     /// <summary>The cursor the gesture shows — a drop affordance, because a drag cursor that did not reflect the drop would be worse than none.</summary>
-    public CursorSpec Cursor => (CursorSpec)(Effect switch
+    public CursorSpec Cursor => (Effect switch
     {
         DragEffects.None => CursorKind.NotAllowed,
         DragEffects.Copy => CursorKind.Hand,

@@ -227,15 +227,15 @@ public sealed class FormattingBar : ToolBar
             if (_color is not null && state.Color is { } color) _color.Color = color;
             if (_highlight is not null && state.Highlight is { } highlight) _highlight.Color = highlight;
             // With no alignment in the state, all four buttons come out unchecked.
-            Set(_left, state.Alignment is { } align ? align == ParagraphAlign.Left : null);
-            Set(_centre, state.Alignment is { } align2 ? align2 == ParagraphAlign.Center : null);
-            Set(_right, state.Alignment is { } align3 ? align3 == ParagraphAlign.Right : null);
-            Set(_justify, state.Alignment is { } align4 ? align4 == ParagraphAlign.Justify : null);
-            Set(_bullets, state.List is { } list ? list == TextListKind.Bulleted : null);
-            Set(_numbers, state.List is { } list2 ? list2 == TextListKind.Numbered : null);
-            Set(_top, state.Anchor is { } anchor ? anchor == TextBoxAnchor.Top : null);
-            Set(_middle, state.Anchor is { } anchor2 ? anchor2 == TextBoxAnchor.Middle : null);
-            Set(_bottom, state.Anchor is { } anchor3 ? anchor3 == TextBoxAnchor.Bottom : null);
+            Set(_left, state.Alignment == ParagraphAlign.Left);
+            Set(_centre, state.Alignment == ParagraphAlign.Center);
+            Set(_right, state.Alignment == ParagraphAlign.Right);
+            Set(_justify, state.Alignment == ParagraphAlign.Justify);
+            Set(_bullets, state.List == TextListKind.Bulleted);
+            Set(_numbers, state.List == TextListKind.Numbered);
+            Set(_top, state.Anchor == TextBoxAnchor.Top);
+            Set(_middle, state.Anchor == TextBoxAnchor.Middle);
+            Set(_bottom, state.Anchor == TextBoxAnchor.Bottom);
             // A missing spacing is passed as -1, which matches no entry, so the dropdown shows no
             // selection.
             if (_lineSpacing is not null) _lineSpacing.SelectedIndex = IndexOfSpacing(state.LineSpacing ?? -1);

@@ -273,13 +273,13 @@ public class Grid : Panel
         foreach (Widget child in VisibleChildren())
         {
             // Out-of-range cell indices are clamped onto the edge tracks rather than skipped.
-            int ci = Math.Clamp(child.GridColumn, 0, _columnSizes.Length - 1);
-            int ri = Math.Clamp(child.GridRow, 0, _rowSizes.Length - 1);
-            int cs = Math.Clamp(child.GridColumnSpan, 1, _columnSizes.Length - ci);
-            int cr = Math.Clamp(child.GridRowSpan, 1, _rowSizes.Length - ri);
+            int column = Math.Clamp(child.GridColumn, 0, _columnSizes.Length - 1);
+            int row = Math.Clamp(child.GridRow, 0, _rowSizes.Length - 1);
+            int columnSpan = Math.Clamp(child.GridColumnSpan, 1, _columnSizes.Length - column);
+            int rowSpan = Math.Clamp(child.GridRowSpan, 1, _rowSizes.Length - row);
 
-            float w = TrackSpan(_columnSizes, ci, cs, ColumnSpacing);
-            float h = RowSpan(ri, cr);
+            float w = TrackSpan(_columnSizes, column, columnSpan, ColumnSpacing);
+            float h = RowSpan(row, rowSpan);
 
             child.Measure(new SizeF(w, h));
         }

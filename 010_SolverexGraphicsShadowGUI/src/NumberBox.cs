@@ -63,7 +63,7 @@ public sealed class NumberBox : Widget
         _editor.EditingFinished += text => CommitText();
         _children = new Widget[] { _editor };
         Adopt(_editor);
-        Cursor = (CursorSpec)CursorKind.SizeHorizontal;
+        Cursor = CursorKind.SizeHorizontal;
         VerticalAlignment = VerticalAlignment.Middle;
     }
 
@@ -228,7 +228,7 @@ public sealed class NumberBox : Widget
     }
 
     public override CursorSpec CursorAt(Vector2 point)
-        => (CursorSpec)(ShowSteppers && point.X >= Bounds.Right - StepperWidth ? CursorKind.Arrow : DragToChange ? CursorKind.SizeHorizontal : CursorKind.Text);
+        => (ShowSteppers && point.X >= Bounds.Right - StepperWidth ? CursorKind.Arrow : DragToChange ? CursorKind.SizeHorizontal : CursorKind.Text);
 
     private void CommitText()
     {
@@ -312,7 +312,7 @@ public class SplitButton : Control
         {
             Click += onClick;
         }
-        Cursor = (CursorSpec)CursorKind.Hand;
+        Cursor = CursorKind.Hand;
         HorizontalAlignment = HorizontalAlignment.Left;
         VerticalAlignment = VerticalAlignment.Middle;
     }
@@ -530,5 +530,5 @@ public class SplitButton : Control
         InvalidateVisual();
     }
 
-    public override CursorSpec CursorAt(Vector2 point) => (CursorSpec)CursorKind.Hand;
+    public override CursorSpec CursorAt(Vector2 point) => CursorKind.Hand;
 }

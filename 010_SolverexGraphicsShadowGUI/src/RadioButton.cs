@@ -21,7 +21,7 @@ public class RadioButton : Control
     {
         _text = text ?? string.Empty;
         _checked = isChecked;
-        Cursor = (CursorSpec)CursorKind.Hand;
+        Cursor = CursorKind.Hand;
         HorizontalAlignment = HorizontalAlignment.Left;
         VerticalAlignment = VerticalAlignment.Middle;
     }

@@ -192,7 +192,7 @@ public class TabView : Widget
         context.Input.Consume(key.Key);
     }
 
-    public override CursorSpec CursorAt(Vector2 point) => (CursorSpec)(TabAt(point) >= 0 ? CursorKind.Hand : CursorKind.Arrow);
+    public override CursorSpec CursorAt(Vector2 point) => (TabAt(point) >= 0 ? CursorKind.Hand : CursorKind.Arrow);
 
     private int TabAt(Vector2 point)
     {

@@ -22,7 +22,7 @@ public class TextBox : Widget {
         _text = text ?? "";
         _caret = new CaretPosition(_text.Length);
         _anchor = _text.Length;
-        Cursor = (CursorSpec)CursorKind.Text;
+        Cursor = CursorKind.Text;
         VerticalAlignment = VerticalAlignment.Middle;
         Accelerators = new AcceleratorTable("text editing");
         foreach (ShadowKey key in new[] { ShadowKey.A, ShadowKey.C, ShadowKey.X, ShadowKey.V, ShadowKey.Z, ShadowKey.Y }) {

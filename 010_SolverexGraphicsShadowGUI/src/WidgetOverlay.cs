@@ -180,8 +180,7 @@ namespace Solverex.Graphics.ShadowGUI {
 
             // Clamping runs after any flip, so an overlay larger than the safe area can still
             // overlap its anchor.
-            RectF bounds = RectF.FromXYWH(x, y, size.Width, size.Height).ConstrainWithin(safe).SnapToPixels();
-            return bounds;
+            return RectF.FromXYWH(x, y, size.Width, size.Height).ConstrainWithin(safe).SnapToPixels();
         }
 
         /// <summary>
