@@ -81,7 +81,7 @@ public sealed class DrawingCanvas : IGeometrySink
             {
                 // Rows above or below the surface are expected to come back empty, which leaves
                 // inRight at inLeft and clears the whole row.
-                var boardRow = buffer.GetRow(region.Top + localRow);
+                var surfaceRow = buffer.GetRow(region.Top + localRow);
                 var destinationRow = destination.GetRowSpan(localRow).Slice(0, columns);
                 // Columns left of the surface and right of it are cleared to transparent; for
                 // example region.Left = -3 over a 10-pixel row with 8 columns gives inLeft 3 and
@@ -89,12 +89,12 @@ public sealed class DrawingCanvas : IGeometrySink
                 var inLeft = Math.Clamp(-region.Left, 0, columns);
                 // Clamping the right edge to at least inLeft keeps the copy loop and the following
                 // slice valid when the region lies fully right of the surface.
-                var inRight = Math.Clamp(boardRow.Length - region.Left, inLeft, columns);
+                var inRight = Math.Clamp(surfaceRow.Length - region.Left, inLeft, columns);
 
                 destinationRow.Slice(0, inLeft).Clear();
                 for (var column = inLeft; column < inRight; column++)
                 {
-                    destinationRow[column] = PixelMath.Unpremultiply(boardRow[region.Left + column]);
+                    destinationRow[column] = PixelMath.Unpremultiply(surfaceRow[region.Left + column]);
                 }
 
                 destinationRow.Slice(inRight).Clear();
@@ -122,8 +122,8 @@ public sealed class DrawingCanvas : IGeometrySink
         {
             for (var row = strip.Top; row < strip.Bottom; row++)
             {
-                var boardRow = activeBuffer.GetRow(row);
-                if (boardRow.IsEmpty)
+                var surfaceRow = activeBuffer.GetRow(row);
+                if (surfaceRow.IsEmpty)
                 {
                     continue;
                 }
@@ -131,13 +131,13 @@ public sealed class DrawingCanvas : IGeometrySink
                 var sourceRow = pixels.GetRowReadOnlySpan(row - region.Top);
                 // The write stops at the strip, the surface row and the source row, whichever ends
                 // first, so a short source image leaves the rest of the row as it was.
-                var rightEdge = Math.Min(strip.Right, Math.Min(boardRow.Length, region.Left + sourceRow.Length));
+                var rightEdge = Math.Min(strip.Right, Math.Min(surfaceRow.Length, region.Left + sourceRow.Length));
                 for (var column = strip.Left; column < rightEdge; column++)
                 {
                     var source = PixelMath.Premultiply(sourceRow[column - region.Left]);
                     if (mask is null)
                     {
-                        boardRow[column] = source;
+                        surfaceRow[column] = source;
                         continue;
                     }
 
@@ -146,11 +146,11 @@ public sealed class DrawingCanvas : IGeometrySink
                     // mixes the old and new premultiplied values.
                     if (coverage == 255)
                     {
-                        boardRow[column] = source;
+                        surfaceRow[column] = source;
                     }
                     else if (coverage != 0)
                     {
-                        boardRow[column] = BlendByCoverage(boardRow[column], source, coverage);
+                        surfaceRow[column] = BlendByCoverage(surfaceRow[column], source, coverage);
                     }
                 }
             }
@@ -194,7 +194,7 @@ public sealed class DrawingCanvas : IGeometrySink
         if (layerBounds.IsEmpty)
         {
             // An empty intersection is normalised to a zero rectangle at the origin;
-            // compositeLayer skips empty bounds, so nothing drawn into such a layer reaches the
+            // CompositeLayer skips empty bounds, so nothing drawn into such a layer reaches the
             // parent.
             layerBounds = new RectI(0, 0, 0, 0);
         }
@@ -230,7 +230,7 @@ public sealed class DrawingCanvas : IGeometrySink
         _saveStack.RemoveAt(_saveStack.Count - 1);
 
         // The layer must be composited after the matrix, clip rect and clip mask are restored,
-        // because compositeLayerPixels clips against the parent's state and writes to
+        // because CompositeLayerPixels clips against the parent's state and writes to
         // ActiveSurface, which is the parent only once the layer is removed.
         if (record.LayerIndex >= 0 && _layers.Count > record.LayerIndex)
         {
@@ -241,7 +241,7 @@ public sealed class DrawingCanvas : IGeometrySink
             _matrix = record.Matrix;
             _clipRect = record.ClipRect;
             _clipMask = record.ClipMask;
-            compositeLayer(layer);
+            CompositeLayer(layer);
         }
         else
         {
@@ -351,7 +351,7 @@ public sealed class DrawingCanvas : IGeometrySink
         {
             // Aliased clips keep only pixels at least half covered (128 of 255), turning the
             // coverage into a hard 0 or 255 mask.
-            thresholdMask(coverage);
+            ThresholdMask(coverage);
         }
 
         if (operation == ClipOperation.Difference)
@@ -610,7 +610,7 @@ public sealed class DrawingCanvas : IGeometrySink
                         lines.LineTo(points[index + 1]);
                     }
 
-                    drawStrokeOnly(lines, paint);
+                    DrawStrokeOnly(lines, paint);
                     break;
                 }
 
@@ -618,13 +618,13 @@ public sealed class DrawingCanvas : IGeometrySink
                 {
                     var polyline = _scratchPath.Reset();
                     polyline.AddPoly(points, close: false);
-                    drawStrokeOnly(polyline, paint);
+                    DrawStrokeOnly(polyline, paint);
                     break;
                 }
         }
     }
 
-    private void drawStrokeOnly(VectorPath path, Paint paint)
+    private void DrawStrokeOnly(VectorPath path, Paint paint)
     {
         if (paint.DrawsStroke)
         {
@@ -946,7 +946,7 @@ public sealed class DrawingCanvas : IGeometrySink
             var filteredCoverage = maskFilter2.Filter(coverage);
             // The filter is removed from the paint before filling so it is not applied a second
             // time.
-            DrawAlphaMask(filteredCoverage, stripMaskFilter(paint));
+            DrawAlphaMask(filteredCoverage, StripMaskFilter(paint));
             return;
         }
 
@@ -1022,10 +1022,10 @@ public sealed class DrawingCanvas : IGeometrySink
         var filtered = paint.ImageFilter.Apply(input);
         // The filtered result is blended with the paint's blend mode at full alpha; the paint's
         // alpha was already used when drawing into the temporary surface.
-        compositeLayerPixels(filtered, paint.BlendMode, 255, null);
+        CompositeLayerPixels(filtered, paint.BlendMode, 255, null);
     }
 
-    private void compositeLayer(CanvasLayer layer)
+    private void CompositeLayer(CanvasLayer layer)
     {
         var bounds = layer.Bounds;
         if (bounds.IsEmpty)
@@ -1046,10 +1046,10 @@ public sealed class DrawingCanvas : IGeometrySink
             pixels = imageFilter.Apply(pixels);
         }
 
-        compositeLayerPixels(pixels, layer.Paint?.BlendMode ?? BlendMode.SrcOver, layer.Paint?.Alpha ?? 255, layer.Paint?.ColorFilter);
+        CompositeLayerPixels(pixels, layer.Paint?.BlendMode ?? BlendMode.SrcOver, layer.Paint?.Alpha ?? 255, layer.Paint?.ColorFilter);
     }
 
-    private void compositeLayerPixels(PremultipliedLayer pixels, BlendMode mode, byte alpha, ColorFilter? colorFilter)
+    private void CompositeLayerPixels(PremultipliedLayer pixels, BlendMode mode, byte alpha, ColorFilter? colorFilter)
     {
         var region = pixels.Bounds.Intersect(_clipRect);
         if (region.IsEmpty)
@@ -1148,7 +1148,7 @@ public sealed class DrawingCanvas : IGeometrySink
         ActiveSurface.EnsureOwnedBuffer();
     }
 
-    private static void thresholdMask(AlphaMask mask)
+    private static void ThresholdMask(AlphaMask mask)
     {
         var data = mask.Alpha;
         for (var index = 0; index < data.Length; index++)
@@ -1157,7 +1157,7 @@ public sealed class DrawingCanvas : IGeometrySink
         }
     }
 
-    private static Paint stripMaskFilter(Paint paint)
+    private static Paint StripMaskFilter(Paint paint)
     {
         var clone = paint.Clone();
         clone.MaskFilter = null;

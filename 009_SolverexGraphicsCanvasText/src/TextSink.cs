@@ -108,15 +108,15 @@ public class TextSink : ITextSink, IGeometrySink
                     if (run.Placeholder is not null || run.GlyphCount == 0) { continue; }
 
                     TextStyle style = run.Style;
-                    // The font index comes back from the path build and picks the fill paint, so
+                    // The reveal alpha comes back from the path build and goes into the fill paint, so
                     // the paint cannot be resolved before the path is built.
                     VectorPath glyphs = CanvasTextExtensions.BuildRunPath(
-                        layout, run, options, out byte fontIndex);
+                        layout, run, options, out byte revealAlpha);
                     if (glyphs.IsEmpty) { continue; }
 
                     DrawPath(glyphs,
                         CanvasTextExtensions.Embolden(
-                            CanvasTextExtensions.ResolveFillPaint(style, options, fontIndex),
+                            CanvasTextExtensions.ResolveFillPaint(style, options, revealAlpha),
                             run.Font));
 
                     // A zero or negative outline width means no stroke; the outline is drawn after

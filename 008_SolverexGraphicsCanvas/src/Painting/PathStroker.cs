@@ -85,11 +85,11 @@ namespace Solverex.Graphics.Canvas.Painting
             // vertex, including vertex 0.
             int firstJoin = closed ? 0 : 1;
             int lastJoin = closed ? count - 1 : count - 2;
-            for (int join_index = firstJoin; join_index <= lastJoin; join_index++)
+            for (int joinIndex = firstJoin; joinIndex <= lastJoin; joinIndex++)
             {
-                var previous = points[(join_index - 1 + count) % count];
-                var vertex = points[join_index];
-                var next = points[(join_index + 1) % count];
+                var previous = points[(joinIndex - 1 + count) % count];
+                var vertex = points[joinIndex];
+                var next = points[(joinIndex + 1) % count];
                 AppendJoin(outline, previous, vertex, next, radius, join, miterLimit);
             }
 

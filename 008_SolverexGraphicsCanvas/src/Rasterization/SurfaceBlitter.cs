@@ -312,19 +312,19 @@ public sealed class SurfaceBlitter : ISpanBlitter
         {
             // The minimum size avoids many tiny reallocations from short spans. The scratch only
             // grows and is kept for reuse.
-            _scratch = new ColorElement[Math.Max((int)length, 64)];
+            _scratch = new ColorElement[Math.Max(length, 64)];
         }
 
-        return _scratch.AsSpan(0, (int)length);
+        return _scratch.AsSpan(0, length);
     }
 
     private Span<byte> EnsureAlphaScratch(int length)
     {
         if (_alphaScratch.Length < length)
         {
-            _alphaScratch = new byte[Math.Max((int)length, 128)];
+            _alphaScratch = new byte[Math.Max(length, 128)];
         }
 
-        return _alphaScratch.AsSpan(0, (int)length);
+        return _alphaScratch.AsSpan(0, length);
     }
 }

@@ -175,7 +175,7 @@ public sealed class PerlinNoiseShader : Shader
             {
                 _lattice[i] = i;
                 for (int axis = 0; axis < 2; axis++)
-                    gradient[i * 2 + axis] = ((seed = Random(seed)) % (BSize * 2) - BSize) / 256.0;
+                    gradient[i * 2 + axis] = ((seed = Random(seed)) % (BSize * 2) - BSize) / (double)BSize;
 
                 double length = Math.Sqrt(gradient[i * 2] * gradient[i * 2]
                                           + gradient[i * 2 + 1] * gradient[i * 2 + 1]);

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ColorElementDrawing = Solverex.Multimedia.Image.ColorElement;
+using Solverex.Multimedia.Image;
 using RectF = Solverex.Graphics.Canvas.Primitives.RectF;
 using TextDirection = Solverex.Graphics.Canvas.Text.Unicode.TextDirection;
 
@@ -84,8 +84,8 @@ public sealed class RichString
     public RichString Bold(bool on = true) => Style(style => style.Weight = on ? FontWeight.Bold : FontWeight.Normal);
     public RichString Weight(FontWeight weight) => Style(style => style.Weight = weight);
     public RichString Italic(bool on = true) => Style(style => style.Slant = on ? FontSlant.Italic : FontSlant.Upright);
-    public RichString Color(ColorElementDrawing color) => Style(style => style.Color = color);
-    public RichString BackgroundColor(ColorElementDrawing? color) => Style(style => style.BackgroundColor = color);
+    public RichString Color(ColorElement color) => Style(style => style.Color = color);
+    public RichString BackgroundColor(ColorElement? color) => Style(style => style.BackgroundColor = color);
     public RichString Underline(bool on = true) => Decoration(TextDecoration.Underline, on);
     public RichString StrikeThrough(bool on = true) => Decoration(TextDecoration.LineThrough, on);
     public RichString DecorationStyle(TextDecorationStyle style) => Style(s => s.DecorationStyle = style);
@@ -98,7 +98,7 @@ public sealed class RichString
     /// </summary>
     public RichString Superscript(bool on = true) => Style(style => style.FontVariant = on ? FontVariant.Superscript : FontVariant.Normal);
     public RichString Subscript(bool on = true) => Style(style => style.FontVariant = on ? FontVariant.Subscript : FontVariant.Normal);
-    public RichString Halo(ColorElementDrawing? color, float width = 2f, float blur = 0f) => Style(style =>
+    public RichString Halo(ColorElement? color, float width = 2f, float blur = 0f) => Style(style =>
     {
         style.HaloColor = color; style.HaloWidth = width; style.HaloBlur = blur;
     });

@@ -399,7 +399,7 @@ public sealed class TextBlock
     }
 
     /// <summary>
-    /// Splits shaped items into visual lines (C3–C11). Line breaking is per paragraph; wrapping consumes
+    /// Splits shaped items into visual lines. Line breaking is per paragraph; wrapping consumes
     /// line-break opportunities to keep each visual line within <see cref="MaxWidth"/>.
     /// </summary>
     private List<(int Start, int Count, bool HardBreak)> BreakIntoLines(List<LayoutItem> items, BreakOpportunity[] opportunities)
@@ -414,7 +414,7 @@ public sealed class TextBlock
         bool canWrap = Wrapping != TextWrapping.None && float.IsFinite(MaxWidth);
         float lineWidth = MaxWidth;
         int startIndex = 0;
-        float width = FirstLineIndent;    // negative indent overlaps the margin (C5)
+        float width = FirstLineIndent;    // negative indent overlaps the margin
         float visibleWidth = FirstLineIndent;
         int lastOpportunity = -1;   // item index right after which a line may break
 
@@ -426,7 +426,7 @@ public sealed class TextBlock
             BreakOpportunity opportunity = opportunities[item.ClusterStart];
             bool continuesCluster = i > 0 && items[i - 1].ClusterStart == item.ClusterStart;
 
-            // Mandatory breaks (C3): end the line before this item.
+            // Mandatory breaks: end the line before this item.
             if (opportunity == BreakOpportunity.Mandatory && i > startIndex && !continuesCluster)
             {
                 lines.Add((startIndex, i - startIndex, HardBreak: true));
@@ -440,7 +440,7 @@ public sealed class TextBlock
                 lastOpportunity = i;
             }
 
-            // A soft hyphen costs its hyphen's advance only when it is broken at (C7).
+            // A soft hyphen costs its hyphen's advance only when it is broken at.
             float itemAdvance = item.IsSoftHyphen ? item.HyphenAdvance : item.Advance;
             float newWidth = width + itemAdvance;
 
@@ -448,7 +448,7 @@ public sealed class TextBlock
             // still sits on a line of its own instead of looping.
             if (canWrap && newWidth > lineWidth && i > startIndex && !item.IsSpace)
             {
-                // Overflow (C9): break at the last opportunity on this line, else, when
+                // Overflow: break at the last opportunity on this line, else, when
                 // wrapping by character, mid-word; otherwise the item waits for the next line.
                 if (lastOpportunity > startIndex)
                 {

@@ -317,7 +317,7 @@ public static class SfntReader
         var slant = FontSlant.Upright;
         var capHeight = 0;
         var xHeight = 0;
-        var hasX = false;
+        var hasOs2Metrics = false;
         var useTypographicMetrics = false;
         var typoAscender = 0;
         var typoDescender = 0;
@@ -344,7 +344,7 @@ public static class SfntReader
             }
 
             // Marks that the OS/2 metrics below come from the font rather than the zero defaults.
-            hasX = true;
+            hasOs2Metrics = true;
             strikeoutSize = ReadInt16(os2, 26);
             strikeoutPosition = ReadInt16(os2, 28);
             useTypographicMetrics = (fsSelection & 0x80) != 0;
@@ -397,7 +397,7 @@ public static class SfntReader
             CapHeight = capHeight,
             XHeight = xHeight,
             HasOutlines = hasOutlines,
-            HasOs2Metrics = hasX,
+            HasOs2Metrics = hasOs2Metrics,
             UseTypographicMetrics = useTypographicMetrics,
             TypographicAscender = typoAscender,
             TypographicDescender = typoDescender,

@@ -48,8 +48,8 @@ public sealed class GlyphMaskCache
         int x = (int)MathF.Floor(deviceX);
         int y = (int)MathF.Round(deviceY);
         // Example: deviceX 10.6 gives x 10, units 2.4, phase 2, rasterized shifted by 0.5 px.
-        float subpixelUnits = (deviceX - x) * 4f;
-        int phase = font.SubpixelPositioning ? ((int)subpixelUnits) % 4 : 0;
+        float subpixelUnits = (deviceX - x) * SubpixelPhases;
+        int phase = font.SubpixelPositioning ? ((int)subpixelUnits) % SubpixelPhases : 0;
 
         // Emboldening is baked into the coverage mask, so repeated draws reuse it
         // without re-stroking the original outline.
@@ -69,7 +69,7 @@ public sealed class GlyphMaskCache
 
         if (mask is null)
         {
-            mask = Rasterize(font, typeface, glyphIndex, phase / 4f);
+            mask = Rasterize(font, typeface, glyphIndex, phase / (float)SubpixelPhases);
             lock (_gate)
             {
                 // Once full, the whole cache is dropped rather than evicting single entries.
@@ -134,7 +134,7 @@ public sealed class GlyphMaskCache
         var b = second.Alpha;
         int count = Math.Min(target.Length, Math.Min(a.Length, b.Length));
         for (int index = 0; index < count; index++)
-            target[index] = Math.Max((byte)a[index], (byte)b[index]);
+            target[index] = Math.Max(a[index], b[index]);
         return result;
     }
 

@@ -335,10 +335,10 @@ public sealed class TextShaper
             if (!glyph.IsInvisible && glyph.XAdvance != 0f)
                 advance += runFont.EmboldenWidth;
 
-            bool clusterBegin = glyph.IsCombiningMark || glyph.Class == GlyphClass.Mark;
+            bool isMark = glyph.IsCombiningMark || glyph.Class == GlyphClass.Mark;
 
             // Marks get no letter spacing, so tracking never separates a mark from its base.
-            if (!clusterBegin)
+            if (!isMark)
                 advance += letterSpacing;
 
             // Source offset identifies the first code point of a cluster. Checking the

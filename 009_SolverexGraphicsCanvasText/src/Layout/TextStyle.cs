@@ -2,7 +2,7 @@ using System.Numerics;
 using Solverex.Graphics.Canvas.Primitives;
 using Solverex.Graphics.Canvas.Text.OpenType;
 using Solverex.Graphics.Canvas.Text.Unicode;
-using CanvasColor = Solverex.Multimedia.Image.ColorElement;
+using Solverex.Multimedia.Image;
 
 namespace Solverex.Graphics.Canvas.Text.Layout;
 
@@ -11,7 +11,7 @@ namespace Solverex.Graphics.Canvas.Text.Layout;
 /// </summary>
 public sealed class TextShadow
 {
-    public TextShadow(float offsetX, float offsetY, float blurSigma, CanvasColor color)
+    public TextShadow(float offsetX, float offsetY, float blurSigma, ColorElement color)
     {
         OffsetX = offsetX;
         OffsetY = offsetY;
@@ -30,7 +30,7 @@ public sealed class TextShadow
     public float BlurSigma { get; }
 
     /// <summary>Shadow color. Use alpha &lt; 255 for transparency.</summary>
-    public CanvasColor Color { get; }
+    public ColorElement Color { get; }
 }
 
 /// <summary>
@@ -64,7 +64,7 @@ public sealed class TextStyle
     /// <summary>
     /// Fill color.
     /// </summary>
-    public CanvasColor Color { get; set; } = new(0, 0, 0, 255);
+    public ColorElement Color { get; set; } = new(0, 0, 0, 255);
 
     /// <summary>
     /// Reusable canvas paint, as an alternative to the lightweight <see cref="Color"/> value.
@@ -72,7 +72,7 @@ public sealed class TextStyle
     public Paint? ForegroundPaint { get; set; }
 
     /// <summary>Optional background fill rectangle behind the text line box.</summary>
-    public CanvasColor? BackgroundColor { get; set; }
+    public ColorElement? BackgroundColor { get; set; }
 
     /// <summary>
     /// Outline stroke width in pixels. 0 means no outline.
@@ -80,7 +80,7 @@ public sealed class TextStyle
     public float OutlineWidth { get; set; }
 
     /// <summary>Color used when drawing the text outline.</summary>
-    public CanvasColor OutlineColor { get; set; } = new(255, 255, 255, 255);
+    public ColorElement OutlineColor { get; set; } = new(255, 255, 255, 255);
 
     /// <summary>
     /// Optional drop shadow(s). Empty/null for no shadow.
@@ -90,7 +90,7 @@ public sealed class TextStyle
     /// <summary>
     /// Optional halo color. Typical use: distinguishing text from busy backgrounds.
     /// </summary>
-    public CanvasColor? HaloColor { get; set; }
+    public ColorElement? HaloColor { get; set; }
 
     /// <summary>Halo width in pixels when <see cref="HaloColor"/> is set.</summary>
     public float HaloWidth { get; set; }
@@ -110,7 +110,7 @@ public sealed class TextStyle
     public TextDecorationStyle DecorationStyle { get; set; } = TextDecorationStyle.Solid;
 
     /// <summary>Decoration color, or null to use Color.</summary>
-    public CanvasColor? DecorationColor { get; set; }
+    public ColorElement? DecorationColor { get; set; }
 
     /// <summary>
     /// Scale factor for decoration thickness. 1.0 means use the font's default
@@ -320,7 +320,7 @@ public sealed class TextStyle
     /// <summary>
     /// Creates a fluent clone with a different foreground color.
     /// </summary>
-    public TextStyle WithColor(CanvasColor color)
+    public TextStyle WithColor(ColorElement color)
     {
         TextStyle clone = Clone();
         clone.Color = color;
