@@ -98,7 +98,6 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
             return false;
         }
         int lookupType = GetLookupType(lookupIndex);
-        int countBefore = buffer.Count;
         foreach (OpenTypeReader sub in GetSubTables(lookupIndex))
         {
             int t = lookupType;
@@ -113,7 +112,7 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
             bool applied = t switch
             {
                 1 => ApplySingle(s, buffer, position),
-                2 => ApplyMultiple(s, buffer, position),
+                2 => ApplyMultiple(s, buffer, position, out consumed),
                 3 => ApplyAlternate(s, buffer, position, featureValue),
                 4 => ApplyLigature(s, buffer, in iterator, position, out consumed),
                 5 => ApplyContextual(s, buffer, gdef, in iterator, position, depth, featureValue, out consumed),
@@ -123,10 +122,6 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
             };
             if (applied)
             {
-                if (t == 2)
-                {
-                    consumed = buffer.Count - countBefore + 1;
-                }
                 return true;
             }
         }
@@ -166,8 +161,9 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
 
     // --- Multiple Substitution (Type 2) --------------------------------------------
 
-    static bool ApplyMultiple(OpenTypeReader table, GlyphBuffer buffer, int position)
+    static bool ApplyMultiple(OpenTypeReader table, GlyphBuffer buffer, int position, out int consumed)
     {
+        consumed = 1;
         if (table.ReadUInt16(0) != 1)
         {
             return false;
@@ -191,8 +187,10 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
         {
             glyphs[i] = sequence.ReadUInt16(2 + i * 2);
         }
-        // The buffer grows by count - 1 glyphs, so positions after this one shift.
+        // The buffer grows by count - 1 glyphs, so positions after this one shift; the caller moves
+        // past all count output glyphs, so none of them is substituted again.
         buffer.Expand(position, glyphs);
+        consumed = count;
         return true;
     }
 
@@ -382,7 +380,8 @@ public sealed partial class GsubTable : OpenTypeLayoutTable
         }
         // Records run in the order given. A record that changes the number of glyphs shifts the
         // recorded positions after its target by the same amount.
-        int[] positions = sequence.ToArray();
+        Span<int> positions = sequence.Length <= 16 ? stackalloc int[sequence.Length] : new int[sequence.Length];
+        sequence.CopyTo(positions);
         for (int r = 0; r < recordCount; r++)
         {
             int sequenceIndex = rule.ReadUInt16(recordOffset + r * 4);
