@@ -333,7 +333,6 @@ public class Dropdown<T> : Widget, IChoiceField
     {
         private readonly Dropdown<T> _owner;
         private readonly ListView<T> _list;
-        private bool _moving;
 
         public DropdownOverlay(Dropdown<T> owner)
         {
@@ -351,12 +350,12 @@ public class Dropdown<T> : Widget, IChoiceField
             // pre-highlight does not commit.
             _list.SelectedIndex = owner._selectedIndex;
             _list.ItemActivated += _ => Commit();
-            // A change to the list's selection commits, except a MoveHighlight from the field's Up
-            // and Down keys or a key other than Space in the focused list, which only moves the
-            // highlight; Enter activates the row, which commits.
+            // A change to the list's selection commits, except one made by a key other than Space,
+            // such as Up and Down in the focused list or through the field's MoveHighlight, which
+            // only moves the highlight; Enter activates the row, which commits.
             _list.SelectionChanged += _ =>
             {
-                if (!_moving && App.Input.KeyStrokes.All(k => k.Key == ShadowKey.Space))
+                if (App.Input.KeyStrokes.All(k => k.Key == ShadowKey.Space))
                 {
                     Commit();
                 }
@@ -396,15 +395,7 @@ public class Dropdown<T> : Widget, IChoiceField
                 return;
             }
 
-            _moving = true;
-            try
-            {
-                _list.SelectedIndex = Math.Clamp(_list.SelectedIndex + delta, 0, _list.Items.Count - 1);
-            }
-            finally
-            {
-                _moving = false;
-            }
+            _list.SelectedIndex = Math.Clamp(_list.SelectedIndex + delta, 0, _list.Items.Count - 1);
         }
 
         private void Commit()
