@@ -62,8 +62,7 @@ namespace Solverex.Graphics.ShadowGUI
                     _offsetY.Snap(_offsetY.Target);
                 }
                 InvalidateArrange();
-                if (System.MathF.Abs(_offsetX.Target - before.X) >= 0.01f || System.MathF.Abs(_offsetY.Target - before.Y) >= 0.01f)
-                    Scrolled?.Invoke(new Vector2(_offsetX.Target, _offsetY.Target));
+                RaiseScrolledIfMoved(before);
             }
         }
 
@@ -188,6 +187,13 @@ namespace Solverex.Graphics.ShadowGUI
             // Reports the target, not the current glided value.
             Scrolled?.Invoke(new Vector2(targetX, targetY));
             InvalidateVisual();
+        }
+
+        /// <summary>Raises Scrolled with the target when it moved from <paramref name="before"/> by 0.01 or more in either axis, the same threshold as ScrollBy.</summary>
+        private void RaiseScrolledIfMoved(Vector2 before)
+        {
+            if (System.MathF.Abs(_offsetX.Target - before.X) >= 0.01f || System.MathF.Abs(_offsetY.Target - before.Y) >= 0.01f)
+                Scrolled?.Invoke(new Vector2(_offsetX.Target, _offsetY.Target));
         }
 
         public void ScrollToTop() => Offset = new Vector2(_offsetX.Target, 0f);
@@ -407,10 +413,10 @@ namespace Solverex.Graphics.ShadowGUI
                 // travel is 2 units per pixel; the floor of 1 avoids division by zero.
                 float travel = System.MathF.Max(1f, track.Height - thumbHeight);
                 float contentTravel = MaximumOffset.Y / travel;
-                float before = _offsetY.Target;
+                Vector2 before = new(_offsetX.Target, _offsetY.Target);
                 _offsetY.Target = System.Math.Clamp(_dragOffsetStart + (point.Y - _dragStart) * contentTravel, 0f, MaximumOffset.Y);
                 _offsetY.Snap(_offsetY.Target); // Dragging is immediate, never gliding.
-                if (System.MathF.Abs(_offsetY.Target - before) >= 0.01f) Scrolled?.Invoke(new Vector2(_offsetX.Target, _offsetY.Target));
+                RaiseScrolledIfMoved(before);
                 InvalidateArrange();
                 InvalidateVisual();
             }
@@ -420,10 +426,10 @@ namespace Solverex.Graphics.ShadowGUI
                 float thumbWidth = HorizontalThumb(track).Width;
                 float travel = System.MathF.Max(1f, track.Width - thumbWidth);
                 float contentTravel = MaximumOffset.X / travel;
-                float before = _offsetX.Target;
+                Vector2 before = new(_offsetX.Target, _offsetY.Target);
                 _offsetX.Target = System.Math.Clamp(_dragOffsetStart + (point.X - _dragStart) * contentTravel, 0f, MaximumOffset.X);
                 _offsetX.Snap(_offsetX.Target);
-                if (System.MathF.Abs(_offsetX.Target - before) >= 0.01f) Scrolled?.Invoke(new Vector2(_offsetX.Target, _offsetY.Target));
+                RaiseScrolledIfMoved(before);
                 InvalidateArrange();
                 InvalidateVisual();
             }
