@@ -598,14 +598,7 @@ public sealed partial class ShadowSurfaceView
             return;
         }
 
-        if (_window is not null)
-        {
-            _window.Activated -= OnWindowActivated;
-            _window.Deactivated -= OnWindowDeactivated;
-            _window.Stopped -= OnWindowStopped;
-            _window.Resumed -= OnWindowResumed;
-            PlatformUnsubscribeWindow(_window);
-        }
+        UnsubscribeWindow();
 
         _window = window;
         if (window is null)

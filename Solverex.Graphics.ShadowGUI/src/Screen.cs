@@ -779,8 +779,15 @@ public abstract class Screen : IDisposable
 		this._root = this.Build(context);
 		this._root.App = this.App;
 		this._router.Root = this._root;
+		this.EnterOnce();
+	}
 
-		// _entered survives a rebuild, so OnEnter runs only once per entry.
+	/// <summary>
+	/// Enter the screen unless it was entered already. _entered survives a rebuild, so OnEnter runs
+	/// only once per entry.
+	/// </summary>
+	private void EnterOnce()
+	{
 		if (!this._entered)
 		{
 			this._entered = true;
@@ -804,13 +811,7 @@ public abstract class Screen : IDisposable
 		{
 			this._root = next;
 			this._router.Root = next;
-
-			if (!this._entered)
-			{
-				this._entered = true;
-				this.OnEnter();
-			}
-
+			this.EnterOnce();
 			this.App!.DamageAll();
 			return;
 		}
