@@ -74,7 +74,6 @@ public sealed partial class MeshShader : Shader
         private readonly Matrix3x3 _deviceToLocal;
         private readonly bool _affine;
         private readonly byte _paintAlpha;
-        private readonly bool _opaque;
         private readonly int _firstColumn;
         private readonly int _columnCount;
         private readonly int _firstRow;
@@ -96,9 +95,6 @@ public sealed partial class MeshShader : Shader
             _deviceToLocal = deviceToLocal;
             _affine = localToDevice.IsAffine;
             _paintAlpha = paintAlpha;
-            // Pixels that no triangle or neighbour search covers are written transparent, so the
-            // context cannot promise opaque output even with opaque colours and full paint alpha.
-            _opaque = false;
 
             int triangles = geometry.TriangleCount;
             _state.EnsureTriangles(triangles);
@@ -122,7 +118,11 @@ public sealed partial class MeshShader : Shader
             BucketByTopRow(triangles);
         }
 
-        public override bool IsOpaque => _opaque;
+        /// <summary>
+        /// Pixels that no triangle or neighbour search covers are written transparent, so the
+        /// context never promises opaque output, even with opaque colours and full paint alpha.
+        /// </summary>
+        public override bool IsOpaque => false;
 
         private RectI MapToDevice(in Matrix3x3 localToDevice, int triangles)
         {
