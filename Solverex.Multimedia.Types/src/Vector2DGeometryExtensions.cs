@@ -126,11 +126,11 @@ namespace Solverex.Multimedia.Types
         /// </summary>
         public static Vector2D CalculateTopCenter(this IEnumerable<RectangleArea2D> rectangles)
         {
-            // A rectangle with Top 1 and Bottom 5 gives maxY 5, so this returns a point on its
-            // Bottom edge.
+            // A rectangle's Top is its smaller Y, so with Top 1 and Bottom 5 this returns a point
+            // at Y 1.
             ComputeBounds(rectangles, out double minX, out double maxX, out double minY, out double maxY);
             double centerX = (minX + maxX) / 2.0;
-            return new Vector2D(centerX, maxY);
+            return new Vector2D(centerX, minY);
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace Solverex.Multimedia.Types
         {
             ComputeBounds(rectangles, out double minX, out double maxX, out double minY, out double maxY);
             double centerX = (minX + maxX) / 2.0;
-            return new Vector2D(centerX, minY);
+            return new Vector2D(centerX, maxY);
         }
 
         /// <summary>
@@ -169,7 +169,7 @@ namespace Solverex.Multimedia.Types
         public static Vector2D CalculateTopLeftCorner(this IEnumerable<RectangleArea2D> rectangles)
         {
             ComputeBounds(rectangles, out double minX, out double maxX, out double minY, out double maxY);
-            return new Vector2D(minX, maxY);
+            return new Vector2D(minX, minY);
         }
 
         /// <summary>
@@ -178,7 +178,7 @@ namespace Solverex.Multimedia.Types
         public static Vector2D CalculateTopRightCorner(this IEnumerable<RectangleArea2D> rectangles)
         {
             ComputeBounds(rectangles, out double minX, out double maxX, out double minY, out double maxY);
-            return new Vector2D(maxX, maxY);
+            return new Vector2D(maxX, minY);
         }
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace Solverex.Multimedia.Types
         public static Vector2D CalculateBottomLeftCorner(this IEnumerable<RectangleArea2D> rectangles)
         {
             ComputeBounds(rectangles, out double minX, out double maxX, out double minY, out double maxY);
-            return new Vector2D(minX, minY);
+            return new Vector2D(minX, maxY);
         }
 
         /// <summary>
@@ -196,7 +196,7 @@ namespace Solverex.Multimedia.Types
         public static Vector2D CalculateBottomRightCorner(this IEnumerable<RectangleArea2D> rectangles)
         {
             ComputeBounds(rectangles, out double minX, out double maxX, out double minY, out double maxY);
-            return new Vector2D(maxX, minY);
+            return new Vector2D(maxX, maxY);
         }
 
         /// <summary>
