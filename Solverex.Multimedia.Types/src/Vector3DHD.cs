@@ -78,12 +78,11 @@ public readonly struct Vector3DHD
         return new Vector3DHD(a.X * b, a.Y * b, a.Z * b);
     }
     /// <summary>
-    /// The vector is divided by the scalar here, so 2 / (4, 6, 8) gives (2, 3, 4), the same result
-    /// as (4, 6, 8) / 2.
+    /// The scalar is divided by each component, so 24 / (4, 6, 8) gives (6, 4, 3).
     /// </summary>
     public static Vector3DHD operator /(double b, Vector3DHD a)
     {
-        return new Vector3DHD(a.X / b, a.Y / b, a.Z / b);
+        return new Vector3DHD(b / a.X, b / a.Y, b / a.Z);
     }
     /// <summary>
     /// Multiplying two vectors yields their scalar dot product, not a component-wise product.

@@ -64,7 +64,11 @@ public class RectangleGeometryTests
         Assert.Equal(new Vector2D(2, 2), points.CalculateTopCenter());
         Assert.Equal(new Vector2D(0, -1), points.CalculateBottomLeftCorner());
         Assert.Equal(new Vector2D(1, 3), rects.CalculateGeometryCenter());
-        Assert.Equal(new Vector2D(4, 6), rects.CalculateTopRightCorner());
+        // A rectangle's Top is its smaller Y, so the rectangles' top edge lies at Y 0.
+        Assert.Equal(
+            new Vector2D[] { new(1, 0), new(1, 6), new(-2, 0), new(4, 0), new(-2, 6), new(4, 6) },
+            new[] { rects.CalculateTopCenter(), rects.CalculateBottomCenter(), rects.CalculateTopLeftCorner(),
+                rects.CalculateTopRightCorner(), rects.CalculateBottomLeftCorner(), rects.CalculateBottomRightCorner() });
         Assert.Throws<ArgumentException>(() => Array.Empty<Vector2D>().CalculateGeometryCenter());
     }
 }
@@ -113,6 +117,7 @@ public class CoordinateTests
 
         Assert.Equal((20.0, -45.0, 7.0), (Math.Round(back.Latitude, 9), Math.Round(back.Longitude, 9), Math.Round(back.Altitude, 9)));
         AssertClose(new GeographicCoordinate(20, -45, 7).ToCartesian(), vector.Vector3DHDToSolverexMathematicsVector3d());
+        Assert.Equal(new Vector3DHD(6, 4, 3), 24 / new Vector3DHD(4, 6, 8));
     }
 
     private static void AssertClose(Vector3d expected, Vector3d actual)
