@@ -84,4 +84,15 @@ public class HelperTests
         Assert.Equal(expected, TypeRoutines.IsOpenGenericAssignableTo(candidate, definition));
         Assert.Throws<ArgumentException>(() => TypeRoutines.IsOpenGenericAssignableTo(candidate, typeof(List<int>)));
     }
+
+    [Fact]
+    public void AThreadsCultureReadFromAnotherThreadIsTheOneItStartsWith()
+    {
+        System.Globalization.CultureInfo? started = null;
+        var thread = ThreadRoutines.Create(() => started = System.Globalization.CultureInfo.CurrentCulture);
+        var read = thread.CurrentCulture;
+        ThreadRoutines.Start(thread);
+        ThreadRoutines.Join(thread);
+        Assert.Equal(started, read);
+    }
 }

@@ -396,9 +396,17 @@ namespace Solverex.Base.Types
 
             public ApartmentState ApartmentState => Inner.GetApartmentState();
 
-            public CultureInfo CurrentCulture => Inner.CurrentCulture;
+            /// <summary>
+            /// Only the thread itself may read its culture, so another thread gets the culture a
+            /// thread starts with, which stays right until the thread sets its own.
+            /// </summary>
+            public CultureInfo CurrentCulture => Inner == Thread.CurrentThread
+                ? Inner.CurrentCulture
+                : CultureInfo.DefaultThreadCurrentCulture ?? CultureInfo.InstalledUICulture;
 
-            public CultureInfo CurrentUICulture => Inner.CurrentUICulture;
+            public CultureInfo CurrentUICulture => Inner == Thread.CurrentThread
+                ? Inner.CurrentUICulture
+                : CultureInfo.DefaultThreadCurrentUICulture ?? CultureInfo.InstalledUICulture;
 
             public override string ToString()
             {
