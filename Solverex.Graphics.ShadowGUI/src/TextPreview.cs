@@ -97,7 +97,7 @@ public sealed class TextPreview : Widget
         }
         var font = face is not null
             ? new Font(face, pixels)
-            : painter.Fonts.Get(TextScale.Body, Bold ? FontWeight.Bold : FontWeight.Normal, Italic ? FontSlant.Italic : FontSlant.Upright);
+            : painter.Fonts.Get(pixels, Bold ? FontWeight.Bold : FontWeight.Normal, FontRole.Ui, Italic ? FontSlant.Italic : FontSlant.Upright);
 
         // Measured from the real width so the highlight and the decoration lines can be sized to
         // the text.

@@ -242,4 +242,25 @@ public class ControlsTests
         Assert.Equal(0, activated);
         Assert.Equal(50, canvas.Zoom);
     }
+
+    [Fact]
+    public void TextPreview_TheFallbackFontFollowsTheChosenSize()
+    {
+        var red = new Solverex.Multimedia.Image.ColorElement(255, 0, 0);
+        var small = new TextPreview { Sample = "HH", FontSize = 8, TextColor = red };
+        var large = new TextPreview { Sample = "HH", FontSize = 24, TextColor = red };
+        var ui = Show(small, large);
+
+        int Ink(Widget preview)
+        {
+            var box = preview.SurfaceBounds;
+            var count = 0;
+            for (var y = (int)box.Top; y < (int)box.Bottom; y++)
+                for (var x = (int)box.Left; x < (int)box.Right; x++)
+                    if (ui.Pixel(new(x, y)) is { Red: > 150, Green: < 100 }) count++;
+            return count;
+        }
+
+        Assert.True(Ink(large) > 4 * Ink(small));
+    }
 }
