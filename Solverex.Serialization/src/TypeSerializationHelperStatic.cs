@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -14,8 +15,9 @@ namespace Solverex.Serialization
     /// </summary>
     public static class TypeSerializationHelperStatic
     {
-        private static readonly Dictionary<Type, string> s_typeToIdentifier;
-        private static readonly Dictionary<string, Type> s_identifierToType;
+        // Lookups cache what they resolve, so both maps take writes from any thread.
+        private static readonly ConcurrentDictionary<Type, string> s_typeToIdentifier;
+        private static readonly ConcurrentDictionary<string, Type> s_identifierToType;
 
         // Types that have moved or been renamed since a container was written. A saved document
         // records the old name, so it is mapped to the current one. The mapping is keyed on full
@@ -28,7 +30,7 @@ namespace Solverex.Serialization
         static TypeSerializationHelperStatic()
         {
             // The aliases are wire constants: changing one invalidates every fragment written with it.
-            s_typeToIdentifier = new Dictionary<Type, string>
+            s_typeToIdentifier = new ConcurrentDictionary<Type, string>(new Dictionary<Type, string>
             {
                 { typeof(int), "int" },
                 { typeof(string), "string" },
@@ -41,9 +43,9 @@ namespace Solverex.Serialization
                 { typeof(char), "char" },
                 { typeof(decimal), "decimal" },
                 { typeof(DateTime), "datetime" }
-            };
+            });
 
-            s_identifierToType = new Dictionary<string, Type>(StringComparer.Ordinal);
+            s_identifierToType = new ConcurrentDictionary<string, Type>(StringComparer.Ordinal);
 
             foreach (var kv in s_typeToIdentifier)
                 s_identifierToType[kv.Value] = kv.Key;
