@@ -230,7 +230,10 @@ public static class CustomTextSerializer
         }
         else
         {
-            var enumerable = (System.Collections.ICollection)collectionObj;
+            // A dictionary is written as each key followed by its value.
+            var enumerable = collectionObj is System.Collections.IDictionary dictionary
+                ? dictionary.Keys.Cast<object>().SelectMany(key => new[] { key, dictionary[key] }).ToArray()
+                : (System.Collections.ICollection)collectionObj;
             writer.WriteLine(enumerable.Count);
             foreach (var item in enumerable)
             {
@@ -282,10 +285,12 @@ public static class CustomTextSerializer
         else
         {
             var list = Activator.CreateInstance(type)!;
-            var addMethod = type.GetMethod("Add", new[] { elementType });
+            // A dictionary's Add takes a key and a value, which were written one after the other.
+            var addMethod = type.GetMethod("Add", list is System.Collections.IDictionary ? type.GetGenericArguments() : new[] { elementType });
             if (addMethod == null)
                 throw new InvalidOperationException($"Type {type.FullName} does not have Add({elementType.FullName}) method.");
 
+            var arguments = new object?[addMethod.GetParameters().Length];
             for (int i = 0; i < count; i++)
             {
                 var nextLine = reader.ReadLine();
@@ -294,7 +299,9 @@ public static class CustomTextSerializer
                 {
                     val = ReadObject(reader);
                 }
-                addMethod.Invoke(list, new[] { val });
+                arguments[i % arguments.Length] = val;
+                if (i % arguments.Length == arguments.Length - 1)
+                    addMethod.Invoke(list, arguments);
             }
             return list;
         }
