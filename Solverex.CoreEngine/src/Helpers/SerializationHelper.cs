@@ -149,13 +149,13 @@ namespace Solverex.CoreEngine.Helpers
 
     // references
 
-    public static byte[] Serialize (System.DateTime dateTime) => Serialize(dateTime.ToString());
+    public static byte[] Serialize (System.DateTime dateTime) => Serialize(dateTime.ToString("O"));
     /// <summary>
     /// ToString and Parse both follow the current culture. A value written under one culture may
     /// not parse under another.
     /// </summary>
     public static byte[] Serialize (System.DateOnly dateOnly) => Serialize(dateOnly.ToString());
-    public static byte[] Serialize (System.TimeOnly timeOnly) => Serialize(timeOnly.ToString());
+    public static byte[] Serialize (System.TimeOnly timeOnly) => Serialize(timeOnly.ToString("O"));
     
     public static byte[] Serialize (System.Numerics.Vector3 value)
     {
@@ -230,7 +230,7 @@ namespace Solverex.CoreEngine.Helpers
 
     // references
 
-    public static System.DateTime GetDateTime (byte[] bytes) => System.DateTime.Parse(GetString(bytes));
+    public static System.DateTime GetDateTime (byte[] bytes) => System.DateTime.Parse(GetString(bytes), null, System.Globalization.DateTimeStyles.RoundtripKind);
     public static System.DateOnly GetDateOnly (byte[] bytes) => System.DateOnly.Parse(GetString(bytes));
     public static System.TimeOnly GetTimeOnly (byte[] bytes) => System.TimeOnly.Parse(GetString(bytes));
     public static Size GetSize (byte[] bytes) => new Size(BitConverter.ToInt32(bytes, 0), BitConverter.ToInt32(bytes, bytes.Length / 2));

@@ -37,4 +37,28 @@ public class TypeHelperTests
         var yaml = SerializationHelper.ConvertJSONToYAML("{\"name\":\"a\",\"items\":[1,2]}");
         Assert.Equal("name: a\nitems:\n- 1\n- 2\n", yaml.ReplaceLineEndings("\n"));
     }
+
+    [Fact]
+    public void TimesAndDatesReadBackAsWritten()
+    {
+        var time = new TimeOnly(14, 30, 15, 250);
+        var date = new DateTime(2024, 3, 1, 10, 0, 5, 125, DateTimeKind.Utc);
+        var dateBack = SerializationHelper.GetDateTime(SerializationHelper.Serialize(date));
+
+        Assert.Equal(time, SerializationHelper.GetTimeOnly(SerializationHelper.Serialize(time)));
+        Assert.Equal((date, DateTimeKind.Utc), (dateBack, dateBack.Kind));
+    }
+
+    public sealed class Counts
+    {
+        public Dictionary<string, int> ByName { get; set; } = new();
+    }
+
+    [Fact]
+    public void ADictionaryPropertyRoundTripsThroughTheTextSerializer()
+    {
+        var counts = new Counts { ByName = { ["a"] = 1, ["b"] = 2 } };
+        var back = (Counts)CustomTextSerializer.Deserialize(CustomTextSerializer.Serialize(counts))!;
+        Assert.Equal(counts.ByName, back.ByName);
+    }
 }
